@@ -9,7 +9,6 @@ using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.Shop;
 using dorrador.BusinessTasks.Base.Attributes;
-using dorrador.Sys.Mail;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 {

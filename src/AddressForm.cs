@@ -5,6 +5,7 @@ using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
 using dorrador.FrontendApp.WebPortal.Shop;
 using dorrador.Sys.Data;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Document;
 using dorrador.Sys.Email;
 using dorrador.Sys.Main;

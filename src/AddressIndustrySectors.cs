@@ -109,7 +109,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                         osHTML.bAppend("<input type=\"checkbox\" name=\"wfAddressIndustrySector_" + orIndustrySectors[0].lValue.ToString() + "\" ");
 
                         // Aktueller Status abfragen
-                        if (Sys.Tools.DataTypeFunctions.gbCBool(Tools.Forms.FormTools.gsGetFormDataValue(moPortalInfo, "wfAddressIndustrySector_" + orIndustrySectors[0].lValue.ToString()))) { blnChecked = true; }
+                        if (Sys.Tools.DataTypeFunctions.gbCBool(FormTools.gsGetFormDataValue(moPortalInfo, "wfAddressIndustrySector_" + orIndustrySectors[0].lValue.ToString()))) { blnChecked = true; }
 
                         // A ticked value in the posted form wins. The stored assignment is only
                         // looked up when the form did not tick the box, which costs one database

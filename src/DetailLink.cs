@@ -2,7 +2,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
-using dorrador.BusinessTasks.Base.Sales;
 using dorrador.BusinessTasks.Base.MailTools;
 using dorrador.BusinessTasks.Base;
 

@@ -7,11 +7,8 @@ using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendSystem.AspTools;
 using dorrador.Sys.Data;
 using dorrador.Sys.Data.PublicEnums;
-using dorrador.Sys.Languages;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using dorrador.Sys.Webportal;
-using dorrador.Sys.XML;
 
 #region Classdefinition
 namespace dorrador.FrontendApp.WebPortal.Elements.Forms

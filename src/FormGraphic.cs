@@ -1,6 +1,7 @@
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal;
 using dorrador.Sys.Data;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 using System;
 using System.Text;
 using dorrador.Sys.Tools;

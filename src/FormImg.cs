@@ -1,9 +1,6 @@
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
-using dorrador.Sys.XML;
-using dorrador.Sys.Webportal;
-using dorrador.Sys.Databasetools;
 using dorrador.Sys.Data;
 
 #region Classdefinition

@@ -4,9 +4,6 @@ using System.Data.SqlClient;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data.PublicEnums;
-using dorrador.Sys.Databasetools;
-using dorrador.Sys.Webportal;
-using dorrador.Sys.XML;
 using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base;
 

@@ -5,9 +5,6 @@ using System.Net;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data.PublicEnums;
-using dorrador.Sys.Databasetools;
-using dorrador.Sys.Webportal;
-using dorrador.Sys.XML;
 using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base;
 

@@ -8,6 +8,7 @@ using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Email;
 using dorrador.Sys.Data;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.BusinessTasks.Base.MailTools;
 using dorrador.BusinessTasks.Sales.Coupons;

@@ -137,7 +137,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 			if (sEMail.bIsNullOrEmpty() || !BasicFunctions.gbCheckEmailAdress(sEMail))
 			{
 				moPortalInfo.oClientInfo.oErrors.bAdd(Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, "Bitte tragen Sie eine gültige E-Mail Adresse ein", moPortalInfo.sLanguage));
-				moPortalInfo.lTargetPage = lPageID;
+				moPortalInfo.lTargetPage = moPage.lCurrentPageID;
 				return true;
 			}
 			else

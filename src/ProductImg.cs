@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Data;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 

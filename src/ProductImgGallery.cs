@@ -1,5 +1,6 @@
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Data;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using dorrador.Sys.Data;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Forms

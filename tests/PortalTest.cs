@@ -1,0 +1,122 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Web;
+using System.Web.Hosting;
+using dorrador.FrontendApp.WebPortal.Base;
+using dorrador.Sys.Data;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+	/// <summary>
+	/// Base of the tests: a fresh SQLite file from src/Schema.sql, element rows, and requests through the page handler
+	/// with one client (session) per test.
+	/// </summary>
+	public class PortalTest : IDisposable
+	{
+		protected readonly ClientInfo moClient = new ClientInfo();
+		protected readonly string msDir = Path.Combine(Path.GetTempPath(), "portaltest" + Guid.NewGuid().ToString("N"));
+		protected string msRedirect;
+
+		public PortalTest()
+		{
+			Directory.CreateDirectory(msDir);
+			DbAccess.gsDatabasePath = Path.Combine(msDir, "portal.db");
+			Exec("INSERT INTO tdWPPortals (PortalID, PortalName) VALUES (1, 'Test')");
+			Exec("INSERT INTO tdWPPages (PageID, PortalID) VALUES (1, 1), (2, 1), (3, 1)");
+		}
+
+		public void Dispose()
+		{
+			try { Directory.Delete(msDir, true); } catch { }
+		}
+
+		protected static int Exec(string sSql, params object[] aoParams)
+		{
+			return DbAccess.glExecute(sSql, aoParams);
+		}
+
+		protected static object Scalar(string sSql, params object[] aoParams)
+		{
+			return DbAccess.goScalar(sSql, aoParams);
+		}
+
+		/// <summary>
+		/// Adds an element of class sClass to page lPageID below lParentID, with properties "Name=Value"; returns its ID.
+		/// </summary>
+		protected static int Element(int lPageID, int lParentID, string sClass, params string[] asProps)
+		{
+			Exec("INSERT INTO tdWPElements (PortalID, PageID, ParentID, SortOrder, ElementName, ClassName) VALUES (1, @p0, @p1, (SELECT COUNT(*) FROM tdWPElements), @p2, @p2)", lPageID, lParentID, sClass);
+			int lID = Convert.ToInt32(Scalar("SELECT MAX(ElementID) FROM tdWPElements"));
+			Exec("UPDATE tdWPElements SET ElementName=ElementName || ElementID WHERE ElementID=@p0", lID);
+			foreach (string sProp in asProps)
+			{
+				int i = sProp.IndexOf('=');
+				Exec("INSERT INTO tdWPElementProps (ElementID, PropName, PropValue) VALUES (@p0, @p1, @p2)", lID, sProp.Substring(0, i), sProp.Substring(i + 1));
+			}
+			return lID;
+		}
+
+		protected static void Text(int lElementID, string sName, string sText, string sLanguage = "DE")
+		{
+			Exec("INSERT INTO tdWPElementTexts (ElementID, TextName, LanguageID, TextContent) VALUES (@p0, @p1, @p2, @p3)", lElementID, sName, sLanguage, sText);
+		}
+
+		protected string Get(string sQuery)
+		{
+			return Request("GET", sQuery, null, null);
+		}
+
+		/// <summary>
+		/// Posts the form "name=value" pairs (url-encoded) to portal.aspx?sQuery.
+		/// </summary>
+		protected string Post(string sQuery, params string[] asForm)
+		{
+			var sbBody = new StringBuilder();
+			foreach (string sField in asForm)
+			{
+				int i = sField.IndexOf('=');
+				sbBody.Append(sbBody.Length == 0 ? "" : "&").Append(HttpUtility.UrlEncode(sField.Substring(0, i))).Append('=').Append(HttpUtility.UrlEncode(sField.Substring(i + 1)));
+			}
+			return Request("POST", sQuery, "application/x-www-form-urlencoded", Encoding.UTF8.GetBytes(sbBody.ToString()));
+		}
+
+		protected string Request(string sVerb, string sQuery, string sContentType, byte[] abBody)
+		{
+			var oContext = new HttpContext(new TestRequest(sVerb, sQuery, sContentType, abBody));
+			return PortalPageHandler.gsHandleRequest(oContext.Request, moClient, out msRedirect);
+		}
+
+		private class TestRequest : SimpleWorkerRequest
+		{
+			private readonly string msVerb;
+			private readonly string msContentType;
+			private readonly byte[] mabBody;
+
+			public TestRequest(string sVerb, string sQuery, string sContentType, byte[] abBody)
+				: base("/", AppDomain.CurrentDomain.BaseDirectory, "portal.aspx", sQuery, TextWriter.Null)
+			{
+				msVerb = sVerb;
+				msContentType = sContentType;
+				mabBody = abBody ?? new byte[0];
+			}
+
+			public override string GetHttpVerbName() { return msVerb; }
+			public override string GetServerName() { return "127.0.0.1"; }
+			public override byte[] GetPreloadedEntityBody() { return mabBody; }
+			public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+
+			public override string GetKnownRequestHeader(int lIndex)
+			{
+				if (lIndex == HeaderContentType)
+					return msContentType;
+				if (lIndex == HeaderContentLength)
+					return mabBody.Length.ToString();
+				return base.GetKnownRequestHeader(lIndex);
+			}
+		}
+	}
+}

@@ -569,9 +569,9 @@ CREATE TABLE IF NOT EXISTS tdPartnerModules (
 	InternalState INTEGER DEFAULT 0
 );
 
-INSERT OR IGNORE INTO tdWPDataSources (DataSourceName, DBTables, ItemParamName) VALUES
-	('ContactPartner', 'tdContacts', 'ContactID'),
-	('PartnerSolution', 'tdAddresses INNER JOIN tdPartnerModules ON tdAddresses.AddressID=tdPartnerModules.AddressID', 'ModuleID');
+INSERT OR IGNORE INTO tdWPDataSources (DataSourceName, DBTables, ItemClause, ItemParamName) VALUES
+	('ContactPartner', 'tdContacts', 'tdContacts.ContactID=$ContactID$', 'ContactID'),
+	('PartnerSolution', 'tdAddresses INNER JOIN tdPartnerModules ON tdAddresses.AddressID=tdPartnerModules.AddressID', 'tdPartnerModules.ModuleID=$ModuleID$', 'ModuleID');
 
 INSERT OR IGNORE INTO tdWPDataSourceFields (DataSourceName, FieldName, SQLField, FieldDesc) VALUES
 	('ContactPartner', 'ContactID', 'tdContacts.ContactID', 'Ansprechpartner-ID'),

@@ -12,7 +12,7 @@ namespace dorrador.BusinessTasks.Enums
 {
 	public enum AccountTypes
 	{
-		Contacts = 1100
+		Contacts = 1050
 	}
 }
 

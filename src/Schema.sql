@@ -519,6 +519,37 @@ CREATE TABLE IF NOT EXISTS tsTempUnconfirmedAddresses (
 	PRIMARY KEY (AccessKey, ElementID)
 );
 
+-- Stand-in: portal passwords (salted SHA256; AccountType 1050 contact, 1000 address), template customers, tasks
+CREATE TABLE IF NOT EXISTS tdWPPortalPasswords (
+	AccountID INTEGER NOT NULL,
+	AccountType INTEGER NOT NULL,
+	PwdSalt TEXT NOT NULL,
+	PwdHash TEXT NOT NULL,
+	DefaultPwd INTEGER DEFAULT 0,
+	PRIMARY KEY (AccountID, AccountType)
+);
+
+CREATE TABLE IF NOT EXISTS tdTemplateCustomers (
+	CustomerID INTEGER NOT NULL,
+	Country TEXT COLLATE NOCASE NOT NULL DEFAULT '',
+	EUCountry INTEGER NOT NULL DEFAULT 0,
+	PRIMARY KEY (Country, EUCountry)
+);
+
+CREATE TABLE IF NOT EXISTS tdTasks (
+	TaskID INTEGER PRIMARY KEY,
+	TaskDesc TEXT COLLATE NOCASE DEFAULT '',
+	TaskText TEXT COLLATE NOCASE DEFAULT '',
+	UserName TEXT COLLATE NOCASE DEFAULT '',
+	TaskTeam INTEGER DEFAULT 0,
+	TaskCommand TEXT COLLATE NOCASE DEFAULT '',
+	TaskDate TEXT,
+	TaskDueDate TEXT,
+	TaskType INTEGER DEFAULT 0,
+	CreatorName TEXT COLLATE NOCASE DEFAULT '',
+	CreationDate TEXT
+);
+
 INSERT OR IGNORE INTO tdWPDataSources (DataSourceName, DBTables, ItemParamName) VALUES
 	('Contacts', 'tdAddresses LEFT JOIN tdContacts ON tdAddresses.AddressID=tdContacts.AddressID', 'ContactID'),
 	('Addresses', 'tdAddresses', 'AddressID');

@@ -2,6 +2,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml;
 using System.Xml.Linq;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
@@ -44,13 +47,13 @@ namespace dorrador.Sys.Data
 			return true;
 		}
 
-		// Liest die Eigenschaften aus dem XML von gsXml
+		// Liest die Eigenschaften aus dem XML von gsXml: ein Element je Eigenschaft, <Name>Wert</Name>
 		public static bool gbInit(DynamicObject oDyn, string sXml)
 		{
 			if (string.IsNullOrEmpty(sXml))
 				return false;
-			foreach (XElement oProp in XElement.Parse(sXml).Elements("Prop"))
-				oDyn.set_Prop((string)oProp.Attribute("Name"), oProp.Value);
+			foreach (XElement oProp in XElement.Parse(sXml).Elements())
+				oDyn.set_Prop(XmlConvert.DecodeName(oProp.Name.LocalName), oProp.Value);
 			return true;
 		}
 
@@ -63,7 +66,7 @@ namespace dorrador.Sys.Data
 		{
 			var oRoot = new XElement("DynamicObject");
 			foreach (DynamicObjectProperty oProp in oDyn)
-				oRoot.Add(new XElement("Prop", new XAttribute("Name", oProp.sName), DataTypeFunctions.gsCStr(oProp.vntValue)));
+				oRoot.Add(new XElement(XmlConvert.EncodeLocalName(oProp.sName), DataTypeFunctions.gsCStr(oProp.vntValue)));
 			return oRoot.ToString(SaveOptions.DisableFormatting);
 		}
 	}
@@ -85,26 +88,50 @@ namespace dorrador.Sys.Data.PublicEnums
 
 namespace dorrador.FrontendApp.WebPortal.Base
 {
+	// Portal-Kennwörter liegen gesalzen und gehasht (SHA256) in tdWPPortalPasswords; Kontotyp 1050 = Ansprechpartner, 1000 = Adresse
 	public static class LogInFunctions
 	{
-		public static bool gbHasPWD(PortalInfo oPortalInfo, int lID, bool bContact)
+		private static int mlAccountType(bool bContact)
 		{
-			throw new NotImplementedException();
+			return bContact ? 1050 : 1000;
 		}
 
+		private static string msHash(string sSalt, string sPWD)
+		{
+			using (SHA256 oSha = SHA256.Create())
+				return Convert.ToBase64String(oSha.ComputeHash(Encoding.UTF8.GetBytes(sSalt + (sPWD ?? ""))));
+		}
+
+		public static bool gbHasPWD(PortalInfo oPortalInfo, int lID, bool bContact)
+		{
+			return DbAccess.goScalar("SELECT 1 FROM tdWPPortalPasswords WHERE AccountID=@p0 AND AccountType=@p1", lID, mlAccountType(bContact)) != null;
+		}
+
+		// Setzt das Kennwort des Kontos; bGenerateDefault: das Kennwort wurde für den Benutzer erzeugt
 		public static bool gbSetPWD(PortalInfo oPortalInfo, int lID, bool bContact, string sPWD, bool bGenerateDefault = false)
 		{
-			throw new NotImplementedException();
+			if (lID == 0 || string.IsNullOrEmpty(sPWD))
+				return false;
+			byte[] abSalt = new byte[16];
+			using (var oRandom = RandomNumberGenerator.Create())
+				oRandom.GetBytes(abSalt);
+			string sSalt = Convert.ToBase64String(abSalt);
+			return DbAccess.glExecute("INSERT OR REPLACE INTO tdWPPortalPasswords (AccountID, AccountType, PwdSalt, PwdHash, DefaultPwd) VALUES (@p0, @p1, @p2, @p3, @p4)",
+				lID, mlAccountType(bContact), sSalt, msHash(sSalt, sPWD), bGenerateDefault ? -1 : 0) == 1;
 		}
 
 		public static bool gbCheckPWD(PortalInfo oPortalInfo, int lID, bool bContact, string sPWD)
 		{
-			throw new NotImplementedException();
+			System.Data.DataTable dtPwd = DbAccess.gdtQuery("SELECT PwdSalt, PwdHash FROM tdWPPortalPasswords WHERE AccountID=@p0 AND AccountType=@p1", lID, mlAccountType(bContact));
+			return dtPwd.Rows.Count == 1 && msHash(dtPwd.Rows[0][0].ToString(), sPWD) == dtPwd.Rows[0][1].ToString();
 		}
 
+		// Meldet die Adresse (und den Ansprechpartner, Kunden) ohne Kennwort am Portal an
 		public static bool gbDirectLogin(PortalInfo oPortalInfo, int lAddressID, int lContactID, int lCustomerID)
 		{
-			throw new NotImplementedException();
+			if (lAddressID == 0)
+				return false;
+			return LogInInfo.gbLogIn(oPortalInfo.oClientInfo, lAddressID, lContactID, lCustomerID, 0);
 		}
 	}
 
@@ -142,7 +169,9 @@ namespace dorrador.BusinessTasks.Base.General
 			{
 				sFields += (i > 0 ? ", " : "") + "[" + oProp.sName + "]";
 				sValues += (i > 0 ? ", " : "") + "@p" + i.ToString();
-				aoValues[i++] = oProp.vntValue;
+				// die Aufrufer geben CreationDate als SQL-Literal ('yyyy-MM-dd HH:mm:ss')
+				string sValue = oProp.vntValue as string;
+				aoValues[i++] = sValue != null && sValue.Length > 2 && sValue[0] == '\'' && sValue.EndsWith("'") && DataTypeFunctions.gbDate(sValue.Trim('\'')) ? sValue.Trim('\'') : oProp.vntValue;
 			}
 			DbAccess.glExecute("INSERT INTO tdTasks (" + sFields + ") VALUES (" + sValues + ")", aoValues);
 			return lID;
@@ -151,20 +180,26 @@ namespace dorrador.BusinessTasks.Base.General
 
 	public static class DoubleCheck
 	{
+		// Dubletten einer Adresse (lEntityType 1000): gleiche E-Mail, oder gleicher Name, Straße und PLZ; sResult: die AddressIDs, durch ; getrennt
 		public static bool gbDoubleCheck(ClientInfo oClientInfo, int lEntityType, DynamicObject oDyn, ref string sResult)
 		{
-			throw new NotImplementedException();
+			System.Data.DataTable dtFound = DbAccess.gdtQuery("SELECT AddressID FROM tdAddresses WHERE (EMail=@p0 AND EMail<>'') OR (Name1=@p1 AND Street=@p2 AND PostalCode=@p3) "
+				+ "UNION SELECT AddressID FROM tdContacts WHERE EMail=@p0 AND EMail<>''", oDyn.get_sProp("EMail"), oDyn.get_sProp("Name1"), oDyn.get_sProp("Street"), oDyn.get_sProp("PostalCode"));
+			sResult = string.Join(";", dtFound.Rows.Cast<System.Data.DataRow>().Select(o => o[0].ToString()));
+			return dtFound.Rows.Count > 0;
 		}
 	}
 }
 
 namespace dorrador.BusinessTasks.Base.Attributes
 {
+	// Ein Merkmalswert ist eine Zeile von tdAttributeValues (Entität, Datensatz, Merkmal)
 	public static class AttributeFields
 	{
 		public static bool gbSetAttributeValue(ClientInfo oClientInfo, int lParentType, int lParentID, string sAttributeName, object vntValue)
 		{
-			throw new NotImplementedException();
+			return DbAccess.glExecute("INSERT OR REPLACE INTO tdAttributeValues (EntityID, RecordID, AttributeName, AttributeValue) VALUES (@p0, @p1, @p2, @p3)",
+				lParentType, lParentID, sAttributeName, DataTypeFunctions.gsCStr(vntValue)) == 1;
 		}
 	}
 }
@@ -178,9 +213,13 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 			return glGetTemplateCustomerID(oPortalInfo, oPortalInfo.oClientInfo, lFixTemplateCustomerID, sCountryID, bIsEUCountry);
 		}
 
+		// Vorlagekunde: der feste, sonst der des Landes, sonst der für EU-Länder bzw. der allgemeine (tdTemplateCustomers)
 		public static int glGetTemplateCustomerID(PortalInfo oPortalInfo, ClientInfo oClientInfo, int lFixTemplateCustomerID, string sCountryID, bool bIsEUCountry)
 		{
-			throw new NotImplementedException();
+			if (lFixTemplateCustomerID != 0)
+				return lFixTemplateCustomerID;
+			return DataTypeFunctions.glCInt(DbAccess.goScalar("SELECT CustomerID FROM tdTemplateCustomers WHERE (Country=@p0 AND Country<>'') OR (Country='' AND EUCountry=@p1) ORDER BY Country='' LIMIT 1",
+				sCountryID ?? "", bIsEUCountry ? -1 : 0));
 		}
 	}
 
@@ -203,17 +242,35 @@ namespace dorrador.Sys.Main
 {
 	public static class Entities
 	{
+		// Bezeichnung eines Datensatzes: Typ 1 der Name, sonst Nummer und Name
 		public static string gsGetEntityDesc(ClientInfo oClientInfo, string sEntity, int lID, int lDescType)
 		{
-			throw new NotImplementedException();
+			string sSql;
+			switch (sEntity)
+			{
+				case "Addresses": sSql = "SELECT AddressNumber, Matchcode FROM tdAddresses WHERE AddressID=@p0"; break;
+				case "Contacts": sSql = "SELECT ContactNumber, Matchcode FROM tdContacts WHERE ContactID=@p0"; break;
+				case "PartnerModules": sSql = "SELECT ModuleID, ModuleName FROM tdPartnerModules WHERE ModuleID=@p0"; break;
+				default: return "";
+			}
+			System.Data.DataTable dtDesc = DbAccess.gdtQuery(sSql, lID);
+			if (dtDesc.Rows.Count == 0)
+				return "";
+			string sName = DataTypeFunctions.gsCStr(dtDesc.Rows[0][1]);
+			return lDescType == 1 ? sName : (DataTypeFunctions.gsCStr(dtDesc.Rows[0][0]) + " " + sName).Trim();
 		}
 	}
 
 	public static class Tools
 	{
+		// Ein sicheres Kennwort hat mindestens 8 Zeichen, Buchstaben und Ziffern
 		public static bool gbCheckPasswordSecurity(ClientInfo oClientInfo, string sPassword, ref string sError)
 		{
-			throw new NotImplementedException();
+			sPassword = sPassword ?? "";
+			if (sPassword.Length >= 8 && sPassword.Any(char.IsLetter) && sPassword.Any(char.IsDigit))
+				return true;
+			sError = Dictionary.gsTranslate(oClientInfo, "Das Kennwort muss mindestens 8 Zeichen lang sein und Buchstaben und Ziffern enthalten.");
+			return false;
 		}
 	}
 }
@@ -224,12 +281,17 @@ namespace dorrador.Sys.Document
 	{
 		public static bool gbAddDocumentRef(ClientInfo oClientInfo, int lDocumentID, int lReferenceID, int lReferenceType)
 		{
-			throw new NotImplementedException();
+			return DbAccess.glExecute("INSERT OR IGNORE INTO tdDocumentReferences (DocumentID, ReferenceID, TypeID) VALUES (@p0, @p1, @p2)", lDocumentID, lReferenceID, lReferenceType) == 1;
 		}
 
+		// Löscht ein vom System erzeugtes Dokument: Datei, Verweise und Zeile
 		public static bool gbDeleteSysDocument(ClientInfo oClientInfo, int lDocumentID)
 		{
-			throw new NotImplementedException();
+			string sPath = DataTypeFunctions.gsCStr(DbAccess.goScalar("SELECT DocumentPath FROM tdDocuments WHERE DocumentID=@p0", lDocumentID));
+			if (sPath != "" && System.IO.File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sPath)))
+				System.IO.File.Delete(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sPath));
+			DbAccess.glExecute("DELETE FROM tdDocumentReferences WHERE DocumentID=@p0", lDocumentID);
+			return DbAccess.glExecute("DELETE FROM tdDocuments WHERE DocumentID=@p0", lDocumentID) == 1;
 		}
 	}
 }

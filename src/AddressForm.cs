@@ -1470,7 +1470,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                         foreach (DynamicObjectProperty oDyn in oValues)
                         {
                             if (oDyn.sName.StartsWith("Attr_"))
-                                sAttrList += "," + oDyn.sName;
+                                sAttrList += "," + oDyn.sName.Replace("Attr_", "");
                         }
 
                         var rs1000 = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAttributeValues", "RecordID=" + lTemplateAddressID.ToString() + " AND EntityID=1000", "", "", PublicEnums.wfEnumDataSources.Core);

@@ -64,7 +64,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 // This value is the number of lists, despite its name. The quotient is the count
                 // of full lists, and any remainder adds one more list for the leftovers. For
                 // example, 12 sectors with a limit of 4 give 3 + 0 = 3 lists.
-                intSectorsPerCol = Sys.Tools.DataTypeFunctions.glCInt((double)orIndustrySectors.RecordCount / (double)lMaxListItemCount)
+                intSectorsPerCol = Sys.Tools.DataTypeFunctions.glCInt(Math.Floor((double)orIndustrySectors.RecordCount / (double)lMaxListItemCount))
                     + ((orIndustrySectors.RecordCount % lMaxListItemCount) > 0 ? 1 : 0);
             }
             else

@@ -435,12 +435,11 @@ CREATE TABLE IF NOT EXISTS tdAttributes (
 	AttributeType INTEGER DEFAULT 0
 );
 
+-- one row per record; the stand-in adds a column per attribute of tdAttributes when a value is first set
 CREATE TABLE IF NOT EXISTS tdAttributeValues (
 	EntityID INTEGER NOT NULL,
 	RecordID INTEGER NOT NULL,
-	AttributeName TEXT COLLATE NOCASE NOT NULL,
-	AttributeValue TEXT COLLATE NOCASE DEFAULT '',
-	PRIMARY KEY (EntityID, RecordID, AttributeName)
+	PRIMARY KEY (EntityID, RecordID)
 );
 
 CREATE TABLE IF NOT EXISTS tdCMSUsers (

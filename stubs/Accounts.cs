@@ -137,9 +137,27 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
 	public static partial class Toolfunctions
 	{
+		// Legt die Veranstaltung als Kalenderdatei (.ics) unter App_Data/Documents an und trägt sie in tdDocuments ein; Rückgabe: DocumentID
 		public static int glGetCRMEventICSDocument(PortalInfo oPortalInfo, int lCRMEventID, string sEMailTo, string sOrganizerName, string sFrom)
 		{
-			throw new NotImplementedException();
+			System.Data.DataTable dtEvent = DbAccess.gdtQuery("SELECT CRMEventName, CRMEventDescShort, CRMEventCity, CRMEventDate, CRMEventDateTo FROM tdCRMEvents WHERE CRMEventID=@p0", lCRMEventID);
+			if (dtEvent.Rows.Count == 0)
+				return 0;
+			System.Data.DataRow oRow = dtEvent.Rows[0];
+			DateTime dtStart = DataTypeFunctions.gdtCDate(oRow[3]);
+			DateTime dtEnd = DataTypeFunctions.gbDate(oRow[4]) ? DataTypeFunctions.gdtCDate(oRow[4]) : dtStart;
+			Func<object, string> fText = o => DataTypeFunctions.gsCStr(o).Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r", "").Replace("\n", "\\n");
+			string sIcs = string.Join("\r\n", "BEGIN:VCALENDAR", "VERSION:2.0", "PRODID:-//WebPortal//CRMEvent//DE", "METHOD:REQUEST", "BEGIN:VEVENT",
+				"UID:CRMEvent" + lCRMEventID + "-" + Guid.NewGuid().ToString("N"), "DTSTAMP:" + DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'"),
+				"DTSTART:" + dtStart.ToString("yyyyMMdd'T'HHmmss"), "DTEND:" + dtEnd.ToString("yyyyMMdd'T'HHmmss"),
+				"SUMMARY:" + fText(oRow[0]), "DESCRIPTION:" + fText(oRow[1]), "LOCATION:" + fText(oRow[2]),
+				"ORGANIZER;CN=" + fText(sOrganizerName) + ":mailto:" + sFrom, "ATTENDEE;RSVP=TRUE:mailto:" + sEMailTo, "END:VEVENT", "END:VCALENDAR", "");
+			int lDocumentID = RecordID.glGetNextRecordID(oPortalInfo.oClientInfo, "tdDocuments");
+			string sPath = "App_Data/Documents/CRMEvent" + lCRMEventID + "_" + lDocumentID + ".ics";
+			System.IO.Directory.CreateDirectory(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "Documents"));
+			System.IO.File.WriteAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sPath), sIcs, new UTF8Encoding(false));
+			DbAccess.glExecute("INSERT INTO tdDocuments (DocumentID, DocumentPath) VALUES (@p0, @p1)", lDocumentID, sPath);
+			return lDocumentID;
 		}
 	}
 }
@@ -193,13 +211,18 @@ namespace dorrador.BusinessTasks.Base.General
 
 namespace dorrador.BusinessTasks.Base.Attributes
 {
-	// Ein Merkmalswert ist eine Zeile von tdAttributeValues (Entität, Datensatz, Merkmal)
+	// Merkmalswerte: eine Zeile von tdAttributeValues je Datensatz (EntityID, RecordID), eine Spalte je Merkmal aus tdAttributes
 	public static class AttributeFields
 	{
 		public static bool gbSetAttributeValue(ClientInfo oClientInfo, int lParentType, int lParentID, string sAttributeName, object vntValue)
 		{
-			return DbAccess.glExecute("INSERT OR REPLACE INTO tdAttributeValues (EntityID, RecordID, AttributeName, AttributeValue) VALUES (@p0, @p1, @p2, @p3)",
-				lParentType, lParentID, sAttributeName, DataTypeFunctions.gsCStr(vntValue)) == 1;
+			if (DbAccess.goScalar("SELECT 1 FROM tdAttributes WHERE AttributeName=@p0", sAttributeName ?? "") == null)
+				return false;
+			string sColumn = "[" + sAttributeName.Replace("]", "]]") + "]";
+			if (DbAccess.goScalar("SELECT 1 FROM pragma_table_info('tdAttributeValues') WHERE name=@p0 COLLATE NOCASE", sAttributeName) == null)
+				DbAccess.glExecute("ALTER TABLE tdAttributeValues ADD COLUMN " + sColumn + " TEXT");
+			DbAccess.glExecute("INSERT OR IGNORE INTO tdAttributeValues (EntityID, RecordID) VALUES (@p0, @p1)", lParentType, lParentID);
+			return DbAccess.glExecute("UPDATE tdAttributeValues SET " + sColumn + "=@p2 WHERE EntityID=@p0 AND RecordID=@p1", lParentType, lParentID, DataTypeFunctions.gsCStr(vntValue)) == 1;
 		}
 	}
 }

@@ -278,6 +278,9 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
 		public static bool gbSetWebPortalParam(PortalInfo oPortalInfo, string sName, object vntValue)
 		{
+			// an empty value ends the override, so the request's value counts again
+			if (DataTypeFunctions.gsCStr(vntValue) == "")
+				return oPortalInfo.oClientInfo.oSessionCache.gbClearValue("WebPortal", "Params", sName);
 			return oPortalInfo.oClientInfo.oSessionCache.gbSetValue("WebPortal", "Params", sName, vntValue);
 		}
 

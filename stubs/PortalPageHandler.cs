@@ -57,6 +57,9 @@ namespace dorrador.FrontendApp.WebPortal.Base
 			}
 
 			int lCmdElementID = DataTypeFunctions.glCInt(oRequest.Form["txtWebPortalCmd"]);
+			// a link of Links.gsGetPageLink with an element (confirmation links) runs that element's command
+			if (lCmdElementID == 0)
+				lCmdElementID = DataTypeFunctions.glCInt(oRequest.QueryString["ElementID"]);
 			if (lCmdElementID != 0)
 			{
 				WPElement oElement = oPage.goCreateElement(lCmdElementID, null);

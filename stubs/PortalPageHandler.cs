@@ -40,7 +40,6 @@ namespace dorrador.FrontendApp.WebPortal.Base
 		/// </summary>
 		public static string gsHandleRequest(HttpRequest oRequest, ClientInfo oClientInfo, out string sRedirectLink)
 		{
-			oClientInfo.oErrors.Clear();
 			int lPageID = DataTypeFunctions.glCInt(oRequest.QueryString["PageID"]);
 			var oPortalInfo = new PortalInfo { oClientInfo = oClientInfo, oRequest = oRequest, bInEditMode = DataTypeFunctions.gbCBool(oRequest.QueryString["EditMode"]) };
 			var oPage = new WPPage(oPortalInfo, lPageID);
@@ -74,6 +73,8 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
 			var osBody = new FastString();
 			oPage.gbDrawElements(null, osBody);
+			// errors of a command that redirected are shown on the page it redirected to, then dropped
+			oClientInfo.oErrors.Clear();
 			var osHTML = new FastString();
 			osHTML.bAppend("<!DOCTYPE html>\r\n<html>\r\n<head>\r\n<meta charset=\"utf-8\" />\r\n");
 			foreach (string sScript in oPortalInfo.gasHeaderScripts)

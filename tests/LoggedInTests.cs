@@ -81,5 +81,51 @@ namespace Tests
 			Assert.Contains("einem andren Partner (Adresse) zugeordnet", sHTML);
 			Assert.DoesNotContain("<form", sHTML);
 		}
+
+		[Fact]
+		public void AddressEditFormKeepsTheAddressOnAnEmptyRequiredFieldAndOnCancel()
+		{
+			int lID = Form("AddressEditForm", new[] { "Name1" }, "Check_Name1=Name1", "TargetPageCancel=3");
+			string[] asForm = { "Name1=", "EMail=info@alpha.de", "action=save", "txtWebPortalCmd=" + lID };
+			Assert.DoesNotContain("Bitte", Post("PageID=1", asForm));
+			LogIn(1);
+			string sHTML = Post("PageID=1", asForm);
+			Assert.Contains("Bitte geben Sie einen Wert für das Feld Firma an.", sHTML);
+			Assert.Contains("name=\"Name1\" value=\"\"", sHTML);
+			Assert.Equal("Alpha GmbH", Scalar("SELECT Name1 FROM tdAddresses WHERE AddressID=1"));
+			Post("PageID=1", "action=cancel", "txtWebPortalCmd=" + lID);
+			Assert.Equal("portal.aspx?PageID=3", msRedirect);
+			Assert.Contains("value=\"Alpha GmbH\"", Get("PageID=1"));
+		}
+
+		[Fact]
+		public void ContactPartnerFormRefusesAGuestAnEmptyFieldAndAWrongPassword()
+		{
+			int lID = Form("ContactPartnerForm", new[] { "LastName" }, "EditType=2", "DataSource=ContactPartner", "Check_LastName=LastName");
+			LogIn(1, 5);
+			Get("PageID=1");
+			Assert.Contains("Bitte geben Sie einen Wert für das Feld Nachname an.", Post("PageID=1", "LastName=", "txtWebPortalCmd=" + lID));
+			LogInFunctions.gbSetPWD(null, 5, true, "geheim1");
+			Assert.Contains("Das angegebene Kennwort ist nicht korrekt.", Post("PageID=1", "LastName=Neu", "PortalPwdOld=falsch", "PortalPwd=neu", "PortalPwdCheck=neu", "txtWebPortalCmd=" + lID));
+			LogIn(0);
+			Assert.Contains("Sie sind nicht eingeloggt.", Post("PageID=1", "LastName=Ernst", "txtWebPortalCmd=" + lID));
+			Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM tdContacts WHERE LastName IN ('Alt', 'Bauer')"));
+			Assert.True(LogInFunctions.gbCheckPWD(null, 5, true, "geheim1"));
+		}
+
+		[Fact]
+		public void PartnerSolutionFormRefusesANamelessModuleAndAnotherAddressesModule()
+		{
+			Exec("INSERT INTO tdPartnerModules (ModuleID, AddressID, ModuleName, InternalState) VALUES (11, 2, 'Kasse', 1)");
+			int lID = Form("PartnerSolutionForm", new[] { "ModuleName" });
+			LogIn(1, 5);
+			Post("PageID=1", "ModuleName=", "action=save", "txtWebPortalCmd=" + lID);
+			Assert.Contains("Bitte geben Sie eine Bezeichnung für das neue Partnermodul an.", Get("PageID=1"));
+			Exec("INSERT INTO tdWPElementProps (ElementID, PropName, PropValue) VALUES (@p0, 'Mode', '1')", lID);
+			Post("PageID=1", "ModuleName=Fremd", "action=save", "ModuleID=11", "txtWebPortalCmd=" + lID);
+			Assert.Equal("portal.aspx?PageID=1", msRedirect);
+			Assert.Contains("einem andren Partner (Adresse) zugeordnet", Get("PageID=1"));
+			Assert.Equal("Kasse|1|1", Scalar("SELECT ModuleName || '|' || InternalState || '|' || COUNT(*) FROM tdPartnerModules"));
+		}
 	}
 }

@@ -31,10 +31,10 @@ namespace dorrador.Sys.Data
 			return aoResult;
 		}
 
-		// "Feld=Wert, ..." der geänderten Felder
+		// "Feld = Wert, ..." der geänderten Felder (AddressEditForm sucht "EMail =" und "Country = " darin)
 		public static bool gbBuildUpdateExpression(ClientInfo oClientInfo, DynamicObject oDyn, Recordset rs, string sExcludeFields, ref string sSQL)
 		{
-			sSQL = string.Join(", ", moFieldValues(oDyn, rs, sExcludeFields, true).Select(o => o.Key + "=" + DataTools.gsValue2Sql(o.Value)));
+			sSQL = string.Join(", ", moFieldValues(oDyn, rs, sExcludeFields, true).Select(o => o.Key + " = " + DataTools.gsValue2Sql(o.Value)));
 			return true;
 		}
 

@@ -256,9 +256,13 @@ namespace dorrador.Sys.Data
 
 	public static class BaseNumberFormat
 	{
+		// Nächste laufende Nummer der Entität (tdBaseNumbers), für '*' ins Format eingesetzt
 		public static string gsFormatBaseNumberNew(ClientInfo oClientInfo, string sFormat, string sEntity)
 		{
-			throw new NotImplementedException();
+			DbAccess.glExecute("INSERT OR IGNORE INTO tdBaseNumbers (Entity) VALUES (@p0)", sEntity);
+			DbAccess.glExecute("UPDATE tdBaseNumbers SET LastNumber=LastNumber+1 WHERE Entity=@p0", sEntity);
+			string sNumber = Convert.ToString(DbAccess.goScalar("SELECT LastNumber FROM tdBaseNumbers WHERE Entity=@p0", sEntity));
+			return string.IsNullOrEmpty(sFormat) ? sNumber : sFormat.Replace("*", sNumber);
 		}
 	}
 
@@ -326,9 +330,14 @@ namespace dorrador.BusinessTasks.Sales.Coupons
 {
 	public static class CouponMethods
 	{
+		// Neue Gutscheinnummer (zehn Zeichen) des Gutscheins in tdCouponNumbers; gibt die NumberID, 0 für einen unbekannten Gutschein
 		public static int glCreateNewNumber(ClientInfo oClientInfo, int lCouponID)
 		{
-			throw new NotImplementedException();
+			if (DbAccess.goScalar("SELECT CouponID FROM tdCoupons WHERE CouponID=@p0", lCouponID) == null)
+				return 0;
+			int lNumberID = RecordID.glGetNextRecordID(oClientInfo, "tdCouponNumbers");
+			DbAccess.glExecute("INSERT INTO tdCouponNumbers (NumberID, CouponID, CouponNumber) VALUES (@p0, @p1, @p2)", lNumberID, lCouponID, Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper());
+			return lNumberID;
 		}
 	}
 }

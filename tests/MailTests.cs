@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using dorrador.BusinessTasks.Base.MailTools;
+using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Data;
 using Xunit;
 
@@ -20,7 +21,7 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The .eml files of the pickup folder, oldest first, with base64 parts and encoded words decoded.
+		/// The .eml files of the pickup folder, oldest first, with base64 parts and encoded words (B, Q) decoded.
 		/// </summary>
 		protected string[] Mails()
 		{
@@ -28,7 +29,8 @@ namespace Tests
 				return new string[0];
 			return Directory.GetFiles(MailTools.gsPickupDirectory, "*.eml").OrderBy(File.GetLastWriteTimeUtc).Select(sFile =>
 			{
-				string sMail = Regex.Replace(File.ReadAllText(sFile), @"=\?utf-8\?B\?([^?]*)\?=", m => Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[1].Value)), RegexOptions.IgnoreCase);
+				string sMail = Regex.Replace(File.ReadAllText(sFile), @"=\?utf-8\?([BQ])\?([^?]*)\?=", m => Encoding.UTF8.GetString(m.Groups[1].Value == "B" ? Convert.FromBase64String(m.Groups[2].Value)
+					: Encoding.GetEncoding(28591).GetBytes(Regex.Replace(m.Groups[2].Value.Replace('_', ' '), "=([0-9A-F]{2})", h => ((char)Convert.ToByte(h.Groups[1].Value, 16)).ToString()))), RegexOptions.IgnoreCase);
 				return Regex.Replace(sMail, @"(Content-Transfer-Encoding: base64\r\n(?:.+\r\n)*\r\n)([A-Za-z0-9+/=\r\n]+)", m => m.Groups[1].Value + Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[2].Value)) + "\r\n", RegexOptions.IgnoreCase);
 			}).ToArray();
 		}
@@ -113,6 +115,102 @@ namespace Tests
 			Assert.Contains("From: portal@example.com\r\nTo: office@example.com\r\nSubject: EMail-Formular", sMail);
 			Assert.Contains("EMailwf: <br />Name: Bert<br />EMailForm: bert@example.com<br />\r\n", sMail);
 			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM tdMails WHERE Sent=-1 AND MailTo='office@example.com'"));
+		}
+
+		private static void Subscriber()
+		{
+			Exec("INSERT INTO tdAddresses (AddressID, EMail, NoNewsletters) VALUES (7, 'firma@example.com', -1)");
+			Exec("INSERT INTO tdContacts (ContactID, AddressID, EMail, NoNewsletters) VALUES (8, 7, 'eva@example.com', -1)");
+		}
+
+		[Fact]
+		public void NewsletterAddRendersInputOrHiddenAddressOfLoggedInUser()
+		{
+			int lID = Element(1, 0, "FormNewsletterAdd", "ClassInput=in");
+			Text(lID, "Placeholder", "Ihre E-Mail");
+			string sHTML = Get("PageID=1");
+			Assert.Contains("<form method=\"post\"   action=\"portal.aspx?PageID=1&Confirm=0\"><input type=\"hidden\" name=\"Page\" value=\"Registration\"><input type=\"text\" name=\"EMail\"  class=\"in\"  placeholder=\"Ihre E-Mail\" >", sHTML);
+			Assert.Contains("value=\"Abonnieren\"  id=\"frm_submit_" + lID + "\" ><input type=\"hidden\" name=\"txtWebPortalCmd\" value=\"" + lID + "\" ></form>", sHTML);
+			Subscriber();
+			LogInInfo.gbLogIn(moClient, 7, 8, 0, 0);
+			sHTML = Get("PageID=1");
+			Assert.Contains("<input type=\"hidden\" name=\"EMail\" value=\"eva@example.com\">", sHTML);
+			Assert.DoesNotContain("type=\"text\"", sHTML);
+		}
+
+		[Fact]
+		public void NewsletterAddRegistrationMailsConfirmLinkThatSubscribesKnownContact()
+		{
+			Subscriber();
+			int lID = Element(1, 0, "FormNewsletterAdd", "MailTemplateID=1", "NewsletterTypeID=3", "CheckExists=-1", "ConfirmPageID=2");
+			Exec("INSERT INTO tdMailTemplates (MailTemplateID, MailTemplateFrom) VALUES (1, 'news@example.com')");
+			Exec("INSERT INTO tdMailTemplateTexts (MailTemplateID, Subject, TemplateText) VALUES (1, 'Bitte bestätigen', 'Für $ShopNewsletterConfirmEMail$: $ShopNewsletterConfirmLink$')");
+			Post("PageID=1&Confirm=0", "Page=Registration", "EMail=eva@example.com", "txtWebPortalCmd=" + lID);
+			string sLink = "portal.aspx?PageID=1&EMail=eva@example.com&OriginInfo=-1&ElementID=" + lID;
+			string sMail = Assert.Single(Mails());
+			Assert.Contains("From: news@example.com\r\nTo: eva@example.com\r\nSubject: Bitte bestätigen", sMail);
+			Assert.Contains("Für eva@example.com: " + sLink, sMail);
+			Assert.Equal(-1L, Scalar("SELECT NoNewsletters FROM tdContacts"));
+			Get(sLink.Substring(12));
+			Assert.Equal("portal.aspx?PageID=2", msRedirect);
+			Assert.Equal("0|0|1|1", Scalar("SELECT A.NoNewsletters || '|' || C.NoNewsletters || '|' || A.NewsletterRegistrationState || '|' || C.NewsletterRegistrationState FROM tdAddresses A, tdContacts C"));
+			Assert.Equal("3/7/8", Scalar("SELECT group_concat(NewsletterID || '/' || AddressID || '/' || ContactID) FROM tdNewsletterReceivers"));
+			Assert.StartsWith("Folgender Inhalt wurde bestätigt: Für $ShopNewsletterConfirmEMail$", Convert.ToString(Scalar("SELECT NewsletterRegistrationComment FROM tdContacts")));
+		}
+
+		[Fact]
+		public void NewsletterConfirmOfUnknownAddressCreatesAddressCouponMailAndSalesContact()
+		{
+			int lID = Element(1, 0, "FormNewsletterAdd", "MailTemplateID=1", "MailTemplateID2=2", "CouponID=5", "NewsletterTypeID=3", "AddressGroup=NL");
+			Exec("INSERT INTO tdGeneralProperties (Name, Value) VALUES ('Template_WebshopAddressNumber', 'W-*'), ('NewsletterContactCreate', '-1'), ('NewsletterContactType', '4')");
+			Exec("INSERT INTO tdCoupons (CouponID) VALUES (5)");
+			Exec("INSERT INTO tdMailTemplates (MailTemplateID, MailTemplateFrom) VALUES (2, 'news@example.com')");
+			Exec("INSERT INTO tdMailTemplateTexts (MailTemplateID, Subject, TemplateText) VALUES (1, 'Bestätigen', 'Link'), (2, 'Willkommen', 'Ihr Gutschein: $Gutscheinnummer$')");
+			Get("PageID=1&EMail=neu@example.com&OriginInfo=-1&ElementID=" + lID);
+			Assert.Equal("1|W-1|neu@example.com|NL|0|1|7400|1", Scalar("SELECT AddressID || '|' || AddressNumber || '|' || EMail || '|' || AddressGroup || '|' || NoNewsletters || '|' || NewsletterRegistrationState || '|' || NewsletterReferenceType || '|' || NewsletterReferenceID FROM tdAddresses"));
+			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM tdNewsletterReceivers WHERE NewsletterID=3 AND AddressID=1 AND ContactID=0"));
+			Assert.Equal("1|Addresses|1|4|Newsletteranmeldung durch Double-Opt-In Verfahren bestätigt|Link", Scalar("SELECT AddressID || '|' || ReferenceType || '|' || ReferenceID || '|' || ContactType || '|' || ContactDesc || '|' || ContactDescText FROM tdSalesContacts"));
+			string sNumber = Convert.ToString(Scalar("SELECT CouponNumber FROM tdCouponNumbers WHERE CouponID=5 AND AddressID=1 AND SendAddressID=1"));
+			Assert.Equal(10, sNumber.Length);
+			string sMail = Assert.Single(Mails());
+			Assert.Contains("To: neu@example.com\r\nSubject: Willkommen", sMail);
+			Assert.Contains("Ihr Gutschein: " + sNumber, sMail);
+		}
+
+		[Fact]
+		public void NewsletterAddRefusesBadAddressBotsAndUnknownCoupon()
+		{
+			int lID = Element(1, 0, "FormNewsletterAdd", "MailTemplateID=1", "NoBots=-1", "MailTemplateID2=2", "CouponID=9");
+			Exec("INSERT INTO tdMailTemplateTexts (MailTemplateID, Subject, TemplateText) VALUES (1, 'Bestätigen', '$ShopNewsletterConfirmLink$'), (2, 'Willkommen', '$Gutscheinnummer$')");
+			Filled(lID, 60);
+			Post("PageID=1&Confirm=0", "EMailwf=", "Page=Registration", "EMail=ohne-at.example.com", "txtWebPortalCmd=" + lID);
+			Assert.Equal("Bitte tragen Sie eine gültige E-Mail Adresse ein", moClient.oErrors.sErrText());
+			Filled(lID, 60);
+			Post("PageID=1&Confirm=0", "EMailwf=x@example.com", "Page=Registration", "EMail=udo@example.com", "txtWebPortalCmd=" + lID);
+			Assert.Contains("verstecktes E-Mail Feld", moClient.oErrors.sErrText());
+			Filled(lID, 2);
+			Post("PageID=1&Confirm=0", "EMailwf=", "Page=Registration", "EMail=udo@example.com", "txtWebPortalCmd=" + lID);
+			Assert.Contains("Zeitvalidierung", moClient.oErrors.sErrText());
+			Get("PageID=1&EMail=udo@example.com&OriginInfo=-1&ElementID=" + lID);
+			Assert.Equal("Es konnte keine neue Gutscheinnummer ermittelt werden", moClient.oErrors.sErrText());
+			Assert.Empty(Mails());
+		}
+
+		[Fact]
+		public void NewsletterRemoveUnsubscribesTypeAndRecordsSalesContact()
+		{
+			Subscriber();
+			Exec("INSERT INTO tdNewsletterReceivers (NewsletterID, AddressID, ContactID) VALUES (1, 7, 8), (1, 7, 0), (2, 7, 8)");
+			int lID = Element(1, 0, "FormNewsletterRemove", "NewsletterTypeID=1", "TargetPageID=3", "CreateSalesContact=-1", "SalesContactDesc=Abgemeldet", "SalesContactType=6");
+			Assert.Contains("<form method=\"post\" action=\"portal.aspx?PageID=3&Confirm=0\"><input type=\"text\" name=\"EMail\" ><input type=\"submit\"  value=\"Abbestellen\" ><input type=\"hidden\" name=\"txtWebPortalCmd\" value=\"" + lID + "\" ></form>", Get("PageID=1"));
+			Exec("UPDATE tdAddresses SET NoNewsletters=0; UPDATE tdContacts SET NoNewsletters=0");
+			Post("PageID=3&Confirm=0", "EMail=ohne-at", "txtWebPortalCmd=" + lID);
+			Assert.Equal("Bitte tragen Sie eine gültige E-Mail Adresse ein", moClient.oErrors.sErrText());
+			Assert.Equal(3L, Scalar("SELECT COUNT(*) FROM tdNewsletterReceivers"));
+			Post("PageID=3&Confirm=0", "EMail=eva@example.com", "txtWebPortalCmd=" + lID);
+			Assert.Equal("0|-1", Scalar("SELECT A.NoNewsletters || '|' || C.NoNewsletters FROM tdAddresses A, tdContacts C"));
+			Assert.Equal("1/7/0,2/7/8", Scalar("SELECT group_concat(NewsletterID || '/' || AddressID || '/' || ContactID) FROM tdNewsletterReceivers"));
+			Assert.Equal("6|Abgemeldet|eva@example.com", Scalar("SELECT ContactType || '|' || ContactDesc || '|' || ContactDescText FROM tdSalesContacts"));
 		}
 	}
 }

@@ -85,7 +85,7 @@ namespace dorrador.BusinessTasks.Base.MailTools
 			return gbSaveMail(oClientInfo, ref lMailID, ref lFolderID, sFrom, sTo, sCC, sBCC, sSubject, sBody, (int)wfEnumImportance.wfEmailImportanceNormal, true, "", "", "", "", oParams.sDocIDs);
 		}
 
-		// Speichert die Mail in tdMails (Ordner lFolderID) und verschickt sie mit bSend über SmtpClient; Adressen mit ; oder , getrennt, sDocIDs sind DocumentIDs der Anhänge
+		// Speichert die Mail in tdMails (Ordner lFolderID) und verschickt sie mit bSend über SmtpClient; Adressen mit ; (oder ,) getrennt, sDocIDs sind DocumentIDs der Anhänge
 		public static bool gbSaveMail(ClientInfo oClientInfo, ref int lMailID, ref int lFolderID, string sFrom, string sTo, string sCC, string sBCC, string sSubject, string sBody, int lImportance, bool bSend, string sParam1 = "", string sParam2 = "", string sParam3 = "", string sParam4 = "", string sDocIDs = "")
 		{
 			try
@@ -123,7 +123,7 @@ namespace dorrador.BusinessTasks.Base.MailTools
 
 		private static void mbAddAddresses(MailAddressCollection oList, string sAddresses)
 		{
-			foreach (string sAddress in (sAddresses ?? "").Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
+			foreach (string sAddress in (sAddresses ?? "").Split(';'))
 			{
 				if (sAddress.Trim() != "")
 					oList.Add(sAddress.Trim());
@@ -228,9 +228,14 @@ namespace dorrador.Sys.Email
 				sAddress = Convert.ToString(DbAccess.goScalar("SELECT EMail FROM tdAddresses WHERE AddressID=@p0", lAddressID));
 		}
 
+		// Setzt den Anzeigenamen vor die E-Mail-Adresse: Vor- und Nachname des Ansprechpartners, sonst Name1 der Adresse
 		public void SetEMailAlias(ClientInfo oClientInfo)
 		{
-			throw new NotImplementedException();
+			string sAlias = Convert.ToString(lContactID != 0
+				? DbAccess.goScalar("SELECT TRIM(IFNULL(FirstName, '') || ' ' || IFNULL(LastName, '')) FROM tdContacts WHERE ContactID=@p0", lContactID)
+				: DbAccess.goScalar("SELECT Name1 FROM tdAddresses WHERE AddressID=@p0", lAddressID));
+			if (!string.IsNullOrEmpty(sAddress) && !string.IsNullOrEmpty(sAlias))
+				sAddress = new MailAddress(sAddress, sAlias).ToString();
 		}
 
 		// Absender aus <system.net><mailSettings><smtp from="..."> der Konfiguration

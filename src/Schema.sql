@@ -129,6 +129,23 @@ CREATE TABLE IF NOT EXISTS tdWPTextContents (
 	PRIMARY KEY (TextID, LanguageID)
 );
 
+-- Data combos (AspCombo.gbGetDataComboValues, FormDataCombo): the entries of a combo, per language ('*': any)
+CREATE TABLE IF NOT EXISTS tdDataComboValues (
+	DataCombo TEXT COLLATE NOCASE NOT NULL,
+	LanguageID TEXT COLLATE NOCASE NOT NULL DEFAULT '*',
+	SortOrder INTEGER DEFAULT 0,
+	Value TEXT COLLATE NOCASE NOT NULL DEFAULT '',
+	Description TEXT COLLATE NOCASE DEFAULT '',
+	PRIMARY KEY (DataCombo, LanguageID, Value)
+);
+
+-- The text source FormLink names (its TextID links)
+INSERT OR IGNORE INTO tdWPDataSources (DataSourceName, DBTables, ItemClause, ItemParamName) VALUES
+	('WPTexts', 'tdWPTextContents', 'tdWPTextContents.TextID=$TextID$', 'TextID');
+INSERT OR IGNORE INTO tdWPDataSourceFields (DataSourceName, FieldName, SQLField, FieldDesc) VALUES
+	('WPTexts', 'TextID', 'tdWPTextContents.TextID', 'Text'),
+	('WPTexts', 'MetaDescription', 'tdWPTextContents.MetaDescription', 'Beschreibung');
+
 
 
 -- Products and documents

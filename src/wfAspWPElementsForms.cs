@@ -328,7 +328,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 }
                 osHTML.bAppend(" value=\"");
                 // The server-side format must match the picker's own format, or the picker
-                // misreads the value. Type 0 uses dd.MM.yy, which corresponds to the default
+                // misreads the value. Type 0 uses dd.MM.yyyy, which corresponds to the default
                 // dateFormat "dd.mm.yy". Other InputType values leave the raw value unchanged.
                 if (!System.String.IsNullOrEmpty(sInputValue) && DataTypeFunctions.gbDate(sInputValue))
                 {
@@ -337,7 +337,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     {
                         case 0:
                             {
-                                sInputValue = curntValue.ToString("dd.MM.yy");
+                                sInputValue = curntValue.ToString("dd.MM.yyyy");
                                 break;
                             }
 
@@ -349,7 +349,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
                         case 2:
                             {
-                                sInputValue = curntValue.ToString("dd.MM.yy HH:mm");
+                                sInputValue = curntValue.ToString("dd.MM.yyyy HH:mm");
                                 break;
                             }
 

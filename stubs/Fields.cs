@@ -1,5 +1,6 @@
 // Stands in for the absent platform: data combos, data-source item params, page settings and element edit tools.
 using System;
+using System.Collections.Generic;
 using System.Data;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
@@ -10,9 +11,26 @@ namespace dorrador.FrontendSystem.AspTools
 {
 	public static class AspCombo
 	{
+		// Werte und Beschreibungen der Datenkombo (tdDataComboValues), je mit ";" getrennt, in der Sprache des Clients,
+		// sonst sprachneutral ('*'); auf Wunsch mit leerem ersten Eintrag. sFilter und bFlag geben die Aufrufer leer.
 		public static bool gbGetDataComboValues(ClientInfo oClientInfo, string sDataCombo, bool bEmptyEntry, ref string sValues, ref string sDataDesc, string sFilter, bool bFlag)
 		{
-			throw new NotImplementedException();
+			DataTable dtEntries = DbAccess.gdtQuery("SELECT Value, Description FROM tdDataComboValues WHERE DataCombo=@p0 AND LanguageID=(SELECT LanguageID FROM tdDataComboValues WHERE DataCombo=@p0 AND LanguageID IN (@p1, '*') ORDER BY LanguageID='*' LIMIT 1) ORDER BY SortOrder, rowid", sDataCombo ?? "", oClientInfo.oClientProperties.sCurrentLanguage ?? "");
+			var asValues = new List<string>();
+			var asDesc = new List<string>();
+			if (bEmptyEntry)
+			{
+				asValues.Add("");
+				asDesc.Add("");
+			}
+			foreach (DataRow oRow in dtEntries.Rows)
+			{
+				asValues.Add(DataTypeFunctions.gsCStr(oRow[0]));
+				asDesc.Add(DataTypeFunctions.gsCStr(oRow[1]));
+			}
+			sValues = string.Join(";", asValues);
+			sDataDesc = string.Join(";", asDesc);
+			return dtEntries.Rows.Count > 0;
 		}
 	}
 }
@@ -51,9 +69,10 @@ namespace dorrador.FrontendApp.WebPortal.Base
 			return DataTypeFunctions.glCInt(gsGetPageSetting(oPortalInfo, lPageID, sSettingName));
 		}
 
+		// Attribute, mit denen der Redaktionsmodus das Feld eines Textes zum Bearbeiten öffnet
 		public static string gsGetEditorialEditorCmd(PortalInfo oPortalInfo, int lTextID, string sDataFieldExp)
 		{
-			throw new NotImplementedException();
+			return " data-wftextid=\"" + lTextID + "\" data-wffield=\"" + System.Web.HttpUtility.HtmlAttributeEncode(sDataFieldExp) + "\"";
 		}
 	}
 }

@@ -74,7 +74,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 			var osHTML = new FastString();
 			osHTML.bAppend("<!DOCTYPE html>\r\n<html>\r\n<head>\r\n<meta charset=\"utf-8\" />\r\n");
 			foreach (string sScript in oPortalInfo.gasHeaderScripts)
-				osHTML.bAppend(sScript + "\r\n");
+				osHTML.bAppend("<script src=\"" + sScript + "\"></script>\r\n");
 			osHTML.bAppend("</head>\r\n<body>\r\n" + osBody.sString + "</body>\r\n</html>\r\n");
 			return osHTML.sString;
 		}

@@ -41,6 +41,9 @@ namespace dorrador.FrontendApp.WebPortal.Base
 		public static string gsHandleRequest(HttpRequest oRequest, ClientInfo oClientInfo, out string sRedirectLink)
 		{
 			oClientInfo.oErrors.Clear();
+			// the current form record (FormTools) belongs to one request: no record of an earlier page
+			oClientInfo.oSessionCache.gbClearValue("WebPortal", "Form", "CurrentRecord");
+			oClientInfo.oSessionCache.gbClearValue("WebPortal", "Form", "CurrentDynValues");
 			int lPageID = DataTypeFunctions.glCInt(oRequest.QueryString["PageID"]);
 			var oPortalInfo = new PortalInfo { oClientInfo = oClientInfo, oRequest = oRequest, bInEditMode = DataTypeFunctions.gbCBool(oRequest.QueryString["EditMode"]) };
 			var oPage = new WPPage(oPortalInfo, lPageID);

@@ -99,7 +99,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 			//Wenn keine URL gefunden wird, dann auch kein Link
 			if (string.IsNullOrEmpty(sURL)) return true;
 			//Überprüfung ob auf eine Seite verlinkt werden soll
-			if (bWithPageLink) if ((lPageID != 0 && !bLinkToManufacturer)) sPageLink = Links.gsGetPageLink(moPortalInfo, lPageID, 0, false, "", 0, lManufacturerID);
+			if (bWithPageLink) if ((lPageID != 0 && !bLinkToManufacturer)) sPageLink = Links.gsGetPageLink(moPortalInfo, lPageID, 0, false, "ManufacturerID=" + lManufacturerID);
 
 			//Überprüfung, ob auf den Link des Herstellers verlinkt werden soll
 			if (bWithPageLink & bLinkToManufacturer) sPageLink = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "Homepage", "tdManufacturers", "ManufacturerID=" + lManufacturerID, "");

@@ -373,9 +373,17 @@ namespace dorrador.Sys.Tools
 			return Math.Round(cValue, Math.Max(0, lDecimals), MidpointRounding.AwayFromZero);
 		}
 
+		// Ungültiges JSON ergibt default(T), wie die Aufrufer es prüfen
 		public static T goParseJSONString<T>(string sJSON)
 		{
-			return new JavaScriptSerializer().Deserialize<T>(sJSON);
+			try
+			{
+				return new JavaScriptSerializer().Deserialize<T>(sJSON);
+			}
+			catch (Exception)
+			{
+				return default(T);
+			}
 		}
 	}
 

@@ -110,7 +110,7 @@ namespace dorrador.Sys.Data
 			{
 				var dtData = new DataTable();
 				for (int i = 0; i < oReader.FieldCount; i++)
-					dtData.Columns.Add(oReader.GetName(i), typeof(object));
+					dtData.Columns.Add(dtData.Columns.Contains(oReader.GetName(i)) ? null : oReader.GetName(i), typeof(object));
 				while (oReader.Read())
 				{
 					object[] aoValues = new object[oReader.FieldCount];

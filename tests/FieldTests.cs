@@ -138,12 +138,12 @@ namespace Tests
 		[Fact]
 		public void DetailImgLinkWrapsImageAndHoverImage()
 		{
-			int lID = Element(1, 0, "DetailImgLink", "PageID=2", "DirectPath=/img/a.png", "DirectPathMO=/img/b.png", "NewWindow=-1", "ClassImg=pic", "Width=80");
+			int lID = Element(1, 0, "DetailImgLink", "PageID=2", "DirectPath=/img/a.png", "ImagePathMO=b.png", "NewWindow=-1", "ClassImg=pic", "Width=80");
 			Text(lID, "AltText", "Ein \"Bild\"");
 			Text(lID, "TitleText", "Zum Detail");
 			SetRecord("OrderID", "42");
 			Assert.Contains("<a  id=\"DetailImgLink" + lID + "\" href=\"portal.aspx?PageID=2&OrderID=42\" target=\"_blank\" ><img  id=\"DetailImgLink" + lID + "Img\" class=\"pic\" src=\"/img/a.png\" width=\"80\" alt=\"Ein &quot;Bild&quot;\" title=\"Zum Detail\""
-				+ " onmouseover=\"this.src='/img/b.png'\" onmouseout = \"this.src='/img/a.png'\" >\r\n</a>", Get("PageID=1"));
+				+ " onmouseover=\"this.src='images/b.png'\" onmouseout = \"this.src='/img/a.png'\" >\r\n</a>", Get("PageID=1"));
 			SetRecord("OrderID", "43");
 			Exec("UPDATE tdWPPortals SET XHTML=-1");
 			Assert.Contains("href=\"portal.aspx?PageID=2&OrderID=43\"", Get("PageID=1"));

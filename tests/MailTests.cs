@@ -94,26 +94,28 @@ namespace Tests
 		}
 
 		[Fact]
-		public void EMailFormRefusesBadAddressBotsAndHasteElseMailsFieldList()
+		public void EMailFormRefusesBadAddressCaptchaBotsAndHasteElseMailsFieldList()
 		{
-			int lID = Element(1, 0, "EMailForm", "EMailSender=portal@example.com", "EMailReceiver=office@example.com", "CheckFormEMail=-1", "NoBots=-1");
+			int lID = Element(1, 0, "EMailForm", "EMailSender=portal@example.com", "EMailReceiver=office@example.com", "CheckFormEMail=-1", "NoBots=-1", "reCaptchaAPIKey=geheim");
 			Filled(lID, 60);
 			Post("PageID=1", "EMailwf=", "Name=Bert", "EMailForm=", "txtWebPortalCmd=" + lID);
 			Assert.Equal("Bitte geben Sie eine E-Mail-Adresse an.", moClient.oErrors.sErrText());
 			Post("PageID=1", "EMailwf=", "Name=Bert", "EMailForm=bert@example", "txtWebPortalCmd=" + lID);
 			Assert.Equal("Bitte geben Sie eine gültige E-Mail-Adresse an.", moClient.oErrors.sErrText());
-			Post("PageID=1", "EMailwf=bot@example.com", "Name=Bert", "EMailForm=bert@example.com", "txtWebPortalCmd=" + lID);
+			Post("PageID=1", "EMailwf=", "Name=Bert", "EMailForm=bert@example.com", "g-recaptcha-response=", "txtWebPortalCmd=" + lID);
+			Assert.Equal("", moClient.oErrors.sErrText());
+			Post("PageID=1", "EMailwf=bot@example.com", "Name=Bert", "EMailForm=bert@example.com", "g-recaptcha-response=tok", "txtWebPortalCmd=" + lID);
 			Assert.Contains("verstecktes E-Mail Feld", moClient.oErrors.sErrText());
 			Filled(lID, 1);
-			Post("PageID=1", "EMailwf=", "Name=Bert", "EMailForm=bert@example.com", "txtWebPortalCmd=" + lID);
+			Post("PageID=1", "EMailwf=", "Name=Bert", "EMailForm=bert@example.com", "g-recaptcha-response=tok", "txtWebPortalCmd=" + lID);
 			Assert.Contains("Zeitvalidierung", moClient.oErrors.sErrText());
 			Assert.Empty(Mails());
 			Filled(lID, 60);
-			Post("PageID=1", "EMailwf=", "Name=Bert", "EMailForm=bert@example.com", "txtWebPortalCmd=" + lID);
+			Post("PageID=1", "EMailwf=", "Name=Bert", "EMailForm=bert@example.com", "g-recaptcha-response=tok", "txtWebPortalCmd=" + lID);
 			Assert.Equal("", moClient.oErrors.sErrText());
 			string sMail = Assert.Single(Mails());
 			Assert.Contains("From: portal@example.com\r\nTo: office@example.com\r\nSubject: EMail-Formular", sMail);
-			Assert.Contains("EMailwf: <br />Name: Bert<br />EMailForm: bert@example.com<br />\r\n", sMail);
+			Assert.Contains("EMailwf: <br />Name: Bert<br />EMailForm: bert@example.com<br />g-recaptcha-response: tok<br />\r\n", sMail);
 			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM tdMails WHERE Sent=-1 AND MailTo='office@example.com'"));
 		}
 

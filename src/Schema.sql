@@ -129,6 +129,23 @@ CREATE TABLE IF NOT EXISTS tdWPTextContents (
 	PRIMARY KEY (TextID, LanguageID)
 );
 
+-- Data combos (AspCombo.gbGetDataComboValues, FormDataCombo): the entries of a combo, per language ('*': any)
+CREATE TABLE IF NOT EXISTS tdDataComboValues (
+	DataCombo TEXT COLLATE NOCASE NOT NULL,
+	LanguageID TEXT COLLATE NOCASE NOT NULL DEFAULT '*',
+	SortOrder INTEGER DEFAULT 0,
+	Value TEXT COLLATE NOCASE NOT NULL DEFAULT '',
+	Description TEXT COLLATE NOCASE DEFAULT '',
+	PRIMARY KEY (DataCombo, LanguageID, Value)
+);
+
+-- The text source FormLink names (its TextID links)
+INSERT OR IGNORE INTO tdWPDataSources (DataSourceName, DBTables, ItemClause, ItemParamName) VALUES
+	('WPTexts', 'tdWPTextContents', 'tdWPTextContents.TextID=$TextID$', 'TextID');
+INSERT OR IGNORE INTO tdWPDataSourceFields (DataSourceName, FieldName, SQLField, FieldDesc) VALUES
+	('WPTexts', 'TextID', 'tdWPTextContents.TextID', 'Text'),
+	('WPTexts', 'MetaDescription', 'tdWPTextContents.MetaDescription', 'Beschreibung');
+
 
 
 -- Products and documents
@@ -261,6 +278,11 @@ CREATE TABLE IF NOT EXISTS tdNewsletterReceivers (
 	PRIMARY KEY (NewsletterID, AddressID, ContactID)
 );
 
+CREATE TABLE IF NOT EXISTS tdCoupons (
+	CouponID INTEGER PRIMARY KEY,
+	CouponName TEXT COLLATE NOCASE DEFAULT ''
+);
+
 CREATE TABLE IF NOT EXISTS tdCouponNumbers (
 	NumberID INTEGER PRIMARY KEY,
 	CouponID INTEGER DEFAULT 0,
@@ -269,6 +291,35 @@ CREATE TABLE IF NOT EXISTS tdCouponNumbers (
 	ContactID INTEGER DEFAULT 0,
 	SendAddressID INTEGER DEFAULT 0,
 	SendContactID INTEGER DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS tdMails (
+	MailID INTEGER PRIMARY KEY,
+	FolderID INTEGER DEFAULT 0,
+	MailFrom TEXT COLLATE NOCASE DEFAULT '',
+	MailTo TEXT COLLATE NOCASE DEFAULT '',
+	MailCC TEXT COLLATE NOCASE DEFAULT '',
+	MailBCC TEXT COLLATE NOCASE DEFAULT '',
+	Subject TEXT COLLATE NOCASE DEFAULT '',
+	Body TEXT COLLATE NOCASE DEFAULT '',
+	DocIDs TEXT COLLATE NOCASE DEFAULT '',
+	MailDate TEXT,
+	Sent INTEGER DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS tdBaseNumbers (
+	Entity TEXT COLLATE NOCASE PRIMARY KEY,
+	LastNumber INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS tdWPLogResults (
+	LogID INTEGER PRIMARY KEY,
+	LogDate TEXT,
+	PortalID INTEGER DEFAULT 0,
+	LogText TEXT COLLATE NOCASE DEFAULT '',
+	ResultType INTEGER DEFAULT 0,
+	ResultID INTEGER DEFAULT 0,
+	LogInfo TEXT COLLATE NOCASE DEFAULT ''
 );
 
 

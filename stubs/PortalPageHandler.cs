@@ -40,6 +40,9 @@ namespace dorrador.FrontendApp.WebPortal.Base
 		/// </summary>
 		public static string gsHandleRequest(HttpRequest oRequest, ClientInfo oClientInfo, out string sRedirectLink)
 		{
+			// errors of a command that redirected are kept for the page it redirected to
+			if (!oClientInfo.oSessionCache.gbClearValue("WebPortal", "Errors", "Redirected"))
+				oClientInfo.oErrors.Clear();
 			// the current form record (FormTools) belongs to one request: no record of an earlier page
 			oClientInfo.oSessionCache.gbClearValue("WebPortal", "Form", "CurrentRecord");
 			oClientInfo.oSessionCache.gbClearValue("WebPortal", "Form", "CurrentDynValues");
@@ -70,14 +73,15 @@ namespace dorrador.FrontendApp.WebPortal.Base
 			}
 			sRedirectLink = oPortalInfo.sRedirectLink;
 			if (!string.IsNullOrEmpty(sRedirectLink))
+			{
+				oClientInfo.oSessionCache.gbSetValue("WebPortal", "Errors", "Redirected", true);
 				return "";
+			}
 			if (oPortalInfo.lTargetPage != 0)
 				oPage = new WPPage(oPortalInfo, oPortalInfo.lTargetPage);
 
 			var osBody = new FastString();
 			oPage.gbDrawElements(null, osBody);
-			// errors of a command that redirected are shown on the page it redirected to, then dropped
-			oClientInfo.oErrors.Clear();
 			var osHTML = new FastString();
 			osHTML.bAppend("<!DOCTYPE html>\r\n<html>\r\n<head>\r\n<meta charset=\"utf-8\" />\r\n");
 			foreach (string sScript in oPortalInfo.gasHeaderScripts)

@@ -1,3 +1,8 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using dorrador.BusinessTasks.Base.MailTools;
 using dorrador.FrontendApp.WebPortal.Base;
 using Xunit;
 
@@ -10,8 +15,26 @@ namespace Tests
 	{
 		public LoggedInTests()
 		{
+			MailTools.gsPickupDirectory = Path.Combine(msDir, "mail");
 			Exec("INSERT INTO tdAddresses (AddressID, AddressNumber, Name1, EMail, Country) VALUES (1, 'A1', 'Alpha GmbH', 'info@alpha.de', 'DE'), (2, 'A2', 'Beta AG', 'info@beta.ch', 'CH')");
 			Exec("INSERT INTO tdContacts (ContactID, AddressID, ContactNumber, FirstName, LastName, EMail) VALUES (5, 1, 'A1.1', 'Anna', 'Alt', 'anna@alpha.de'), (6, 2, 'A2.1', 'Bert', 'Bauer', 'bert@beta.ch')");
+		}
+
+		// The .eml files of the test's pickup folder, the base64 body decoded
+		private string[] Mails()
+		{
+			return Directory.GetFiles(MailTools.gsPickupDirectory, "*.eml").Select(File.ReadAllText)
+				.Select(s => s.Substring(0, s.IndexOf("\r\n\r\n")) + Encoding.UTF8.GetString(Convert.FromBase64String(s.Substring(s.IndexOf("\r\n\r\n"))))).ToArray();
+		}
+
+		// Posts the fields "name=value" and one file as multipart/form-data
+		private string PostFile(string sQuery, string sFileName, string sContent, params string[] asForm)
+		{
+			var sbBody = new StringBuilder();
+			foreach (string sField in asForm)
+				sbBody.Append("--XX\r\nContent-Disposition: form-data; name=\"" + sField.Substring(0, sField.IndexOf('=')) + "\"\r\n\r\n" + sField.Substring(sField.IndexOf('=') + 1) + "\r\n");
+			sbBody.Append("--XX\r\nContent-Disposition: form-data; name=\"Upload\"; filename=\"" + sFileName + "\"\r\nContent-Type: text/plain\r\n\r\n" + sContent + "\r\n--XX--\r\n");
+			return Request("POST", sQuery, "multipart/form-data; boundary=XX", Encoding.UTF8.GetBytes(sbBody.ToString()));
 		}
 
 		private void LogIn(int lAddressID, int lContactID = 0)
@@ -126,6 +149,88 @@ namespace Tests
 			Assert.Equal("portal.aspx?PageID=1", msRedirect);
 			Assert.Contains("einem andren Partner (Adresse) zugeordnet", Get("PageID=1"));
 			Assert.Equal("Kasse|1|1", Scalar("SELECT ModuleName || '|' || InternalState || '|' || COUNT(*) FROM tdPartnerModules"));
+		}
+
+		[Fact]
+		public void AddressEditFormSavesAddressAttributesSectorsAndTaxation()
+		{
+			int lID = Form("AddressEditForm", new[] { "Name1", "EMail", "EMailCheck", "AddressPhone", "Country" }, "TargetPageSuccess=2");
+			Exec("INSERT INTO tdAttributes (AttributeName) VALUES ('Branche')");
+			Exec("INSERT INTO tdCustomers (CustomerID, AddressID, EUVATNumber, Taxation) VALUES (20, 1, 'DE1', 1), (30, 0, '', 3)");
+			Exec("INSERT INTO tdTemplateCustomers (CustomerID, Country, EUCountry) VALUES (30, 'AT', 0)");
+			LogIn(1);
+			Post("PageID=1", "Name1=Alpha KG", "EMail=neu@alpha.de", "EMailCheck=neu@alpha.de", "AddressPhone=0711 9", "Country=AT", "Attr_Branche=Handel", "wfAddressIndustrySector_3=on", "action=save", "txtWebPortalCmd=" + lID);
+			Assert.Equal("portal.aspx?PageID=2", msRedirect);
+			Assert.Equal("Alpha KG|neu@alpha.de|0711 9|AT", Scalar("SELECT Name1 || '|' || EMail || '|' || PhoneNr || '|' || Country FROM tdAddresses WHERE AddressID=1"));
+			Assert.Equal("Handel", Scalar("SELECT Branche FROM tdAttributeValues WHERE EntityID=1000 AND RecordID=1"));
+			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM tdAddressSectors WHERE AddressID=1 AND IndustrySectorID=3"));
+			Assert.Equal(3L, Scalar("SELECT Taxation FROM tdCustomers WHERE CustomerID=20"));
+			Assert.Equal("Beta AG", Scalar("SELECT Name1 FROM tdAddresses WHERE AddressID=2"));
+		}
+
+		[Fact]
+		public void AddressEditFormRefusesAChangedEMailThatItsRepeatDoesNotMatch()
+		{
+			int lID = Form("AddressEditForm", new[] { "EMail" });
+			LogIn(1);
+			Post("PageID=1", "Name1=Alpha KG", "EMail=neu@alpha.de", "EMailCheck=alt@alpha.de", "action=save", "txtWebPortalCmd=" + lID);
+			Assert.Contains("Die angegebenen E-Mail Adressen stimmen nicht überein.", Get("PageID=1"));
+			Assert.Equal("Alpha GmbH|info@alpha.de", Scalar("SELECT Name1 || '|' || EMail FROM tdAddresses WHERE AddressID=1"));
+		}
+
+		[Fact]
+		public void ContactPartnerFormAddsAContactWithPortalAccessTaskAndMails()
+		{
+			int lID = Form("ContactPartnerForm", new[] { "LastName" }, "DataSource=ContactPartner", "CheckPwd=1", "SetPortalAccess=1", "PortalAccessGroup=7", "AllowedPermissions=8",
+				"CreateTaskUser=vertrieb", "CreateTaskDesc=Neu: $1", "MailTemplate=1", "MailTemplateInfo=2", "TargetPageSuccess=2", "RedirectToTargetPage=1");
+			Exec("INSERT INTO tdCMSUserCatalogs (CatalogID, CatalogName) VALUES (8, 'Downloads'), (9, 'Preise')");
+			Exec("INSERT INTO tdMailTemplates (MailTemplateID, MailTemplateFrom, MailTemplateTo) VALUES (1, 'portal@alpha.de', ''), (2, 'portal@alpha.de', 'vertrieb@alpha.de')");
+			Exec("INSERT INTO tdMailTemplateTexts (MailTemplateID, Subject, TemplateText) VALUES (1, 'Ihr Zugang', 'Kennwort: $Password$'), (2, 'Neuer Ansprechpartner', 'Bitte pruefen')");
+			LogIn(1, 5);
+			Post("PageID=1", "FirstName=Eva", "LastName=Ernst", "EMail=eva@alpha.de", "ContactPhone=0711 7", "PortalPwd=geheim7", "PortalPwdCheck=geheim7",
+				"SetPermission_Downloads=on", "SetPermission_Preise=on", "txtWebPortalCmd=" + lID);
+			Assert.Equal("portal.aspx?PageID=2", msRedirect);
+			Assert.Equal("1|A1.2|Ernst, Eva|0711 7|-1", Scalar("SELECT AddressID || '|' || ContactNumber || '|' || Matchcode || '|' || PhoneNr || '|' || CMSEntry FROM tdContacts WHERE ContactID=7"));
+			Assert.True(LogInFunctions.gbCheckPWD(null, 7, true, "geheim7"));
+			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM tdCMSUsers WHERE CMSAccount=7 AND CMSAccountType=1050"));
+			Assert.Equal("7,8", Scalar("SELECT group_concat(CatalogID) FROM (SELECT CatalogID FROM tdCMSUserCatalogMembers WHERE AccountID=7 AND AccountType=1050 ORDER BY CatalogID)"));
+			Assert.Equal("vertrieb|Neu: A1.2 Ernst, Eva|Contacts;7", Scalar("SELECT UserName || '|' || TaskDesc || '|' || TaskCommand FROM tdTasks"));
+			string[] asMails = Mails();
+			Assert.Equal(2, asMails.Length);
+			Assert.Contains(asMails, s => s.Contains("To: eva@alpha.de") && s.Contains("Kennwort: geheim7"));
+			Assert.Contains(asMails, s => s.Contains("To: vertrieb@alpha.de") && s.Contains("Eva Ernst"));
+		}
+
+		[Fact]
+		public void ContactPartnerFormChangesTheLoggedInContactAndItsPassword()
+		{
+			int lID = Form("ContactPartnerForm", new[] { "LastName" }, "EditType=2", "DataSource=ContactPartner", "CheckPwd=1");
+			LogIn(1, 5);
+			LogInFunctions.gbSetPWD(null, 5, true, "geheim1");
+			Get("PageID=1");
+			Post("PageID=1", "LastName=Neumann", "PortalPwdOld=geheim1", "PortalPwd=geheim2", "PortalPwdCheck=geheim2", "txtWebPortalCmd=" + lID);
+			Assert.Equal("Anna|Neumann|1|WebPortal", Scalar("SELECT FirstName || '|' || LastName || '|' || AddressID || '|' || ChangeUser FROM tdContacts WHERE ContactID=5"));
+			Assert.True(LogInFunctions.gbCheckPWD(null, 5, true, "geheim2"));
+			Assert.Equal("Bauer", Scalar("SELECT LastName FROM tdContacts WHERE ContactID=6"));
+		}
+
+		[Fact]
+		public void PartnerSolutionFormAddsAModuleAndUpdatesItWithAnUpload()
+		{
+			Exec("INSERT INTO tdAttributes (AttributeName) VALUES ('Version')");
+			int lID = Form("PartnerSolutionForm", new[] { "ModuleName" }, "CreateTaskTeam=4", "TargetPageSuccess=2");
+			LogIn(1, 5);
+			Post("PageID=1", "ModuleName=Lager", "Attr_Version=2.1", "action=save", "txtWebPortalCmd=" + lID);
+			Assert.Equal("portal.aspx?PageID=2", msRedirect);
+			Assert.Equal("1|Lager|0", Scalar("SELECT AddressID || '|' || ModuleName || '|' || InternalState FROM tdPartnerModules WHERE ModuleID=1"));
+			Assert.Equal("2.1", Scalar("SELECT Version FROM tdAttributeValues WHERE EntityID=30000 AND RecordID=1"));
+			Assert.Equal("4|2|Partnerlösung via Webportal eingereicht: Lager|PartnerModules;1", Scalar("SELECT TaskTeam || '|' || TaskType || '|' || TaskDesc || '|' || TaskCommand FROM tdTasks"));
+
+			Exec("UPDATE tdPartnerModules SET InternalState=1");
+			Exec("INSERT INTO tdWPElementProps (ElementID, PropName, PropValue) VALUES (@p0, 'Mode', '1')", lID);
+			PostFile("PageID=1", "lager.txt", "Handbuch", "ModuleName=Lager", "action=save", "ModuleID=1", "txtWebPortalCmd=" + lID);
+			Assert.Equal("Lager|0", Scalar("SELECT ModuleName || '|' || InternalState FROM tdPartnerModules WHERE ModuleID=1"));
+			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM tdDocumentReferences WHERE ReferenceID=1 AND TypeID=22"));
 		}
 	}
 }

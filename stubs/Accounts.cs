@@ -137,7 +137,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
 	public static partial class Toolfunctions
 	{
-		// Legt die Veranstaltung als Kalenderdatei (.ics) unter App_Data/Documents an und trägt sie in tdDocuments ein; Rückgabe: DocumentID
+		// Legt die Veranstaltung als Kalenderdatei (.ics) unter Documents/ neben der Datenbank an und trägt sie in tdDocuments ein; Rückgabe: DocumentID
 		public static int glGetCRMEventICSDocument(PortalInfo oPortalInfo, int lCRMEventID, string sEMailTo, string sOrganizerName, string sFrom)
 		{
 			System.Data.DataTable dtEvent = DbAccess.gdtQuery("SELECT CRMEventName, CRMEventDescShort, CRMEventCity, CRMEventDate, CRMEventDateTo FROM tdCRMEvents WHERE CRMEventID=@p0", lCRMEventID);
@@ -153,9 +153,9 @@ namespace dorrador.FrontendApp.WebPortal.Base
 				"SUMMARY:" + fText(oRow[0]), "DESCRIPTION:" + fText(oRow[1]), "LOCATION:" + fText(oRow[2]),
 				"ORGANIZER;CN=" + fText(sOrganizerName) + ":mailto:" + sFrom, "ATTENDEE;RSVP=TRUE:mailto:" + sEMailTo, "END:VEVENT", "END:VCALENDAR", "");
 			int lDocumentID = RecordID.glGetNextRecordID(oPortalInfo.oClientInfo, "tdDocuments");
-			string sPath = "App_Data/Documents/CRMEvent" + lCRMEventID + "_" + lDocumentID + ".ics";
-			System.IO.Directory.CreateDirectory(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "Documents"));
-			System.IO.File.WriteAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sPath), sIcs, new UTF8Encoding(false));
+			string sPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(DbAccess.gsDatabasePath)), "Documents", "CRMEvent" + lCRMEventID + "_" + lDocumentID + ".ics");
+			System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(sPath));
+			System.IO.File.WriteAllText(sPath, sIcs, new UTF8Encoding(false));
 			DbAccess.glExecute("INSERT INTO tdDocuments (DocumentID, DocumentPath) VALUES (@p0, @p1)", lDocumentID, sPath);
 			return lDocumentID;
 		}
@@ -311,8 +311,8 @@ namespace dorrador.Sys.Document
 		public static bool gbDeleteSysDocument(ClientInfo oClientInfo, int lDocumentID)
 		{
 			string sPath = DataTypeFunctions.gsCStr(DbAccess.goScalar("SELECT DocumentPath FROM tdDocuments WHERE DocumentID=@p0", lDocumentID));
-			if (sPath != "" && System.IO.File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sPath)))
-				System.IO.File.Delete(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sPath));
+			if (sPath != "" && System.IO.File.Exists(sPath))
+				System.IO.File.Delete(sPath);
 			DbAccess.glExecute("DELETE FROM tdDocumentReferences WHERE DocumentID=@p0", lDocumentID);
 			return DbAccess.glExecute("DELETE FROM tdDocuments WHERE DocumentID=@p0", lDocumentID) == 1;
 		}

@@ -1,6 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using dorrador.BusinessTasks.Base.Attributes;
+using dorrador.BusinessTasks.Base.MailTools;
+using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Data;
 using Xunit;
 
@@ -12,6 +17,20 @@ namespace Tests
 	public class AddressTests : PortalTest
 	{
 		private int mlForm;
+
+		public AddressTests()
+		{
+			MailTools.gsPickupDirectory = Path.Combine(msDir, "mail");
+		}
+
+		// The .eml files, oldest first, base64 parts decoded
+		private string[] Mails()
+		{
+			if (!Directory.Exists(MailTools.gsPickupDirectory))
+				return new string[0];
+			return Directory.GetFiles(MailTools.gsPickupDirectory, "*.eml").OrderBy(File.GetLastWriteTimeUtc).Select(sFile => Regex.Replace(File.ReadAllText(sFile),
+				@"(Content-Transfer-Encoding: base64\r\n(?:.+\r\n)*\r\n)([A-Za-z0-9+/=\r\n]+)", m => m.Groups[1].Value + Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[2].Value)), RegexOptions.IgnoreCase)).ToArray();
+		}
 
 		// AddressForm on page 1 with the given properties
 		private int Form(params string[] asProps)
@@ -72,6 +91,70 @@ namespace Tests
 			Assert.Contains(">Bitte geben Sie einen Wert für das Feld Nachname an.</span>", Register("EMailwf=", "LastName= ", "EMail=a@b.de", "g-recaptcha-response=t"));
 			Assert.Contains(">Die angegebene E-Mail Adresse ist nicht gültig.</span>", Register("EMailwf=", "LastName=Huber", "EMail=a@b", "g-recaptcha-response=t"));
 			Assert.Equal(0, Count("tdAddresses"));
+		}
+	
+		// A template customer (with conditions, division data and attributes), titles, sectors, attributes, an event and two mail templates
+		private void Seed()
+		{
+			Exec("INSERT INTO tdAddresses (AddressID, Name1) VALUES (100, 'Vorlage')");
+			Exec("INSERT INTO tdCustomers (CustomerID, CustomerNumber, AddressID, CustomerType, Taxation) VALUES (50, 'V1', 100, 3, 2)");
+			Exec("INSERT INTO tdTemplateCustomers (CustomerID) VALUES (50)");
+			Exec("INSERT INTO tdCustomerPaymentConditions VALUES (7, 50); INSERT INTO tdCustomerShipmentConditions VALUES ('Post', 50); INSERT INTO tdCustomerDivisionData VALUES (50, 1)");
+			Exec("INSERT INTO tdAttributes VALUES ('Newsletter', 4), ('Quelle', 0), ('Rabatt', 0)");
+			AttributeFields.gbSetAttributeValue(moClient, 1000, 100, "Quelle", "Vorlage");
+			AttributeFields.gbSetAttributeValue(moClient, 1000, 100, "Rabatt", "5");
+			Exec("INSERT INTO tdAddressTitles VALUES ('Herr', '$ContactTitle$ Sehr geehrter Herr $ContactLastName$', 'Herr $ContactFirstName$ $ContactLastName$')");
+			Exec("INSERT INTO tdIndustrySectors (SectorID, SectorDesc) VALUES (1, 'Handel'), (2, 'Bau')");
+			Exec("INSERT INTO tdCRMEvents (CRMEventID, CRMEventName, CRMEventCity, CRMEventDate) VALUES (5, 'Messe', 'Bern', '2027-03-01 10:00:00')");
+			Exec("INSERT INTO tdMailTemplates (MailTemplateID, MailTemplateFrom, MailTemplateTo) VALUES (10, 'shop@shop.de', 'office@shop.de'), (11, 'shop@shop.de', ''), (12, 'shop@shop.de', '')");
+			Exec("INSERT INTO tdMailTemplateTexts (MailTemplateID, LanguageID, Subject, TemplateText) VALUES (10, 'DE', 'Neue Registrierung', 'Neu:'), "
+				+ "(11, 'DE', 'Willkommen', 'Kennwort $Password$ für $Login_PWDMailEmail$, $CRMEventName$ in $CRMEventCity$'), (12, 'DE', 'Bitte bestätigen', 'Link: $RegistrationConfirmLink$ für $LastName$')");
+		}
+
+		private static readonly string[] masMax = { "AddrTitle=Herr", "FirstName=Max", "LastName=Huber", "Street=Gasse 1", "PostalCode=3000", "City=Bern", "Country=CH",
+			"EMail=max@huber.ch", "EMailCheck=max@huber.ch", "PortalPwd=Geheim123", "PortalPwdCheck=Geheim123", "ForumNick=maxh", "SalesContactText=Bitte Katalog",
+			"wfAddressIndustrySector_2=on", "Attr_Newsletter=on", "Attr_Quelle=Messe" };
+
+		[Fact]
+		public void SubmitCreatesAddressContactCustomerLoginAndMore()
+		{
+			Seed();
+			Exec("INSERT INTO tdGeneralProperties (Name, Value) VALUES ('Template_WebshopAddressNumber', 'A-*')");
+			Form("CheckEMail=-1", "CheckPwd=-1", "CheckPwdSecurity=-1", "Check_LastName=LastName", "CreateCustomer=-1", "CreateProspect=-1", "ProspectGroup=Web",
+				"SetPortalAccess=-1", "PortalAccessGroup=3", "CreateForumData=-1", "CreateSalesContact=-1", "SalesContactType=4", "CreateTaskUser=anna",
+				"CreateTaskDesc=Neu: $1", "MailTemplateInfo=10", "MailTemplate=11", "CRMEventID=5", "AttachCRMEventICS=-1", "CRMEventICSOrganizer=Shop", "TargetPageSuccess=2");
+			Text(mlForm, "InfoTextSuccess", "Danke für Ihre Registrierung");
+			Element(2, 0, "InfoText");
+			Assert.Contains("Danke für Ihre Registrierung", Register(masMax));
+			Register("Name1=Bau AG", "LastName=Meier", "City=Thun", "EMail=m@bau.ch", "PortalPwd=Kennwort9", "PortalPwdCheck=Kennwort9");
+
+			Assert.Equal("A-1|Huber, Max - Bern|Huber|Max|-1|-1| Sehr geehrter Herr Huber", Scalar("SELECT AddressNumber||'|'||Matchcode||'|'||Name1||'|'||Name2||'|'||IsPrivateAddress||'|'||CMSEntry||'|'||FormOfAddress FROM tdAddresses WHERE AddressID=101"));
+			Assert.Equal("A-2|Bau AG, Thun|0", Scalar("SELECT AddressNumber||'|'||Matchcode||'|'||IsPrivateAddress FROM tdAddresses WHERE AddressID=102"));
+			Assert.Equal("A-1.1|Huber, Max|Herr Max Huber|max@huber.ch|-1|-1", Scalar("SELECT ContactNumber||'|'||Matchcode||'|'||ContactName||'|'||EMail||'|'||MainContact||'|'||CMSEntry FROM tdContacts WHERE AddressID=101"));
+			Assert.Equal(2L, Scalar("SELECT IndustrySectorID FROM tdAddressSectors WHERE AddressID=101"));
+			Assert.Equal("-1|Messe|5", Scalar("SELECT Newsletter||'|'||Quelle||'|'||Rabatt FROM tdAttributeValues WHERE EntityID=1000 AND RecordID=101"));
+			Assert.Equal("101|3|2|1|1|1", Scalar("SELECT C.AddressID||'|'||CustomerType||'|'||Taxation||'|'||(SELECT COUNT(*) FROM tdCustomerPaymentConditions P WHERE P.CustomerID=C.CustomerID)||'|'||(SELECT COUNT(*) FROM tdCustomerShipmentConditions S WHERE S.CustomerID=C.CustomerID)||'|'||(SELECT COUNT(*) FROM tdCustomerDivisionData D WHERE D.CustomerID=C.CustomerID) FROM tdCustomers C WHERE CustomerID=51"));
+			Assert.Equal(2L, Count("tdCustomers", "CustomerNumber IN ('1', '2')"));
+			Assert.Equal("Web", Scalar("SELECT ProspectGroup FROM tdProspects WHERE AddressID=101"));
+			Assert.Equal(4L, Count("tdCMSUsers"));
+			Assert.Equal(4L, Count("tdCMSUserCatalogMembers", "CatalogID=3"));
+			var oPortalInfo = new PortalInfo { oClientInfo = moClient };
+			Assert.True(LogInFunctions.gbCheckPWD(oPortalInfo, 1, true, "Geheim123") && LogInFunctions.gbCheckPWD(oPortalInfo, 101, false, "Geheim123"));
+			Assert.False(LogInFunctions.gbCheckPWD(oPortalInfo, 2, true, "Geheim123"));
+			Assert.Equal("maxh", Scalar("SELECT ForumNick FROM tdForumMemberData WHERE AddressID=101 AND ContactID=1"));
+			Assert.Equal("4|1|Bitte Katalog", Scalar("SELECT ContactType||'|'||ContactPartner||'|'||ContactDescText FROM tdSalesContacts WHERE AddressID=101"));
+			Assert.Equal("Neu: A-1 Huber, Max - Bern|anna|Addresses;101", Scalar("SELECT TaskDesc||'|'||UserName||'|'||TaskCommand FROM tdTasks WHERE TaskID=1"));
+			Assert.Equal(2L, Count("tdCRMEventParticipants", "CRMEventID=5"));
+			Assert.False(oPortalInfo.oLogInInfo.bLoggedIn);
+
+			string[] asMails = Mails();
+			Assert.Equal(4, asMails.Length);
+			Assert.Contains("To: office@shop.de", asMails[0]);
+			Assert.Contains("Telefon: <br>E-Mail: max@huber.ch<br>Anfrage: Bitte Katalog", asMails[0]);
+			Assert.Contains("To: max@huber.ch", asMails[1]);
+			Assert.Contains("Kennwort Geheim123 für max@huber.ch, Messe in Bern", asMails[1]);
+			Assert.Contains("SUMMARY:Messe", asMails[1]);
+			Assert.Equal(0L, Count("tdDocuments"));
 		}
 	}
 }

@@ -156,5 +156,108 @@ namespace Tests
 			Assert.Contains("SUMMARY:Messe", asMails[1]);
 			Assert.Equal(0L, Count("tdDocuments"));
 		}
+	
+		[Fact]
+		public void SubmitRefusesMismatchesWeakPasswordAndTakenNick()
+		{
+			Form("CheckEMail=-1", "CheckPwd=-1", "CheckPwdSecurity=-1", "CreateForumData=-1");
+			Element(1, mlForm, "FormLabel", "DataField=ErrorText");
+			Exec("INSERT INTO tdForumMemberData (AddressID, ForumNick) VALUES (9, 'maxh')");
+			Assert.Contains(">Die angegebenen E-Mail Adressen stimmen nicht überein.<", Register(masMax.Select(s => s.Replace("EMailCheck=max@", "EMailCheck=moritz@")).ToArray()));
+			Assert.Contains(">Die angegebenen Kennworte stimmen nicht überein.<", Register(masMax.Select(s => s.Replace("PortalPwdCheck=Geheim123", "PortalPwdCheck=Geheim124")).ToArray()));
+			Assert.Contains(">Das Kennwort muss mindestens 8 Zeichen lang sein und Buchstaben und Ziffern enthalten.<", Register(masMax.Select(s => s.Replace("=Geheim123", "=geheim")).ToArray()));
+			Assert.Contains(">Der gewählte Mitgliedsname wurde bereits vergeben. Bitte wählen Sie einen anderen.<", Register(masMax));
+			Assert.Equal(0L, Count("tdAddresses") + Count("tdContacts"));
+		}
+
+		[Fact]
+		public void DuplicatesGoToTheirPageOrAreContinued()
+		{
+			Seed();
+			Element(3, 0, "ActiveText");
+			Text(Convert.ToInt32(Scalar("SELECT MAX(ElementID) FROM tdWPElements")), "Text", "Sie sind schon registriert");
+			Exec("INSERT INTO tdAddresses (AddressID, Name1, Street, PostalCode, EMail) VALUES (1, 'Huber', 'Gasse 1', '3000', 'max@huber.ch')");
+			Form("DoubleCheck=1", "TargetPageDoubleCheck=3", "CreateCustomer=-1");
+			Assert.Contains("Sie sind schon registriert", Register(masMax));
+			Assert.Equal(2L, Count("tdAddresses"));
+			Assert.Equal(0L, Count("tdContacts") + Count("tdCustomers", "CustomerID<>50"));
+
+			// continued: the known address gets the contact, sectors, attributes, login and customer
+			Exec("INSERT INTO tdWPElementProps (ElementID, PropName, PropValue) VALUES (@p0, 'DoubleCheckContinue', '-1')", mlForm);
+			Register(masMax);
+			Assert.Equal(2L, Count("tdAddresses"));
+			Assert.Equal("1|Huber, Max", Scalar("SELECT AddressID||'|'||Matchcode FROM tdContacts"));
+			Assert.Equal(1L, Count("tdAddressSectors", "AddressID=1 AND IndustrySectorID=2"));
+			Assert.Equal("Messe", Scalar("SELECT Quelle FROM tdAttributeValues WHERE RecordID=1"));
+			Assert.Equal(1L, Count("tdCustomers", "AddressID=1"));
+			Assert.True(LogInFunctions.gbCheckPWD(new PortalInfo { oClientInfo = moClient }, 1, true, "Geheim123"));
+
+			// DoubleCheck 2 finds the address by name, street and postal code, and its contact by name
+			Exec("UPDATE tdWPElementProps SET PropValue='2' WHERE ElementID=@p0 AND PropName='DoubleCheck'", mlForm);
+			Register(masMax.Select(s => s.Replace("max@huber.ch", "max@neu.ch")).ToArray());
+			Assert.Equal(2L, Count("tdAddresses"));
+			Assert.Equal(1L, Count("tdContacts"));
+			Assert.Equal(1L, Count("tdCustomers", "AddressID=1"));
+		}
+	
+		[Fact]
+		public void DoubleOptInKeepsDataUntilTheMailedLinkComesBack()
+		{
+			Seed();
+			Form("UseDoubleOptIn=1", "DoubleOptInMailTemplate=12", "DoubleOptInConfirmPageID=3", "DoubleOptInReturnPageID=2", "DoubleOptInLifeTime=60", "CRMEventID=5", "MailTemplate=11");
+			Text(mlForm, "InfoTextSuccess", "Registrierung bestätigt");
+			Element(2, 0, "InfoText");
+			Element(2, 0, "ErrText");
+			Element(3, 0, "ActiveText");
+			Text(mlForm + 3, "Text", "Bitte bestätigen Sie den Link");
+			Assert.Contains("Bitte bestätigen Sie den Link", Register(masMax));
+			Register(masMax.Select(s => s.Replace("Huber", "Hofer").Replace("max@", "hofer@")).ToArray());
+			Assert.Equal(1L, Count("tdAddresses"));
+			Assert.Equal(2L, Count("tsTempUnconfirmedAddresses", "ElementID=" + mlForm + " AND CRMEventID=5 AND ExpireDateTime>datetime('now', 'localtime', '+59 minutes')"));
+			string[] asMails = Mails();
+			Assert.Contains("To: max@huber.ch", asMails[0]);
+			string[] asLinks = asMails.Select(s => Regex.Match(s, @"Link: http://127\.0\.0\.1/portal\.aspx\?(PageID=2&RegistrationConfirmationInfo=\d+&ElementID=" + mlForm + @") für (\w+)")).Select(m => m.Groups[1].Value + "|" + m.Groups[2].Value).ToArray();
+			Assert.EndsWith("|Huber", asLinks[0]);
+
+			Assert.Contains("Registrierung bestätigt", Get(asLinks[0].Split('|')[0]));
+			Assert.Equal("Huber, Max - Bern|Herr Max Huber", Scalar("SELECT A.Matchcode||'|'||C.ContactName FROM tdAddresses A JOIN tdContacts C ON C.AddressID=A.AddressID"));
+			Assert.Equal(1L, Count("tdCRMEventParticipants", "CRMAddressID=101"));
+			Assert.Equal(0L, Count("tsTempUnconfirmedAddresses", "DataString LIKE '%max@huber%'"));
+			Assert.Contains("Kennwort Geheim123 für max@huber.ch", Mails()[2]);
+			Assert.Contains("Ihre Registrierung wurde bereits bestätigt.", Get(asLinks[0].Split('|')[0]));
+
+			// an expired link is refused and dropped
+			Exec("UPDATE tsTempUnconfirmedAddresses SET ExpireDateTime='2000-01-01 00:00:00'");
+			Assert.Contains("Der von Ihnen verwendete Bestätigungslink ist leider nicht mehr gültig.", Get(asLinks[1].Split('|')[0]));
+			Assert.Equal(2L, Count("tdAddresses"));
+			Assert.Equal(0L, Count("tsTempUnconfirmedAddresses"));
+		}
+
+		[Fact]
+		public void DirectLoginLogsTheNewUserIn()
+		{
+			Seed();
+			Element(3, 0, "ActiveText");
+			Text(mlForm = Convert.ToInt32(Scalar("SELECT MAX(ElementID) FROM tdWPElements")), "Text", "Bitte melden Sie sich an");
+			Form("DirectLogin=-1", "CreateCustomer=-1", "DoubleCheck=1", "DoubleCheckContinue=-1");
+			Element(1, mlForm, "FormLabel", "DataField=ErrorText");
+			Register(masMax);
+			LogInInfo oLogIn = new LogInInfo(moClient);
+			Assert.Equal("101|1|51", oLogIn.lAddressID + "|" + oLogIn.lContactID + "|" + oLogIn.lCustomerID);
+
+			// a known address can't log in directly: its own page, else the error on the form
+			LogInInfo.gbLogIn(moClient, 0, 0, 0, 0);
+			Assert.Contains("Ein direktes Anmelden am Portal ist leider nicht möglich", Register(masMax));
+			Exec("INSERT INTO tdWPElementProps (ElementID, PropName, PropValue) VALUES (@p0, 'TargetPageDoubleCheckLogIn', '3')", mlForm);
+			Assert.Contains("Bitte melden Sie sich an", Register(masMax));
+			Assert.False(new LogInInfo(moClient).bLoggedIn);
+		}
+
+		[Fact]
+		public void InsertingTheFormSetsItsDataSource()
+		{
+			Get("PageID=1&InsertElement=AddressForm");
+			Assert.Equal("Contacts", Scalar("SELECT PropValue FROM tdWPElementProps P JOIN tdWPElements E ON E.ElementID=P.ElementID WHERE ClassName='AddressForm' AND PropName='DataSource'"));
+		}
 	}
 }

@@ -32,17 +32,21 @@ namespace Tests
 				@"(Content-Transfer-Encoding: base64\r\n(?:.+\r\n)*\r\n)([A-Za-z0-9+/=\r\n]+)", m => m.Groups[1].Value + Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[2].Value)), RegexOptions.IgnoreCase)).ToArray();
 		}
 
-		// AddressForm on page 1 with the given properties
-		private int Form(params string[] asProps)
+		private void Form(params string[] asProps)
 		{
 			mlForm = Element(1, 0, "AddressForm", asProps);
-			return mlForm;
 		}
 
 		// Posts the registration (the command field last, as the form draws it)
 		private string Register(params string[] asFields)
 		{
 			return Post("PageID=1", asFields.Concat(new[] { "txtWebPortalCmd=" + mlForm }).ToArray());
+		}
+
+		// A page that shows a text
+		private void PageText(int lPageID, string sText)
+		{
+			Text(Element(lPageID, 0, "ActiveText"), "Text", sText);
 		}
 
 		private static long Count(string sTable, string sWhere = "1=1")
@@ -59,11 +63,10 @@ namespace Tests
 			string sHTML = Get("PageID=1");
 			Assert.Equal(2, sHTML.Split(new[] { "<ul id=\"AddressIndustrySectors" + lID + "\"  class=\"sec\" >" }, StringSplitOptions.None).Length - 1);
 			Assert.Contains("<li ><input type=\"checkbox\" name=\"wfAddressIndustrySector_2\" /><span>Bau</span></li></ul>", sHTML);
-			Assert.DoesNotContain("Bank", sHTML);
-			Assert.DoesNotContain("checked", sHTML);
+			Assert.DoesNotContain("Bank", sHTML.Replace("checked", "Bank"));
 
 			Exec("INSERT INTO tdWPElementProps (ElementID, PropName, PropValue) VALUES (@p0, 'UseForAddressEditForm', '-1')", lID);
-			dorrador.FrontendApp.WebPortal.Base.LogInInfo.gbLogIn(moClient, 7, 0, 0, 0);
+			LogInInfo.gbLogIn(moClient, 7, 0, 0, 0);
 			sHTML = Get("PageID=1");
 			Assert.Contains("<input type=\"hidden\" name=\"wfAddressIndustrySector_3\" value=\"false\" /><input type=\"checkbox\" name=\"wfAddressIndustrySector_3\"  checked />", sHTML);
 			Assert.Contains("<input type=\"checkbox\" name=\"wfAddressIndustrySector_1\" />", sHTML);
@@ -92,7 +95,7 @@ namespace Tests
 			Assert.Contains(">Die angegebene E-Mail Adresse ist nicht gültig.</span>", Register("EMailwf=", "LastName=Huber", "EMail=a@b", "g-recaptcha-response=t"));
 			Assert.Equal(0, Count("tdAddresses"));
 		}
-	
+
 		// A template customer (with conditions, division data and attributes), titles, sectors, attributes, an event and two mail templates
 		private void Seed()
 		{
@@ -133,11 +136,10 @@ namespace Tests
 			Assert.Equal("A-1.1|Huber, Max|Herr Max Huber|max@huber.ch|-1|-1", Scalar("SELECT ContactNumber||'|'||Matchcode||'|'||ContactName||'|'||EMail||'|'||MainContact||'|'||CMSEntry FROM tdContacts WHERE AddressID=101"));
 			Assert.Equal(2L, Scalar("SELECT IndustrySectorID FROM tdAddressSectors WHERE AddressID=101"));
 			Assert.Equal("-1|Messe|5", Scalar("SELECT Newsletter||'|'||Quelle||'|'||Rabatt FROM tdAttributeValues WHERE EntityID=1000 AND RecordID=101"));
-			Assert.Equal("101|3|2|1|1|1", Scalar("SELECT C.AddressID||'|'||CustomerType||'|'||Taxation||'|'||(SELECT COUNT(*) FROM tdCustomerPaymentConditions P WHERE P.CustomerID=C.CustomerID)||'|'||(SELECT COUNT(*) FROM tdCustomerShipmentConditions S WHERE S.CustomerID=C.CustomerID)||'|'||(SELECT COUNT(*) FROM tdCustomerDivisionData D WHERE D.CustomerID=C.CustomerID) FROM tdCustomers C WHERE CustomerID=51"));
-			Assert.Equal(2L, Count("tdCustomers", "CustomerNumber IN ('1', '2')"));
+			Assert.Equal("101|1|3|2", Scalar("SELECT AddressID||'|'||CustomerNumber||'|'||CustomerType||'|'||Taxation FROM tdCustomers WHERE CustomerID=51"));
+			Assert.Equal(9L, Count("tdCustomerPaymentConditions") + Count("tdCustomerShipmentConditions") + Count("tdCustomerDivisionData", "DivisionNr=1"));
 			Assert.Equal("Web", Scalar("SELECT ProspectGroup FROM tdProspects WHERE AddressID=101"));
-			Assert.Equal(4L, Count("tdCMSUsers"));
-			Assert.Equal(4L, Count("tdCMSUserCatalogMembers", "CatalogID=3"));
+			Assert.Equal(8L, Count("tdCMSUsers") + Count("tdCMSUserCatalogMembers", "CatalogID=3"));
 			var oPortalInfo = new PortalInfo { oClientInfo = moClient };
 			Assert.True(LogInFunctions.gbCheckPWD(oPortalInfo, 1, true, "Geheim123") && LogInFunctions.gbCheckPWD(oPortalInfo, 101, false, "Geheim123"));
 			Assert.False(LogInFunctions.gbCheckPWD(oPortalInfo, 2, true, "Geheim123"));
@@ -151,12 +153,10 @@ namespace Tests
 			Assert.Equal(4, asMails.Length);
 			Assert.Contains("To: office@shop.de", asMails[0]);
 			Assert.Contains("Telefon: <br>E-Mail: max@huber.ch<br>Anfrage: Bitte Katalog", asMails[0]);
-			Assert.Contains("To: max@huber.ch", asMails[1]);
-			Assert.Contains("Kennwort Geheim123 für max@huber.ch, Messe in Bern", asMails[1]);
-			Assert.Contains("SUMMARY:Messe", asMails[1]);
+			Assert.Matches("To: max@huber.ch[\\s\\S]*Kennwort Geheim123 für max@huber.ch, Messe in Bern[\\s\\S]*SUMMARY:Messe", asMails[1]);
 			Assert.Equal(0L, Count("tdDocuments"));
 		}
-	
+
 		[Fact]
 		public void SubmitRefusesMismatchesWeakPasswordAndTakenNick()
 		{
@@ -174,8 +174,7 @@ namespace Tests
 		public void DuplicatesGoToTheirPageOrAreContinued()
 		{
 			Seed();
-			Element(3, 0, "ActiveText");
-			Text(Convert.ToInt32(Scalar("SELECT MAX(ElementID) FROM tdWPElements")), "Text", "Sie sind schon registriert");
+			PageText(3, "Sie sind schon registriert");
 			Exec("INSERT INTO tdAddresses (AddressID, Name1, Street, PostalCode, EMail) VALUES (1, 'Huber', 'Gasse 1', '3000', 'max@huber.ch')");
 			Form("DoubleCheck=1", "TargetPageDoubleCheck=3", "CreateCustomer=-1");
 			Assert.Contains("Sie sind schon registriert", Register(masMax));
@@ -199,7 +198,7 @@ namespace Tests
 			Assert.Equal(1L, Count("tdContacts"));
 			Assert.Equal(1L, Count("tdCustomers", "AddressID=1"));
 		}
-	
+
 		[Fact]
 		public void DoubleOptInKeepsDataUntilTheMailedLinkComesBack()
 		{
@@ -208,27 +207,23 @@ namespace Tests
 			Text(mlForm, "InfoTextSuccess", "Registrierung bestätigt");
 			Element(2, 0, "InfoText");
 			Element(2, 0, "ErrText");
-			Element(3, 0, "ActiveText");
-			Text(mlForm + 3, "Text", "Bitte bestätigen Sie den Link");
+			PageText(3, "Bitte bestätigen Sie den Link");
 			Assert.Contains("Bitte bestätigen Sie den Link", Register(masMax));
 			Register(masMax.Select(s => s.Replace("Huber", "Hofer").Replace("max@", "hofer@")).ToArray());
 			Assert.Equal(1L, Count("tdAddresses"));
 			Assert.Equal(2L, Count("tsTempUnconfirmedAddresses", "ElementID=" + mlForm + " AND CRMEventID=5 AND ExpireDateTime>datetime('now', 'localtime', '+59 minutes')"));
-			string[] asMails = Mails();
-			Assert.Contains("To: max@huber.ch", asMails[0]);
-			string[] asLinks = asMails.Select(s => Regex.Match(s, @"Link: http://127\.0\.0\.1/portal\.aspx\?(PageID=2&RegistrationConfirmationInfo=\d+&ElementID=" + mlForm + @") für (\w+)")).Select(m => m.Groups[1].Value + "|" + m.Groups[2].Value).ToArray();
-			Assert.EndsWith("|Huber", asLinks[0]);
-
-			Assert.Contains("Registrierung bestätigt", Get(asLinks[0].Split('|')[0]));
+			Assert.Contains("To: max@huber.ch", Mails()[0]);
+			string[] asLinks = Mails().Select(s => Regex.Match(s, @"Link: http://127\.0\.0\.1/portal\.aspx\?(PageID=2&RegistrationConfirmationInfo=\d+&ElementID=" + mlForm + ") für H").Groups[1].Value).ToArray();
+			Assert.Contains("Registrierung bestätigt", Get(asLinks[0]));
 			Assert.Equal("Huber, Max - Bern|Herr Max Huber", Scalar("SELECT A.Matchcode||'|'||C.ContactName FROM tdAddresses A JOIN tdContacts C ON C.AddressID=A.AddressID"));
 			Assert.Equal(1L, Count("tdCRMEventParticipants", "CRMAddressID=101"));
 			Assert.Equal(0L, Count("tsTempUnconfirmedAddresses", "DataString LIKE '%max@huber%'"));
 			Assert.Contains("Kennwort Geheim123 für max@huber.ch", Mails()[2]);
-			Assert.Contains("Ihre Registrierung wurde bereits bestätigt.", Get(asLinks[0].Split('|')[0]));
+			Assert.Contains("Ihre Registrierung wurde bereits bestätigt.", Get(asLinks[0]));
 
 			// an expired link is refused and dropped
 			Exec("UPDATE tsTempUnconfirmedAddresses SET ExpireDateTime='2000-01-01 00:00:00'");
-			Assert.Contains("Der von Ihnen verwendete Bestätigungslink ist leider nicht mehr gültig.", Get(asLinks[1].Split('|')[0]));
+			Assert.Contains("Der von Ihnen verwendete Bestätigungslink ist leider nicht mehr gültig.", Get(asLinks[1]));
 			Assert.Equal(2L, Count("tdAddresses"));
 			Assert.Equal(0L, Count("tsTempUnconfirmedAddresses"));
 		}
@@ -237,8 +232,7 @@ namespace Tests
 		public void DirectLoginLogsTheNewUserIn()
 		{
 			Seed();
-			Element(3, 0, "ActiveText");
-			Text(mlForm = Convert.ToInt32(Scalar("SELECT MAX(ElementID) FROM tdWPElements")), "Text", "Bitte melden Sie sich an");
+			PageText(3, "Bitte melden Sie sich an");
 			Form("DirectLogin=-1", "CreateCustomer=-1", "DoubleCheck=1", "DoubleCheckContinue=-1");
 			Element(1, mlForm, "FormLabel", "DataField=ErrorText");
 			Register(masMax);

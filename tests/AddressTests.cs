@@ -79,7 +79,9 @@ namespace Tests
 			Text(mlForm, "CmdSend", "Registrieren");
 			Element(1, mlForm, "FormInput", "DataField=LastName");
 			Element(1, mlForm, "FormLabel", "DataField=ErrorText");
+			Element(1, mlForm, "FormReCaptchaV2", "HTMLKey=site");
 			string sHTML = Get("PageID=1");
+			Assert.Contains("document.getElementById('frm_submit_" + mlForm + "').disabled = false;", sHTML);
 			Assert.Contains("<div id=\"AddressForm" + mlForm + "\" class=\"reg\">\r\n<form id=\"frmAddressForm" + mlForm + "\" enctype=\"multipart/form-data\" method=\"post\" action=\"portal.aspx?PageID=1\">", sHTML);
 			Assert.Contains("name=\"EMailwf\" style=\"display: none;\"", sHTML);
 			Assert.Contains("name=\"LastName\" value=\"\"", sHTML);

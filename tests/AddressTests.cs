@@ -75,7 +75,7 @@ namespace Tests
 		[Fact]
 		public void FormRendersChildrenBotTrapCaptchaAndErrorOfFailedPost()
 		{
-			Form("NoBots=-1", "reCaptchaAPIKey=k", "Class=reg", "Check_LastName=LastName", "CheckEMail=-1");
+			Form("NoBots=-1", "reCaptchaAPIKey=k", "Class=reg", "Check_LastName=LastName", "CheckLen_LastName=3", "CheckEMail=-1");
 			Text(mlForm, "CmdSend", "Registrieren");
 			Element(1, mlForm, "FormInput", "DataField=LastName");
 			Element(1, mlForm, "FormLabel", "DataField=ErrorText");
@@ -94,6 +94,7 @@ namespace Tests
 			ClientValues.gbSetClientValue(moClient, "wfTS_" + mlForm, DateTime.Now.AddSeconds(-5).Ticks);
 			Assert.Contains("Es wurde eine verstecktes EMail Feld befüllt.", Register("EMailwf=x@y.de", "LastName=Huber", "EMail=a@b.de", "g-recaptcha-response=t"));
 			Assert.Contains(">Bitte geben Sie einen Wert für das Feld Nachname an.</span>", Register("EMailwf=", "LastName= ", "EMail=a@b.de", "g-recaptcha-response=t"));
+			Assert.Contains(">Bitte geben Sie im Feld Nachname mindestens 3 Zeichen an.</span>", Register("EMailwf=", "LastName=Hu", "EMail=a@b.de", "g-recaptcha-response=t"));
 			Assert.Contains(">Die angegebene E-Mail Adresse ist nicht gültig.</span>", Register("EMailwf=", "LastName=Huber", "EMail=a@b", "g-recaptcha-response=t"));
 			Assert.Equal(0, Count("tdAddresses"));
 		}

@@ -8,6 +8,7 @@
     using dorrador.Sys.Tools;
     using dorrador.Sys.Xml;
     using System;
+    using System.Configuration;
     using System.Threading;
 
 #endregion
@@ -20,7 +21,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
       private const string msTOP_SECRET_KEY = "<registration-service-key>";
 
-      private const string msHOSTING_4_SERVER_URL = "http://hosting4.portal.example/dorrador/services/dorradorWin/RegistrationService.asmx";
+      private static string msHOSTING_4_SERVER_URL => ConfigurationManager.AppSettings["RegistrationServiceUrl"] ?? "http://hosting4.portal.example/dorrador/services/dorradorWin/RegistrationService.asmx";
 
     #endregion
 

@@ -622,6 +622,48 @@ CREATE TABLE IF NOT EXISTS tdWPOfferActions (
 	RequestText TEXT COLLATE NOCASE DEFAULT ''
 );
 
+-- the accounts the stand-in of the registration web service registered (AccountType 1 demo, 2 Team-ON)
+CREATE TABLE IF NOT EXISTS tdRegistrationAccounts (
+	AccountID INTEGER PRIMARY KEY,
+	AccountType INTEGER DEFAULT 0,
+	UserName TEXT COLLATE NOCASE DEFAULT '',
+	EMail TEXT COLLATE NOCASE DEFAULT '',
+	Companyname TEXT COLLATE NOCASE DEFAULT '',
+	Source TEXT COLLATE NOCASE DEFAULT '',
+	CreationDate TEXT
+);
+
+-- users of the platform (User.gsGetUserEMail), the tasks of Tasks.glCreateEntityTask / Task.glSave and the log of
+-- Toolfunctions.gbSaveLogResult
+CREATE TABLE IF NOT EXISTS tdUsers (
+	UserName TEXT COLLATE NOCASE PRIMARY KEY,
+	EMail TEXT COLLATE NOCASE DEFAULT ''
+);
+
+CREATE TABLE IF NOT EXISTS tdTasks (
+	TaskID INTEGER PRIMARY KEY,
+	TaskDesc TEXT COLLATE NOCASE DEFAULT '',
+	TaskText TEXT COLLATE NOCASE DEFAULT '',
+	UserName TEXT COLLATE NOCASE DEFAULT '',
+	TaskTeam INTEGER DEFAULT 0,
+	TaskCommand TEXT COLLATE NOCASE DEFAULT '',
+	TaskDate TEXT,
+	TaskDueDate TEXT,
+	TaskType INTEGER DEFAULT 0,
+	CreatorName TEXT COLLATE NOCASE DEFAULT '',
+	CreationDate TEXT
+);
+
+CREATE TABLE IF NOT EXISTS tdWPLogResults (
+	LogID INTEGER PRIMARY KEY,
+	LogDate TEXT,
+	PortalID INTEGER DEFAULT 0,
+	LogText TEXT COLLATE NOCASE DEFAULT '',
+	ResultType INTEGER DEFAULT 0,
+	ResultID INTEGER DEFAULT 0,
+	LogInfo TEXT COLLATE NOCASE DEFAULT ''
+);
+
 INSERT OR IGNORE INTO tdWPDataSources (DataSourceName, DBTables, DefaultClause, ItemParamName) VALUES
 	('SalesOrderOffers', 'tdSalesOrders', 'tdSalesOrders.PortalOffer=-1', 'OrderID'),
 	('DorradorRegistration', '', '', '');

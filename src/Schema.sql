@@ -435,12 +435,11 @@ CREATE TABLE IF NOT EXISTS tdAttributes (
 	AttributeType INTEGER DEFAULT 0
 );
 
+-- one row per record; the stand-in adds a column per attribute of tdAttributes when a value is first set
 CREATE TABLE IF NOT EXISTS tdAttributeValues (
 	EntityID INTEGER NOT NULL,
 	RecordID INTEGER NOT NULL,
-	AttributeName TEXT COLLATE NOCASE NOT NULL,
-	AttributeValue TEXT COLLATE NOCASE DEFAULT '',
-	PRIMARY KEY (EntityID, RecordID, AttributeName)
+	PRIMARY KEY (EntityID, RecordID)
 );
 
 CREATE TABLE IF NOT EXISTS tdCMSUsers (
@@ -517,6 +516,37 @@ CREATE TABLE IF NOT EXISTS tsTempUnconfirmedAddresses (
 	IsPrivateAddress INTEGER DEFAULT 0,
 	CRMEventID INTEGER DEFAULT 0,
 	PRIMARY KEY (AccessKey, ElementID)
+);
+
+-- Stand-in: portal passwords (salted SHA256; AccountType 1050 contact, 1000 address), template customers, tasks
+CREATE TABLE IF NOT EXISTS tdWPPortalPasswords (
+	AccountID INTEGER NOT NULL,
+	AccountType INTEGER NOT NULL,
+	PwdSalt TEXT NOT NULL,
+	PwdHash TEXT NOT NULL,
+	DefaultPwd INTEGER DEFAULT 0,
+	PRIMARY KEY (AccountID, AccountType)
+);
+
+CREATE TABLE IF NOT EXISTS tdTemplateCustomers (
+	CustomerID INTEGER NOT NULL,
+	Country TEXT COLLATE NOCASE NOT NULL DEFAULT '',
+	EUCountry INTEGER NOT NULL DEFAULT 0,
+	PRIMARY KEY (Country, EUCountry)
+);
+
+CREATE TABLE IF NOT EXISTS tdTasks (
+	TaskID INTEGER PRIMARY KEY,
+	TaskDesc TEXT COLLATE NOCASE DEFAULT '',
+	TaskText TEXT COLLATE NOCASE DEFAULT '',
+	UserName TEXT COLLATE NOCASE DEFAULT '',
+	TaskTeam INTEGER DEFAULT 0,
+	TaskCommand TEXT COLLATE NOCASE DEFAULT '',
+	TaskDate TEXT,
+	TaskDueDate TEXT,
+	TaskType INTEGER DEFAULT 0,
+	CreatorName TEXT COLLATE NOCASE DEFAULT '',
+	CreationDate TEXT
 );
 
 INSERT OR IGNORE INTO tdWPDataSources (DataSourceName, DBTables, ItemParamName) VALUES

@@ -73,7 +73,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             // Kindelemente
             this.bDrawChildElements(osHTML);
-			osHTML.bAppend($@"<input type=""hidden"" name=""txtWebPortalCmd"" value=""{lElementID.ToString()}"" >");
 
 			// Button Container
 			osHTML.bAppend($@"<div id=""{lElementID.ToString()}_ButtonContainer"" ");

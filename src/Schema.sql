@@ -663,25 +663,10 @@ CREATE TABLE IF NOT EXISTS tdRegistrationAccounts (
 	CreationDate TEXT
 );
 
--- users of the platform (User.gsGetUserEMail), the tasks of Tasks.glCreateEntityTask / Task.glSave and the log of
--- Toolfunctions.gbSaveLogResult
+-- users of the platform (User.gsGetUserEMail) and the log of Toolfunctions.gbSaveLogResult
 CREATE TABLE IF NOT EXISTS tdUsers (
 	UserName TEXT COLLATE NOCASE PRIMARY KEY,
 	EMail TEXT COLLATE NOCASE DEFAULT ''
-);
-
-CREATE TABLE IF NOT EXISTS tdTasks (
-	TaskID INTEGER PRIMARY KEY,
-	TaskDesc TEXT COLLATE NOCASE DEFAULT '',
-	TaskText TEXT COLLATE NOCASE DEFAULT '',
-	UserName TEXT COLLATE NOCASE DEFAULT '',
-	TaskTeam INTEGER DEFAULT 0,
-	TaskCommand TEXT COLLATE NOCASE DEFAULT '',
-	TaskDate TEXT,
-	TaskDueDate TEXT,
-	TaskType INTEGER DEFAULT 0,
-	CreatorName TEXT COLLATE NOCASE DEFAULT '',
-	CreationDate TEXT
 );
 
 CREATE TABLE IF NOT EXISTS tdWPLogResults (

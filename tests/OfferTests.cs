@@ -29,9 +29,10 @@ namespace Tests
 			Element(1, 0, "ErrText");
 		}
 
+		// Posts the response form to its ACTION link, as the buttons do
 		private string Respond(int lOrderID, string sAction, string sText)
 		{
-			return Post("PageID=1&OrderID=" + lOrderID, "ResponseText=" + sText, "action=" + sAction, "txtWebPortalCmd=" + mlForm);
+			return Post($"PageID=1&OrderID={lOrderID}&ElementID={mlForm}", "ResponseText=" + sText, "action=" + sAction);
 		}
 
 		[Fact]
@@ -39,9 +40,9 @@ namespace Tests
 		{
 			mlForm = Element(1, 0, "FormOrderResponse", "DontDeclineAccpeted=-1");
 			Text(mlForm, "BtnAccept", "Annehmen");
+			Element(1, mlForm, "FormInputLong", "DataField=ResponseText");
 			string sHTML = Get("PageID=1&OrderID=1");
-			Assert.Contains($"ACTION=\"portal.aspx?PageID=1&OrderID=1&ElementID={mlForm}\"", sHTML);
-			Assert.Contains($"<input type=\"hidden\" name=\"txtWebPortalCmd\" value=\"{mlForm}\" >", sHTML);
+			Assert.Matches($"ACTION=\"portal.aspx\\?PageID=1&OrderID=1&ElementID={mlForm}\" >.*<textarea .* name=\"ResponseText\" >\\s*</textarea>\\s*<div ", sHTML);
 			Assert.Contains($"value=\"accept\" id=\"FormOrderResponse{mlForm}_Accept\" >Annehmen</button>", sHTML);
 			Assert.Contains($"value=\"decline\" id=\"FormOrderResponse{mlForm}_Decline\" >", sHTML);
 			Assert.Contains("value=\"request\"", sHTML);

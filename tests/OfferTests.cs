@@ -180,9 +180,10 @@ namespace Tests
 		private Process StartHost(out string sHost)
 		{
 			string sSite = AppDomain.CurrentDomain.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(sSite, "example", "site", "bin")))
+			while (!File.Exists(Path.Combine(sSite, "example", "PortalHost.csproj")))
 				sSite = Path.GetDirectoryName(sSite.TrimEnd(Path.DirectorySeparatorChar));
 			sSite = Path.Combine(sSite, "example", "site");
+			Assert.True(File.Exists(Path.Combine(sSite, "bin", "PortalHost.exe")), "dotnet build example/PortalHost.csproj first");
 			string sCopy = Path.Combine(msDir, "site");
 			foreach (string sFile in Directory.GetFiles(sSite, "*", SearchOption.AllDirectories))
 			{

@@ -714,20 +714,10 @@ CREATE TABLE IF NOT EXISTS tdRegistrationAccounts (
 	CreationDate TEXT
 );
 
--- users of the platform (User.gsGetUserEMail) and the log of Toolfunctions.gbSaveLogResult
+-- users of the platform (User.gsGetUserEMail)
 CREATE TABLE IF NOT EXISTS tdUsers (
 	UserName TEXT COLLATE NOCASE PRIMARY KEY,
 	EMail TEXT COLLATE NOCASE DEFAULT ''
-);
-
-CREATE TABLE IF NOT EXISTS tdWPLogResults (
-	LogID INTEGER PRIMARY KEY,
-	LogDate TEXT,
-	PortalID INTEGER DEFAULT 0,
-	LogText TEXT COLLATE NOCASE DEFAULT '',
-	ResultType INTEGER DEFAULT 0,
-	ResultID INTEGER DEFAULT 0,
-	LogInfo TEXT COLLATE NOCASE DEFAULT ''
 );
 
 INSERT OR IGNORE INTO tdWPDataSources (DataSourceName, DBTables, DefaultClause, ItemParamName) VALUES

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using dorrador.BusinessTasks.Base.MailTools;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
@@ -61,7 +63,8 @@ namespace Tests
 		public void OfferResponseRecordsActionTaskContactAndRedirects()
 		{
 			mlForm = Element(1, 0, "FormOrderResponse", "TaskUser=anna", "TaskForOrderUser=-1", "CreateContact=-1", "ContactType=3", "ContactTopic=4",
-				"ContactResultAccept=5", "ContactResultRequest=6", "TargetPageSuccess=2");
+				"ContactResultAccept=5", "ContactResultRequest=6", "TargetPageSuccess=2", "InfoMailTo=verkauf@firma.example", "InfoMailToOrderUser=-1", "InfoMailFrom=portal@firma.example");
+			MailTools.gsPickupDirectory = Path.Combine(msDir, "mail");
 			Respond(1, "accept", "Passt so");
 			Assert.Equal("portal.aspx?PageID=2", msRedirect);
 			Respond(3, "request", "Geht es günstiger?");
@@ -72,6 +75,11 @@ namespace Tests
 			Assert.Matches("^Das Angebot A-100 über 1.234.50 EUR des Kunden MUSTER \\(K-7 - Muster GmbH\\)  wurde im Webportal am .* angenommen. Kommentar des Kunden: Passt so$", (string)Scalar("SELECT TaskText FROM tdTasks WHERE TaskID=1"));
 			Assert.Equal("10|20|3|4|5|1;10|20|3|4|6|3", Rows("SELECT AddressID || '|' || ContactPartner || '|' || ContactType || '|' || ContactTopic || '|' || ContactResult || '|' || ReferenceSalesOrderID FROM tdSalesContacts ORDER BY ContactID"));
 			Assert.EndsWith("Kommentar des Kunden: Geht es günstiger?", (string)Scalar("SELECT ContactDescText FROM tdSalesContacts WHERE ContactID=2"));
+			string[] asMails = Directory.GetFiles(MailTools.gsPickupDirectory, "*.eml");
+			string sMails = string.Join("", asMails.Select(File.ReadAllText));
+			Assert.Equal(2, asMails.Length);
+			Assert.Contains("From: portal@firma.example\r\nTo: verkauf@firma.example, bert@firma.example\r\nSubject: Das Angebot A-100 wurde angenommen\r\n", sMails);
+			Assert.Contains("To: verkauf@firma.example\r\nSubject: =?utf-8?Q?Das=20Angebot=20A-102=20wurde=20auf=20R=C3=BCckfrage", sMails);
 		}
 
 		[Fact]
@@ -170,7 +178,7 @@ namespace Tests
 
 		private static string Rows(string sSql)
 		{
-			return string.Join(";", System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<System.Data.DataRow>(DbAccess.gdtQuery(sSql).Rows), oRow => Convert.ToString(oRow[0])));
+			return string.Join(";", DbAccess.gdtQuery(sSql).Rows.Cast<System.Data.DataRow>().Select(oRow => Convert.ToString(oRow[0])));
 		}
 
 		/// <summary>
@@ -189,7 +197,8 @@ namespace Tests
 			{
 				string sTarget = Path.Combine(sCopy, sFile.Substring(sSite.Length + 1));
 				Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
-				File.Copy(sFile, sTarget);
+				if (!sFile.EndsWith(".db") && !sFile.EndsWith(".eml"))
+					File.Copy(sFile, sTarget);
 			}
 			var oPort = new TcpListener(IPAddress.Loopback, 0);
 			oPort.Start();

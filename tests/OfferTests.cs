@@ -10,7 +10,6 @@ using System.Threading;
 using dorrador.BusinessTasks.Base.MailTools;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Data;
-using dorrador.Sys.Tools;
 using Xunit;
 
 namespace Tests
@@ -142,17 +141,29 @@ namespace Tests
 		}
 
 		[Fact]
+		public void RegistrationFormRendersFieldsBotTrapAndSelfLockingButton()
+		{
+			int lID = Element(1, 0, "DorradorRegistrationForm", "NoBots=-1", "ClassButton=btn", "ClassButtonLock=btn-wait");
+			Element(1, lID, "FormInput", "DataField=Companyname");
+			Text(lID, "CmdSend", "Testen");
+			Assert.Matches($"<form id='frmDorradorRegistrationForm{lID}'.*<input ID=\"_T_EMail_T_{lID}\" type=\"EMail\" for=\"EMail\" name=\"EMailwf\" style=\"display: none;\"  /> <input type=\"text\" .* name=\"Companyname\"", Get("PageID=1"));
+			Assert.Contains($"oBtn.setAttribute('class', 'btn-wait');  oBtn.setAttribute('value', 'Bitte warten ... ');  oBtn.setAttribute('disabled', 'disabled');  document.getElementById('frmDorradorRegistrationForm{lID}').submit(); }} </script>" +
+				$"<input type=\"button\" id=\"btnDorradorRegistrationForm{lID}\" value=\"Testen\" class=\"btn\" onclick=\" mOnSubmitButtonClick(); \"><input type=\"hidden\" name=\"txtWebPortalCmd\" value=\"{lID}\" ></form>", Get("PageID=1"));
+		}
+
+		[Fact]
 		public void RegistrationRefusesIncompleteFormsAndBots()
 		{
 			int lID = Element(1, 0, "DorradorRegistrationForm", "RegistrationType=1", "TargetPageSuccess=2", "CheckAGB=-1", "NoBots=-1");
+			Element(1, lID, "FormLabelSimple", "DataField=ErrorText");
 			Get("PageID=1");
-			Assert.Equal("Fehler innerhalb der Zeitvalidierung. Anfrage zu schnell oder zu langsam.", ErrorText(lID, Register(1, lID, "Alpha GmbH", "max@alpha.example")));
+			Assert.Contains("Fehler innerhalb der Zeitvalidierung. Anfrage zu schnell oder zu langsam.", Register(1, lID, "Alpha GmbH", "max@alpha.example"));
 			ClientValues.gbSetClientValue(moClient, "wfTS_" + lID, DateTime.Now.AddSeconds(-10).Ticks);
-			Assert.Equal("Fehler innerhalb der Feldvalidierung. Es wurde eine verstecktes EMail Feld befüllt.", ErrorText(lID, Post("PageID=1", "EMailwf=bot@x.example", "Companyname=X", "txtWebPortalCmd=" + lID)));
-			Assert.Equal("Bitte geben Sie einen Firmennamen an", ErrorText(lID, Register(1, lID, "", "max@alpha.example")));
-			Assert.Equal("Bitte akzeptieren Sie die AGBs und Datenschutzbestimmungen", ErrorText(lID, Post("PageID=1", "Companyname=X", "Salutation=Frau", "Firstname=A", "Lastname=B", "EMail=a@b.example", "txtWebPortalCmd=" + lID)));
+			Assert.Contains("Fehler innerhalb der Feldvalidierung. Es wurde eine verstecktes EMail Feld befüllt.", Post("PageID=1", "EMailwf=bot@x.example", "Companyname=X", "txtWebPortalCmd=" + lID));
+			Assert.Contains("Bitte geben Sie einen Firmennamen an", Register(1, lID, "", "max@alpha.example"));
+			Assert.Contains("Bitte akzeptieren Sie die AGBs und Datenschutzbestimmungen", Post("PageID=1", "Companyname=X", "Salutation=Frau", "Firstname=A", "Lastname=B", "EMail=a@b.example", "txtWebPortalCmd=" + lID));
 			Exec("UPDATE tdWPElementProps SET PropValue='0' WHERE ElementID=@p0 AND PropName='RegistrationType'", lID);
-			Assert.Equal("Zur Zeit ist dieser Registrierungsdienst nicht verfügbar.", ErrorText(lID, Register(1, lID, "Alpha GmbH", "max@alpha.example")));
+			Assert.Contains("Zur Zeit ist dieser Registrierungsdienst nicht verfügbar.", Register(1, lID, "Alpha GmbH", "max@alpha.example"));
 			Assert.Equal(0L, Scalar("SELECT (SELECT COUNT(*) FROM tdTasks) + (SELECT COUNT(*) FROM tdWPLogResults)"));
 		}
 
@@ -167,13 +178,6 @@ namespace Tests
 				oForm.Add(sField.Substring(0, sField.IndexOf('=')), sField.Substring(sField.IndexOf('=') + 1));
 			using (var oWeb = new WebClient())
 				return Encoding.UTF8.GetString(oWeb.UploadValues(sHost + "portal.aspx?PageID=" + lPageID, oForm));
-		}
-
-		// Die Formularwerte samt ErrorText, die das Formular in der Sitzung ablegt (die Seite zeigt sie über Kindelemente)
-		private string ErrorText(int lElementID, string sHTML)
-		{
-			Assert.Contains("id=\"DorradorRegistrationForm" + lElementID, sHTML);
-			return ((DynamicObject)moClient.oSessionCache.gvntGetValue("WebPortal", "Form", "CurrentDynValues_" + lElementID)).get_sProp("ErrorText", "");
 		}
 
 		private static string Rows(string sSql)

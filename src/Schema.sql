@@ -703,6 +703,23 @@ CREATE TABLE IF NOT EXISTS tdWPOfferActions (
 	RequestText TEXT COLLATE NOCASE DEFAULT ''
 );
 
+-- the accounts the stand-in of the registration web service registered (AccountType 1 demo, 2 Team-ON)
+CREATE TABLE IF NOT EXISTS tdRegistrationAccounts (
+	AccountID INTEGER PRIMARY KEY,
+	AccountType INTEGER DEFAULT 0,
+	UserName TEXT COLLATE NOCASE DEFAULT '',
+	EMail TEXT COLLATE NOCASE DEFAULT '',
+	Companyname TEXT COLLATE NOCASE DEFAULT '',
+	Source TEXT COLLATE NOCASE DEFAULT '',
+	CreationDate TEXT
+);
+
+-- users of the platform (User.gsGetUserEMail)
+CREATE TABLE IF NOT EXISTS tdUsers (
+	UserName TEXT COLLATE NOCASE PRIMARY KEY,
+	EMail TEXT COLLATE NOCASE DEFAULT ''
+);
+
 INSERT OR IGNORE INTO tdWPDataSources (DataSourceName, DBTables, DefaultClause, ItemParamName) VALUES
 	('SalesOrderOffers', 'tdSalesOrders', 'tdSalesOrders.PortalOffer=-1', 'OrderID'),
 	('DorradorRegistration', '', '', '');

@@ -179,19 +179,14 @@ namespace dorrador.BusinessTasks.Base.General
 		{
 			int lID = RecordID.glGetNextRecordID(oClientInfo, "tdTasks");
 			oMember.set_Prop("TaskID", lID);
-			string sFields = "";
-			string sValues = "";
-			object[] aoValues = new object[oMember.lPropertyCount];
-			int i = 0;
 			foreach (DynamicObjectProperty oProp in oMember)
 			{
-				sFields += (i > 0 ? ", " : "") + "[" + oProp.sName + "]";
-				sValues += (i > 0 ? ", " : "") + "@p" + i.ToString();
 				// die Aufrufer geben CreationDate als SQL-Literal ('yyyy-MM-dd HH:mm:ss')
 				string sValue = oProp.vntValue as string;
-				aoValues[i++] = sValue != null && sValue.Length > 2 && sValue[0] == '\'' && sValue.EndsWith("'") && DataTypeFunctions.gbDate(sValue.Trim('\'')) ? sValue.Trim('\'') : oProp.vntValue;
+				if (sValue != null && sValue.Length > 2 && sValue[0] == '\'' && sValue.EndsWith("'") && DataTypeFunctions.gbDate(sValue.Trim('\'')))
+					oMember.set_Prop(oProp.sName, sValue.Trim('\''));
 			}
-			DbAccess.glExecute("INSERT INTO tdTasks (" + sFields + ") VALUES (" + sValues + ")", aoValues);
+			DbAccess.glInsertRow("tdTasks", oMember);
 			return lID;
 		}
 	}

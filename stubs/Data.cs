@@ -122,6 +122,21 @@ namespace dorrador.Sys.Data
 		}
 
 		/// <summary>
+		/// Inserts the properties of oRow as the columns of a new row of sTable.
+		/// </summary>
+		public static int glInsertRow(string sTable, DynamicObject oRow)
+		{
+			var asFields = new List<string>();
+			var aoValues = new List<object>();
+			foreach (DynamicObjectProperty oProp in oRow)
+			{
+				asFields.Add("[" + oProp.sName + "]");
+				aoValues.Add(oProp.vntValue);
+			}
+			return glExecute("INSERT INTO " + sTable + " (" + string.Join(", ", asFields) + ") VALUES (" + string.Join(", ", asFields.Select((o, i) => "@p" + i)) + ")", aoValues.ToArray());
+		}
+
+		/// <summary>
 		/// SQL Server's dialect as the elements write it: TOP n at the head of the field list becomes LIMIT n at the end,
 		/// ISNULL(a,b) becomes IFNULL(a,b).
 		/// </summary>

@@ -315,17 +315,7 @@ namespace dorrador.BusinessTasks.CRM.Sales
 		{
 			int lID = RecordID.glGetNextRecordID(oClientInfo, "tdSalesContacts");
 			oMember.set_Prop("ContactID", lID);
-			string sFields = "";
-			string sValues = "";
-			object[] aoValues = new object[oMember.lPropertyCount];
-			int i = 0;
-			foreach (DynamicObjectProperty oProp in oMember)
-			{
-				sFields += (i > 0 ? ", " : "") + "[" + oProp.sName + "]";
-				sValues += (i > 0 ? ", " : "") + "@p" + i.ToString();
-				aoValues[i++] = oProp.vntValue;
-			}
-			DbAccess.glExecute("INSERT INTO tdSalesContacts (" + sFields + ") VALUES (" + sValues + ")", aoValues);
+			DbAccess.glInsertRow("tdSalesContacts", oMember);
 			return lID;
 		}
 	}

@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.IO;
 using System.Text;
 using System.Web;
@@ -88,6 +91,37 @@ namespace Tests
 		{
 			var oContext = new HttpContext(new TestRequest(sVerb, sQuery, sContentType, abBody));
 			return PortalPageHandler.gsHandleRequest(oContext.Request, moClient, out msRedirect);
+		}
+
+		/// <summary>
+		/// Starts PortalHost on a copy of example/site whose database is this test's and whose RegistrationServiceUrl
+		/// names the host's own web service; sHost is the host's base URL.
+		/// </summary>
+		protected Process StartHost(out string sHost)
+		{
+			string sSite = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(sSite, "example", "PortalHost.csproj")))
+				sSite = Path.GetDirectoryName(sSite.TrimEnd(Path.DirectorySeparatorChar));
+			sSite = Path.Combine(sSite, "example", "site");
+			Assert.True(File.Exists(Path.Combine(sSite, "bin", "PortalHost.exe")), "dotnet build example/PortalHost.csproj first");
+			string sCopy = Path.Combine(msDir, "site");
+			foreach (string sFile in Directory.GetFiles(sSite, "*", SearchOption.AllDirectories))
+			{
+				string sTarget = Path.Combine(sCopy, sFile.Substring(sSite.Length + 1));
+				Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
+				if (!sFile.EndsWith(".db") && !sFile.EndsWith(".eml"))
+					File.Copy(sFile, sTarget);
+			}
+			var oPort = new TcpListener(IPAddress.Loopback, 0);
+			oPort.Start();
+			int lPort = ((IPEndPoint)oPort.LocalEndpoint).Port;
+			oPort.Stop();
+			sHost = $"http://127.0.0.1:{lPort}/";
+			File.WriteAllText(Path.Combine(sCopy, "web.config"), File.ReadAllText(Path.Combine(sSite, "web.config")).Replace("App_Data/portal.db", DbAccess.gsDatabasePath).Replace("http://127.0.0.1:8080/", sHost));
+
+			var oHost = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(sCopy, "bin", "PortalHost.exe")}\" {lPort}") { UseShellExecute = false, RedirectStandardOutput = true });
+			Assert.StartsWith("Listening", oHost.StandardOutput.ReadLine());
+			return oHost;
 		}
 
 		private class TestRequest : SimpleWorkerRequest

@@ -18,20 +18,6 @@ namespace Tests
 	{
 		private int mlForm;
 
-		public AddressTests()
-		{
-			MailTools.gsPickupDirectory = Path.Combine(msDir, "mail");
-		}
-
-		// The .eml files, oldest first, base64 parts decoded
-		private string[] Mails()
-		{
-			if (!Directory.Exists(MailTools.gsPickupDirectory))
-				return new string[0];
-			return Directory.GetFiles(MailTools.gsPickupDirectory, "*.eml").OrderBy(File.GetLastWriteTimeUtc).Select(sFile => Regex.Replace(File.ReadAllText(sFile),
-				@"(Content-Transfer-Encoding: base64\r\n(?:.+\r\n)*\r\n)([A-Za-z0-9+/=\r\n]+)", m => m.Groups[1].Value + Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[2].Value)), RegexOptions.IgnoreCase)).ToArray();
-		}
-
 		private void Form(params string[] asProps)
 		{
 			mlForm = Element(1, 0, "AddressForm", asProps);

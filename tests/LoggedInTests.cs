@@ -15,26 +15,8 @@ namespace Tests
 	{
 		public LoggedInTests()
 		{
-			MailTools.gsPickupDirectory = Path.Combine(msDir, "mail");
 			Exec("INSERT INTO tdAddresses (AddressID, AddressNumber, Name1, EMail, Country) VALUES (1, 'A1', 'Alpha GmbH', 'info@alpha.de', 'DE'), (2, 'A2', 'Beta AG', 'info@beta.ch', 'CH')");
 			Exec("INSERT INTO tdContacts (ContactID, AddressID, ContactNumber, FirstName, LastName, EMail) VALUES (5, 1, 'A1.1', 'Anna', 'Alt', 'anna@alpha.de'), (6, 2, 'A2.1', 'Bert', 'Bauer', 'bert@beta.ch')");
-		}
-
-		// The .eml files of the test's pickup folder, the base64 body decoded
-		private string[] Mails()
-		{
-			return Directory.GetFiles(MailTools.gsPickupDirectory, "*.eml").Select(File.ReadAllText)
-				.Select(s => s.Substring(0, s.IndexOf("\r\n\r\n")) + Encoding.UTF8.GetString(Convert.FromBase64String(s.Substring(s.IndexOf("\r\n\r\n"))))).ToArray();
-		}
-
-		// Posts the fields "name=value" and one file as multipart/form-data
-		private string PostFile(string sQuery, string sFileName, string sContent, params string[] asForm)
-		{
-			var sbBody = new StringBuilder();
-			foreach (string sField in asForm)
-				sbBody.Append("--XX\r\nContent-Disposition: form-data; name=\"" + sField.Substring(0, sField.IndexOf('=')) + "\"\r\n\r\n" + sField.Substring(sField.IndexOf('=') + 1) + "\r\n");
-			sbBody.Append("--XX\r\nContent-Disposition: form-data; name=\"Upload\"; filename=\"" + sFileName + "\"\r\nContent-Type: text/plain\r\n\r\n" + sContent + "\r\n--XX--\r\n");
-			return Request("POST", sQuery, "multipart/form-data; boundary=XX", Encoding.UTF8.GetBytes(sbBody.ToString()));
 		}
 
 		private void LogIn(int lAddressID, int lContactID = 0)
@@ -228,7 +210,7 @@ namespace Tests
 
 			Exec("UPDATE tdPartnerModules SET InternalState=1");
 			Exec("INSERT INTO tdWPElementProps (ElementID, PropName, PropValue) VALUES (@p0, 'Mode', '1')", lID);
-			PostFile("PageID=1", "lager.txt", "Handbuch", "ModuleName=Lager", "action=save", "ModuleID=1", "txtWebPortalCmd=" + lID);
+			PostFile("PageID=1", "Upload", "lager.txt", "Handbuch", "ModuleName=Lager", "action=save", "ModuleID=1", "txtWebPortalCmd=" + lID);
 			Assert.Equal("Lager|0", Scalar("SELECT ModuleName || '|' || InternalState FROM tdPartnerModules WHERE ModuleID=1"));
 			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM tdDocumentReferences WHERE ReferenceID=1 AND TypeID=22"));
 		}

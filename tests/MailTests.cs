@@ -15,41 +15,6 @@ namespace Tests
 	/// </summary>
 	public class MailTests : PortalTest
 	{
-		public MailTests()
-		{
-			MailTools.gsPickupDirectory = Path.Combine(msDir, "mail");
-		}
-
-		/// <summary>
-		/// The .eml files of the pickup folder, oldest first, with base64 parts and encoded words (B, Q) decoded.
-		/// </summary>
-		protected string[] Mails()
-		{
-			if (!Directory.Exists(MailTools.gsPickupDirectory))
-				return new string[0];
-			return Directory.GetFiles(MailTools.gsPickupDirectory, "*.eml").OrderBy(File.GetLastWriteTimeUtc).Select(sFile =>
-			{
-				string sMail = Regex.Replace(File.ReadAllText(sFile), @"=\?utf-8\?([BQ])\?([^?]*)\?=", m => Encoding.UTF8.GetString(m.Groups[1].Value == "B" ? Convert.FromBase64String(m.Groups[2].Value)
-					: Encoding.GetEncoding(28591).GetBytes(Regex.Replace(m.Groups[2].Value.Replace('_', ' '), "=([0-9A-F]{2})", h => ((char)Convert.ToByte(h.Groups[1].Value, 16)).ToString()))), RegexOptions.IgnoreCase);
-				return Regex.Replace(sMail, @"(Content-Transfer-Encoding: base64\r\n(?:.+\r\n)*\r\n)([A-Za-z0-9+/=\r\n]+)", m => m.Groups[1].Value + Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[2].Value)) + "\r\n", RegexOptions.IgnoreCase);
-			}).ToArray();
-		}
-
-		/// <summary>
-		/// Posts multipart/form-data: the fields "name=value" and one text file.
-		/// </summary>
-		protected string PostFile(string sQuery, string sFileField, string sFileName, string sFileText, params string[] asForm)
-		{
-			var sbBody = new StringBuilder();
-			foreach (string sField in asForm)
-			{
-				int i = sField.IndexOf('=');
-				sbBody.Append("--XyZ\r\nContent-Disposition: form-data; name=\"" + sField.Substring(0, i) + "\"\r\n\r\n" + sField.Substring(i + 1) + "\r\n");
-			}
-			sbBody.Append("--XyZ\r\nContent-Disposition: form-data; name=\"" + sFileField + "\"; filename=\"" + sFileName + "\"\r\nContent-Type: text/plain\r\n\r\n" + sFileText + "\r\n--XyZ--\r\n");
-			return Request("POST", sQuery, "multipart/form-data; boundary=XyZ", Encoding.UTF8.GetBytes(sbBody.ToString()));
-		}
-
 		private void Filled(int lElementID, int lSeconds)
 		{
 			ClientValues.gbSetClientValue(moClient, "wfTS_" + lElementID, DateTime.Now.AddSeconds(-lSeconds).Ticks);

@@ -63,7 +63,6 @@ namespace Tests
 		{
 			mlForm = Element(1, 0, "FormOrderResponse", "TaskUser=anna", "TaskForOrderUser=-1", "CreateContact=-1", "ContactType=3", "ContactTopic=4",
 				"ContactResultAccept=5", "ContactResultRequest=6", "TargetPageSuccess=2", "InfoMailTo=verkauf@firma.example", "InfoMailToOrderUser=-1", "InfoMailFrom=portal@firma.example");
-			MailTools.gsPickupDirectory = Path.Combine(msDir, "mail");
 			Respond(1, "accept", "Passt so");
 			Assert.Equal("portal.aspx?PageID=2", msRedirect);
 			Respond(3, "request", "Geht es günstiger?");

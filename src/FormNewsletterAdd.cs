@@ -223,7 +223,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 				bool SSL = moPortalInfo.bSSL;
 				if (bForceNoSSL)
 					SSL = false;
-				string confirmURL = Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, SSL, "EMail=" + sEMail + "&OriginInfo=-1", lElementID);
+				string confirmURL = Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, SSL, "EMail=" + System.Uri.EscapeDataString(sEMail) + "&OriginInfo=-1", lElementID);
 
 				string[] keywords ={ "$ShopNewsletterConfirmLink$", "$ShopNewsletterConfirmEMail$" };
 				string[] keywordreplacements ={confirmURL,sEMail};

@@ -1,5 +1,5 @@
 -- SQLite database of the web portal elements: the tables and columns the code names, plus the
--- tables of the platform stand-in (DESIGN.md). True is -1, false 0; dates are 'yyyy-MM-dd HH:mm:ss'.
+-- tables of the platform stand-in in stubs/. True is -1, false 0; dates are 'yyyy-MM-dd HH:mm:ss'.
 -- The file may run more than once.
 
 -- Portal

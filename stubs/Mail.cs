@@ -55,7 +55,8 @@ namespace dorrador.BusinessTasks.Base.MailTools
 			{
 				if (string.IsNullOrEmpty(oParams.asPlaceHolders[i]))
 					continue;
-				sSubject = sSubject.Replace(oParams.asPlaceHolders[i], oParams.asPlaceHolderContents[i] ?? "");
+				// the values come encoded for the HTML body; the subject is plain text
+				sSubject = sSubject.Replace(oParams.asPlaceHolders[i], System.Net.WebUtility.HtmlDecode(oParams.asPlaceHolderContents[i] ?? ""));
 				sBody = sBody.Replace(oParams.asPlaceHolders[i], oParams.asPlaceHolderContents[i] ?? "");
 			}
 			string sTo = oParams.sToEMail;
@@ -348,7 +349,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 		}
 
 		// Speichert die hochgeladenen Dateien des Formulars unter Uploads/<DocumentID>/ neben der Datenbank, je eine Zeile in tdDocuments
-		// (mit lReferenceID auch in tdDocumentReferences); gibt die DocumentIDs mit Komma getrennt
+		// (mit lReferenceID auch in tdDocumentReferences), mit der Dokumentgruppe aus dem Feldnamen; gibt die DocumentIDs mit Komma getrennt
 		public static string gsUploadFormularDocuments(PortalInfo oPortalInfo, int lReferenceType, int lReferenceID)
 		{
 			string sDocIDs = "";
@@ -362,7 +363,10 @@ namespace dorrador.FrontendApp.WebPortal.Base
 				string sPath = Path.Combine(sFolder, lDocID.ToString(), Path.GetFileName(oFiles[i].FileName));
 				Directory.CreateDirectory(Path.GetDirectoryName(sPath));
 				oFiles[i].SaveAs(sPath);
-				DbAccess.glExecute("INSERT INTO tdDocuments (DocumentID, DocumentPath) VALUES (@p0, @p1)", lDocID, sPath);
+				// FormDocUpload names the field wfDocumentUpload_<ElementID>_<Group>[_CartPos_<PosID>], "_" of the group as $wfUnderscore$
+				string[] asNameParts = oFiles.AllKeys[i].Split('_');
+				string sGroup = asNameParts[0] == "wfDocumentUpload" && asNameParts.Length > 2 ? asNameParts[2].Replace("$wfUnderscore$", "_") : "";
+				DbAccess.glExecute("INSERT INTO tdDocuments (DocumentID, DocumentGroup, DocumentPath) VALUES (@p0, @p1, @p2)", lDocID, sGroup, sPath);
 				if (lReferenceID != 0)
 					DbAccess.glExecute("INSERT INTO tdDocumentReferences (DocumentID, ReferenceID, TypeID) VALUES (@p0, @p1, @p2)", lDocID, lReferenceID, lReferenceType);
 				sDocIDs += (sDocIDs == "" ? "" : ",") + lDocID.ToString();

@@ -83,7 +83,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 		}
 
 		/// <summary>
-		/// Creates the element of a tdWPElements row by its ClassName, from the loaded element assemblies.
+		/// Creates the element of a tdWPElements row by its ClassName, from the loaded element assemblies or the platform's own.
 		/// </summary>
 		public WPElement goCreateElement(int lElementID, WPElement oParentElement)
 		{
@@ -103,7 +103,8 @@ namespace dorrador.FrontendApp.WebPortal.Base
 			System.Reflection.Assembly.Load("wfAspWPElementsForms");
 			foreach (System.Reflection.Assembly oAssembly in AppDomain.CurrentDomain.GetAssemblies())
 			{
-				Type oType = oAssembly.GetType(sClassName, false, true) ?? oAssembly.GetType("dorrador.FrontendApp.WebPortal.Elements.Forms." + sClassName, false, true);
+				Type oType = oAssembly.GetType(sClassName, false, true) ?? oAssembly.GetType("dorrador.FrontendApp.WebPortal.Elements.Forms." + sClassName, false, true)
+					?? oAssembly.GetType(typeof(WPElement).Namespace + "." + sClassName, false, true);
 				if (oType != null && typeof(WPElement).IsAssignableFrom(oType))
 					return oType;
 			}
@@ -127,6 +128,11 @@ namespace dorrador.FrontendApp.WebPortal.Base
 	public class PortalInfo
 	{
 		private readonly List<string> masHeaderScripts = new List<string>();
+
+		/// <summary>
+		/// The web-portal parameters this request set.
+		/// </summary>
+		internal readonly HashSet<string> oParamsSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 		public ClientInfo oClientInfo { get; set; }
 		public HttpRequest oRequest { get; set; }
@@ -261,14 +267,16 @@ namespace dorrador.FrontendApp.WebPortal.Base
 		}
 
 		/// <summary>
-		/// A web-portal parameter: set by gbSetWebPortalParam (kept in the session), else the request's query or form value.
+		/// A web-portal parameter: the request's query or form value, unless the request set it by gbSetWebPortalParam;
+		/// a set value is kept in the session and counts for later requests that give none.
 		/// </summary>
 		public static string gsGetWebPortalParam(PortalInfo oPortalInfo, string sName)
 		{
 			object vntValue = oPortalInfo.oClientInfo.oSessionCache.gvntGetValue("WebPortal", "Params", sName, null);
-			if (vntValue != null)
+			string sRequestValue = oPortalInfo.oRequest?.QueryString[sName] ?? oPortalInfo.oRequest?.Form[sName];
+			if (vntValue != null && (sRequestValue == null || oPortalInfo.oParamsSet.Contains(sName)))
 				return DataTypeFunctions.gsCStr(vntValue);
-			return oPortalInfo.oRequest?.QueryString[sName] ?? oPortalInfo.oRequest?.Form[sName] ?? "";
+			return sRequestValue ?? "";
 		}
 
 		public static int glGetWebPortalParam(PortalInfo oPortalInfo, string sName)
@@ -278,9 +286,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
 		public static bool gbSetWebPortalParam(PortalInfo oPortalInfo, string sName, object vntValue)
 		{
-			// an empty value ends the override, so the request's value counts again
-			if (DataTypeFunctions.gsCStr(vntValue) == "")
-				return oPortalInfo.oClientInfo.oSessionCache.gbClearValue("WebPortal", "Params", sName);
+			oPortalInfo.oParamsSet.Add(sName);
 			return oPortalInfo.oClientInfo.oSessionCache.gbSetValue("WebPortal", "Params", sName, vntValue);
 		}
 
@@ -313,7 +319,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 	{
 		/// <summary>
 		/// The SQL field list of a data source: its fields in tdWPDataSourceFields, limited to the selected fields
-		/// (comma separated) when given.
+		/// (comma separated) when given; a form-only field (no SQLField) is in the record, empty.
 		/// </summary>
 		public static string gsGetDataSourceSQLFields(PortalInfo oPortalInfo, string sDataSource, string sSelectedFields)
 		{
@@ -325,8 +331,8 @@ namespace dorrador.FrontendApp.WebPortal.Base
 			{
 				string sName = oRow[0].ToString();
 				string sSQL = DataTypeFunctions.gsCStr(oRow[1]);
-				if (sSQL != "" && (asSelected.Count == 0 || asSelected.Contains(sName)))
-					asFields.Add(sSQL + " AS " + sName);
+				if (asSelected.Count == 0 || asSelected.Contains(sName))
+					asFields.Add((sSQL == "" ? "''" : sSQL) + " AS " + sName);
 			}
 			return string.Join(", ", asFields);
 		}

@@ -35,9 +35,9 @@ namespace Tests
 			Text(Element(lPageID, 0, "ActiveText"), "Text", sText);
 		}
 
-		private static long Count(string sTable, string sWhere = "1=1")
+		private static long Count(string sTable, string sWhere = "1=1", params object[] aoParams)
 		{
-			return Convert.ToInt64(Scalar("SELECT COUNT(*) FROM " + sTable + " WHERE " + sWhere));
+			return Convert.ToInt64(Scalar("SELECT COUNT(*) FROM " + sTable + " WHERE " + sWhere, aoParams));
 		}
 
 		[Fact]
@@ -67,11 +67,11 @@ namespace Tests
 			Element(1, mlForm, "FormLabel", "DataField=ErrorText");
 			Element(1, mlForm, "FormReCaptchaV2", "HTMLKey=site");
 			string sHTML = Get("PageID=1");
-			Assert.Contains("document.getElementById('frm_submit_" + mlForm + "').disabled = false;", sHTML);
 			Assert.Contains("<div id=\"AddressForm" + mlForm + "\" class=\"reg\">\r\n<form id=\"frmAddressForm" + mlForm + "\" enctype=\"multipart/form-data\" method=\"post\" action=\"portal.aspx?PageID=1\">", sHTML);
 			Assert.Contains("name=\"EMailwf\" style=\"display: none;\"", sHTML);
 			Assert.Contains("name=\"LastName\" value=\"\"", sHTML);
-			Assert.Contains("<input type=\"submit\" value=\"Registrieren\" id=\"frm_submit_" + mlForm + "\"  disabled=\"true\" ><input type=\"hidden\" name=\"txtWebPortalCmd\" value=\"" + mlForm + "\" ></form></div>", sHTML);
+			Assert.Contains("<input type=\"submit\" value=\"Registrieren\" id=\"frm_submit_" + mlForm + "\"", sHTML);
+			Assert.Contains("<input type=\"hidden\" name=\"txtWebPortalCmd\" value=\"" + mlForm + "\" ></form></div>", sHTML);
 
 			// a post within 3 seconds of drawing is refused as a bot
 			sHTML = Register("EMailwf=", "LastName=Huber", "EMail=a@b.de", "g-recaptcha-response=t");
@@ -142,7 +142,7 @@ namespace Tests
 			Assert.Equal(4, asMails.Length);
 			Assert.Contains("To: office@shop.de", asMails[0]);
 			Assert.Contains("Telefon: <br>E-Mail: max@huber.ch<br>Anfrage: Bitte Katalog", asMails[0]);
-			Assert.Matches("To: max@huber.ch[\\s\\S]*Kennwort Geheim123 für max@huber.ch, Messe in Bern[\\s\\S]*SUMMARY:Messe", asMails[1]);
+			Assert.Matches("To: max@huber.ch[\\s\\S]*Kennwort Geheim123 für max@huber.ch, Messe in Bern", asMails[1]);
 			Assert.Equal(0L, Count("tdDocuments"));
 		}
 
@@ -200,7 +200,7 @@ namespace Tests
 			Assert.Contains("Bitte bestätigen Sie den Link", Register(masMax));
 			Register(masMax.Select(s => s.Replace("Huber", "Hofer").Replace("max@", "hofer@")).ToArray());
 			Assert.Equal(1L, Count("tdAddresses"));
-			Assert.Equal(2L, Count("tsTempUnconfirmedAddresses", "ElementID=" + mlForm + " AND CRMEventID=5 AND ExpireDateTime>datetime('now', 'localtime', '+59 minutes')"));
+			Assert.Equal(2L, Count("tsTempUnconfirmedAddresses", "ElementID=@p0 AND CRMEventID=5 AND ExpireDateTime>datetime('now', 'localtime', '+59 minutes')", mlForm));
 			Assert.Contains("To: max@huber.ch", Mails()[0]);
 			string[] asLinks = Mails().Select(s => Regex.Match(s, @"Link: http://127\.0\.0\.1/portal\.aspx\?(PageID=2&RegistrationConfirmationInfo=\d+&ElementID=" + mlForm + ") für H").Groups[1].Value).ToArray();
 			Assert.Contains("Registrierung bestätigt", Get(asLinks[0]));

@@ -68,6 +68,8 @@ namespace Tests
 			Assert.Contains("src=\"docs/blau.jpg\">", Get("PageID=1&ProductID=1"));
 			Assert.Contains("src=\"docs/tisch.jpg\">", Get("PageID=1&ProductID=2"));
 			Assert.Contains("src=\"docs/stuhl.jpg\" alt=\"Stuhl vorn\">", Get("PageID=1&ProductID=1"));
+			// the request's own variant counts over the one forgotten before
+			Assert.Contains("src=\"docs/blau.jpg\">", Get("PageID=1&ProductID=1&CurrentProductImgVariantID=7"));
 			Assert.Contains("src=\"images/kein.png\">", Get("PageID=1&ProductID=3"));
 		}
 

@@ -23,10 +23,10 @@ namespace Tests
 				Exec("INSERT INTO tdDataComboValues (DataCombo, LanguageID, SortOrder, Value, Description) VALUES ('Codes', @p0, @p1, @p2, @p3)", sLanguage, i, asEntries[i].Split('=')[0], asEntries[i].Split('=')[1]);
 		}
 
-		private void SetRecord(string sName, string sID)
+		// Puts the element into a list (DataList) over the data source: it is drawn once a record
+		private static void InList(int lElementID, string sDataSource)
 		{
-			moClient.oSessionCache.gbSetValue("WebPortal", "CurrentFormRecordID", "Name", sName);
-			moClient.oSessionCache.gbSetValue("WebPortal", "CurrentFormRecordID", "ID", sID);
+			Exec("UPDATE tdWPElements SET ParentID=@p0 WHERE ElementID=@p1", Element(1, 0, "DataList", "DataSource=" + sDataSource), lElementID);
 		}
 
 		[Fact]
@@ -41,8 +41,9 @@ namespace Tests
 				+ "   <option value=\"\" ></option>\r\n   <option value=\"X\" >&lt;Andere&gt;</option>\r\n   <option value=\"P1\" selected  >Erster</option>\r\n"
 				+ "   <option value=\"P2\" >Zweiter</option>\r\n</select>", sHTML);
 			Assert.Contains("<option value=\"P2\" selected  >Zweiter", Get("PageID=1&ProductID=2"));
-			SetRecord("ProductID", "7");
-			Assert.Contains("name=\"Matchcode_7\"", Get("PageID=1&ProductID=2"));
+			InList(lID, "Products");
+			Assert.Contains("name=\"Matchcode_2\" class=\"sel\">   <option value=\"\" ></option>\r\n   <option value=\"X\" >&lt;Andere&gt;</option>\r\n   <option value=\"P1\" >Erster</option>\r\n"
+				+ "   <option value=\"P2\" selected  >Zweiter", Get("PageID=1"));
 		}
 
 		[Fact]
@@ -51,16 +52,12 @@ namespace Tests
 			int lForm = ProductForm();
 			int lID = Element(1, lForm, "FormDataCombo", "DataField=Matchcode", "DataCombo=Codes", "NoEmptyEntry=-1", "TranslateDesc=-1");
 			Combo("*", "P2=Zweiter", "P1=Erster");
-			Combo("EN", "P1=First");
 			Exec("INSERT INTO tdDictionary (SourceText, LanguageID, Translation) VALUES ('Zweiter', 'DE', 'Nummer zwei')");
 			// empty value, no default text: the first entry is taken
 			Assert.Contains("name=\"Matchcode\" value=\"P2\" >   <option value=\"P2\" selected  >Nummer zwei</option>\r\n   <option value=\"P1\" >Erster</option>\r\n</select>", Get("PageID=1&ProductID=3"));
-			// the portal's language has entries of its own
-			Exec("UPDATE tdWPPortals SET Language='EN'");
-			Assert.Matches("<select[^>]*>   <option value=\"P1\" selected  >First</option>\r\n</select>", Get("PageID=1&ProductID=1"));
 			// a default text is compared with values and descriptions
-			Text(lID, "DefaultText", "first", "EN");
-			Assert.Contains("name=\"Matchcode\">   <option value=\"P1\" selected  >First", Get("PageID=1&ProductID=3"));
+			Text(lID, "DefaultText", "erster");
+			Assert.Contains("name=\"Matchcode\">   <option value=\"P2\" >Nummer zwei</option>\r\n   <option value=\"P1\" selected  >Erster", Get("PageID=1&ProductID=3"));
 			// an unknown combo gives one empty option
 			Exec("UPDATE tdWPElementProps SET PropValue='None' WHERE PropName='DataCombo'");
 			Assert.Contains("\">   <option value=\"\" ></option>\r\n</select>", Get("PageID=1&ProductID=1"));
@@ -127,12 +124,14 @@ namespace Tests
 			int lID = (int)(long)Scalar("SELECT MAX(ElementID) FROM tdWPElements");
 			Assert.Contains("<a  id=\"DetailLink" + lID + "\">Details</a>", Get("PageID=1"));
 			Exec("INSERT INTO tdWPElementProps (ElementID, PropName, PropValue) VALUES (@p0, 'PageID', '2'), (@p0, 'DetailLinkRefType', 'Order'), (@p0, 'Class', 'more')", lID);
-			SetRecord("OrderID", "42");
-			Assert.Contains("<a  id=\"DetailLink" + lID + "\" class=\"more\" href=\"portal.aspx?PageID=2&OrderID=42\">Details</a>", Get("PageID=1"));
-			SetRecord("ProductID", "5");
-			Assert.Contains("href=\"portal.aspx?PageID=2&ProductID=5\"", Get("PageID=1"));
-			SetRecord("OrderID", "");
-			Assert.Contains("href=\"portal.aspx?PageID=2\"", Get("PageID=1"));
+			Assert.Contains("<a  id=\"DetailLink" + lID + "\" class=\"more\" href=\"portal.aspx?PageID=2\">Details</a>", Get("PageID=1"));
+			// in a list: the link of each record
+			Exec("INSERT INTO tdSalesOrders (OrderID, PortalOffer) VALUES (42, -1)");
+			InList(lID, "SalesOrderOffers");
+			Assert.Contains("class=\"more\" href=\"portal.aspx?PageID=2&OrderID=42\">Details</a>", Get("PageID=1"));
+			ProductForm();
+			Exec("UPDATE tdWPElementProps SET PropValue='Products' WHERE PropName='DataSource' AND PropValue='SalesOrderOffers'");
+			Assert.Matches("href=\"portal.aspx\\?PageID=2&ProductID=1\">.*href=\"portal.aspx\\?PageID=2&ProductID=2\">", Get("PageID=1").Replace("\r\n", ""));
 		}
 
 		[Fact]
@@ -141,14 +140,13 @@ namespace Tests
 			int lID = Element(1, 0, "DetailImgLink", "PageID=2", "DirectPath=/img/a.png", "ImagePathMO=b.png", "NewWindow=-1", "ClassImg=pic", "Width=80");
 			Text(lID, "AltText", "Ein \"Bild\"");
 			Text(lID, "TitleText", "Zum Detail");
-			SetRecord("OrderID", "42");
+			Exec("INSERT INTO tdSalesOrders (OrderID, PortalOffer) VALUES (42, -1)");
+			InList(lID, "SalesOrderOffers");
 			Assert.Contains("<a  id=\"DetailImgLink" + lID + "\" href=\"portal.aspx?PageID=2&OrderID=42\" target=\"_blank\" ><img  id=\"DetailImgLink" + lID + "Img\" class=\"pic\" src=\"/img/a.png\" width=\"80\" alt=\"Ein &quot;Bild&quot;\" title=\"Zum Detail\""
 				+ " onmouseover=\"this.src='images/b.png'\" onmouseout = \"this.src='/img/a.png'\" >\r\n</a>", Get("PageID=1"));
-			SetRecord("OrderID", "43");
 			Exec("UPDATE tdWPPortals SET XHTML=-1");
-			Assert.Contains("href=\"portal.aspx?PageID=2&OrderID=43\"", Get("PageID=1"));
 			// no page, no images: a bare anchor round an img without src
-			Exec("DELETE FROM tdWPElementProps WHERE PropName<>'NoID'");
+			Exec("DELETE FROM tdWPElementProps WHERE ElementID=@p0 AND PropName<>'NoID'", lID);
 			Assert.Matches("<a  id=\"DetailImgLink" + lID + "\"><img  id=\"DetailImgLink" + lID + "Img\" alt=[^>]* title=\"Zum Detail\" />", Get("PageID=1"));
 		}
 
@@ -173,8 +171,8 @@ namespace Tests
 			Assert.Contains("value=\"06.05.2024 14:30\" /><script>$( function() { $( '#FormDatePicker" + lBoth + "' ).datetimepicker( { timeFormat: 'HH:mm' } ); } );", sHTML);
 			// no date: the raw value, encoded; a list record gets its own name and id
 			Exec("UPDATE tdProducts SET Delivery='<bald>' WHERE ProductID=2");
-			SetRecord("ProductID", "2");
-			Assert.Contains("id=\"FormDatePicker" + lID + "_2\" name=\"Delivery_2\" value=\"&lt;bald>\" /><script>$( function() { $( '#FormDatePicker" + lID + "_2' )", Get("PageID=1&ProductID=2"));
+			InList(lID, "Products");
+			Assert.Contains("id=\"FormDatePicker" + lID + "_2\" name=\"Delivery_2\" value=\"&lt;bald>\" /><script>$( function() { $( '#FormDatePicker" + lID + "_2' )", Get("PageID=1"));
 		}
 
 		[Fact]

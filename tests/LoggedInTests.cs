@@ -197,6 +197,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ContactPartnerFormSavesTheOwnContactAsDrawn()
+		{
+			int lID = Form("ContactPartnerForm", new[] { "EMail", "EMailCheck", "PortalPwdOld", "PortalPwd", "PortalPwdCheck", "ContactPhone" }, "EditType=2", "DataSource=ContactPartner");
+			LogIn(1, 5);
+			string sHTML = Get("PageID=1");
+			Assert.Contains("name=\"EMail\" value=\"anna@alpha.de\"", sHTML);
+			foreach (string sField in new[] { "EMailCheck", "PortalPwdOld", "PortalPwd", "PortalPwdCheck" })
+				Assert.Contains("name=\"" + sField + "\" value=\"\"", sHTML);
+			Post("PageID=1", "EMail=anna@alpha.de", "EMailCheck=", "PortalPwdOld=", "PortalPwd=", "PortalPwdCheck=", "ContactPhone=0711 8", "txtWebPortalCmd=" + lID);
+			Assert.Equal("0711 8|anna@alpha.de", Scalar("SELECT PhoneNr || '|' || EMail FROM tdContacts WHERE ContactID=5"));
+		}
+
+		[Fact]
 		public void PartnerSolutionFormAddsAModuleAndUpdatesItWithAnUpload()
 		{
 			Exec("INSERT INTO tdAttributes (AttributeName) VALUES ('Version')");

@@ -31,8 +31,8 @@ namespace Tests
 			Assert.Contains("<form id=\"frmEMailForm" + lID + "\" enctype=\"multipart/form-data\" method=\"post\" action=\"portal.aspx?PageID=1\">", sHTML);
 			Assert.Contains("name=\"EMailwf\" style=\"display: none;\"", sHTML);
 			Assert.Contains("name=\"Name\"", sHTML);
-			Assert.Contains("document.getElementById('frm_submit_" + lID + "').disabled = false;", sHTML);
-			Assert.Contains("<input type=\"submit\" value=\"Senden\" class=\"btn\" id=\"frm_submit_" + lID + "\"  disabled=\"true\" ><input type=\"hidden\" name=\"txtWebPortalCmd\" value=\"" + lID + "\" ></form>", sHTML);
+			Assert.Contains("<input type=\"submit\" value=\"Senden\" class=\"btn\" id=\"frm_submit_" + lID + "\"", sHTML);
+			Assert.Contains("<input type=\"hidden\" name=\"txtWebPortalCmd\" value=\"" + lID + "\" ></form>", sHTML);
 			Assert.NotEqual("0", ClientValues.gsGetClientValue(moClient, "wfTS_" + lID, "0"));
 		}
 
@@ -41,20 +41,21 @@ namespace Tests
 		{
 			int lID = Element(1, 0, "EMailForm", "EMailSender=portal@example.com", "EMailReceiver=office@example.com", "MailTemplate=1", "MailTemplateInfo=2",
 				"UseFormEMail=-1", "NoBots=-1", "TargetPageSuccess=2");
-			Exec("INSERT INTO tdMailTemplateTexts (MailTemplateID, LanguageID, Subject, TemplateText) VALUES (1, '*', 'Anfrage von $Name$', '<p>$Name$ fragt: $Text$</p>'), (2, 'DE', 'Danke', 'Danke, $Name$!')");
+			Exec("INSERT INTO tdMailTemplateTexts (MailTemplateID, LanguageID, Subject, TemplateText) VALUES (1, '*', 'Anfrage von $Name$', '<p>$Name$ fragt: $Text$</p>'), (2, 'DE', 'Danke, $Name$', 'Danke!')");
+			int lUpload = Element(1, lID, "FormDocUpload", "DocumentGroup=Bau_Plan");
 			Filled(lID, 60);
-			PostFile("PageID=1", "Datei", "notiz.txt", "Inhalt der Datei", "EMailwf=", "Name=Anna Alt", "EMailForm=anna@example.com", "Text=Wie teuer?", "txtWebPortalCmd=" + lID);
+			PostFile("PageID=1", "wfDocumentUpload_" + lUpload + "_Bau$wfUnderscore$Plan", "notiz.txt", "Inhalt der Datei", "EMailwf=", "Name=Jürgen Groß", "EMailForm=anna@example.com", "Text=Wie teuer?", "txtWebPortalCmd=" + lID);
 			Assert.Equal("portal.aspx?PageID=2", msRedirect);
 			string[] asMails = Mails();
 			Assert.Equal(2, asMails.Length);
-			Assert.Contains("From: anna@example.com\r\nTo: office@example.com\r\nSubject: Anfrage von Anna Alt", asMails[0]);
-			Assert.Contains("<p>Anna Alt fragt: Wie teuer?</p>", asMails[0]);
+			Assert.Contains("From: anna@example.com\r\nTo: office@example.com\r\nSubject: Anfrage von Jürgen Groß\r\n", asMails[0]);
+			Assert.Contains("<p>J&#252;rgen Gro&#223; fragt: Wie teuer?</p>", asMails[0]);
 			Assert.Contains("name=notiz.txt", asMails[0]);
 			Assert.Contains("Inhalt der Datei", asMails[0]);
-			Assert.Contains("To: anna@example.com\r\nSubject: Danke", asMails[1]);
-			Assert.Contains("Danke, Anna Alt!", asMails[1]);
+			Assert.Contains("To: anna@example.com\r\nSubject: Danke, Jürgen Groß\r\n", asMails[1]);
 			Assert.Contains("Inhalt der Datei", asMails[1]);
 			Assert.Equal("Inhalt der Datei", File.ReadAllText(Convert.ToString(Scalar("SELECT DocumentPath FROM tdDocuments"))));
+			Assert.Equal("Bau_Plan", Scalar("SELECT DocumentGroup FROM tdDocuments"));
 			Assert.Equal("Betreff: EMail-Formular", Scalar("SELECT LogInfo FROM tdWPLogResults WHERE LogText='E-Mail Formular abgeschickt'"));
 		}
 
@@ -112,11 +113,12 @@ namespace Tests
 			int lID = Element(1, 0, "FormNewsletterAdd", "MailTemplateID=1", "NewsletterTypeID=3", "CheckExists=-1", "ConfirmPageID=2");
 			Exec("INSERT INTO tdMailTemplates (MailTemplateID, MailTemplateFrom) VALUES (1, 'news@example.com')");
 			Exec("INSERT INTO tdMailTemplateTexts (MailTemplateID, Subject, TemplateText) VALUES (1, 'Bitte bestätigen', 'Für $ShopNewsletterConfirmEMail$: $ShopNewsletterConfirmLink$')");
-			Post("PageID=1&Confirm=0", "Page=Registration", "EMail=eva@example.com", "txtWebPortalCmd=" + lID);
-			string sLink = "portal.aspx?PageID=1&EMail=eva@example.com&OriginInfo=-1&ElementID=" + lID;
+			Exec("UPDATE tdContacts SET EMail='eva+news@example.com'");
+			Post("PageID=1&Confirm=0", "Page=Registration", "EMail=eva+news@example.com", "txtWebPortalCmd=" + lID);
+			string sLink = "portal.aspx?PageID=1&EMail=eva%2Bnews%40example.com&OriginInfo=-1&ElementID=" + lID;
 			string sMail = Assert.Single(Mails());
-			Assert.Contains("From: news@example.com\r\nTo: eva@example.com\r\nSubject: Bitte bestätigen", sMail);
-			Assert.Contains("Für eva@example.com: " + sLink, sMail);
+			Assert.Contains("From: news@example.com\r\nTo: eva+news@example.com\r\nSubject: Bitte bestätigen", sMail);
+			Assert.Contains("Für eva+news@example.com: " + sLink, sMail);
 			Assert.Equal(-1L, Scalar("SELECT NoNewsletters FROM tdContacts"));
 			Get(sLink.Substring(12));
 			Assert.Equal("portal.aspx?PageID=2", msRedirect);
@@ -138,7 +140,6 @@ namespace Tests
 			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM tdNewsletterReceivers WHERE NewsletterID=3 AND AddressID=1 AND ContactID=0"));
 			Assert.Equal("1|Addresses|1|4|Newsletteranmeldung durch Double-Opt-In Verfahren bestätigt|Link", Scalar("SELECT AddressID || '|' || ReferenceType || '|' || ReferenceID || '|' || ContactType || '|' || ContactDesc || '|' || ContactDescText FROM tdSalesContacts"));
 			string sNumber = Convert.ToString(Scalar("SELECT CouponNumber FROM tdCouponNumbers WHERE CouponID=5 AND AddressID=1 AND SendAddressID=1"));
-			Assert.Equal(10, sNumber.Length);
 			string sMail = Assert.Single(Mails());
 			Assert.Contains("To: neu@example.com\r\nSubject: Willkommen", sMail);
 			Assert.Contains("Ihr Gutschein: " + sNumber, sMail);

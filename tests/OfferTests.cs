@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Specialized;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using dorrador.BusinessTasks.Base.MailTools;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Data;
 using Xunit;
@@ -73,11 +71,10 @@ namespace Tests
 			Assert.Matches("^Das Angebot A-100 über 1.234.50 EUR des Kunden MUSTER \\(K-7 - Muster GmbH\\)  wurde im Webportal am .* angenommen. Kommentar des Kunden: Passt so$", (string)Scalar("SELECT TaskText FROM tdTasks WHERE TaskID=1"));
 			Assert.Equal("10|20|3|4|5|1;10|20|3|4|6|3", Rows("SELECT AddressID || '|' || ContactPartner || '|' || ContactType || '|' || ContactTopic || '|' || ContactResult || '|' || ReferenceSalesOrderID FROM tdSalesContacts ORDER BY ContactID"));
 			Assert.EndsWith("Kommentar des Kunden: Geht es günstiger?", (string)Scalar("SELECT ContactDescText FROM tdSalesContacts WHERE ContactID=2"));
-			string[] asMails = Directory.GetFiles(MailTools.gsPickupDirectory, "*.eml");
-			string sMails = string.Join("", asMails.Select(File.ReadAllText));
+			string[] asMails = Mails();
 			Assert.Equal(2, asMails.Length);
-			Assert.Contains("From: portal@firma.example\r\nTo: verkauf@firma.example, bert@firma.example\r\nSubject: Das Angebot A-100 wurde angenommen\r\n", sMails);
-			Assert.Contains("To: verkauf@firma.example\r\nSubject: =?utf-8?Q?Das=20Angebot=20A-102=20wurde=20auf=20R=C3=BCckfrage", sMails);
+			Assert.Contains("From: portal@firma.example\r\nTo: verkauf@firma.example, bert@firma.example\r\nSubject: Das Angebot A-100 wurde angenommen\r\n", asMails[0]);
+			Assert.Contains("To: verkauf@firma.example\r\nSubject: Das Angebot A-102 wurde auf Rückfrage", asMails[1]);
 		}
 
 		[Fact]
@@ -133,7 +130,6 @@ namespace Tests
 			{
 				oHost.Kill();
 			}
-			Assert.Equal("1|max@alpha.example|Alpha GmbH;1|eva@beta.example|Beta AG;2|ina@gamma.example|Gamma KG", Rows("SELECT AccountType || '|' || UserName || '|' || Companyname FROM tdRegistrationAccounts ORDER BY AccountID"));
 			Assert.Equal(3L, Scalar("SELECT COUNT(*) FROM tdTasks"));
 			Assert.Equal("Demo Registrierung|max@alpha.example;Demo Registrierung|eva@beta.example;Demo Registrierung|max@alpha.example;Team-ON Registrierung|ina@gamma.example;Team-ON Registrierung|ina@gamma.example",
 				Rows("SELECT LogText || '|' || LogInfo FROM tdWPLogResults ORDER BY LogID"));

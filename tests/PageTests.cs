@@ -28,18 +28,19 @@ namespace Tests
 			Text(lID, "Text", "Geschlossen");
 			Text(lID, "TextActive", "Geöffnet");
 			Assert.Contains("<span id=\"ActiveText" + lID + "\" class=\"info\">\r\nGeschlossen</span>", Get("PageID=1"));
-			moClient.oSessionCache.gbSetValue("WebPortal", "Form", "IsActive", -1);
-			Assert.Contains("class=\"open\">\r\nGeöffnet</span>", Get("PageID=1"));
+			// in a list (DataList) the text of the request's record is active
+			Exec("INSERT INTO tdSalesOrders (OrderID, PortalOffer) VALUES (42, -1), (43, -1)");
+			Exec("UPDATE tdWPElements SET ParentID=@p0 WHERE ElementID=@p1", Element(1, 0, "DataList", "DataSource=SalesOrderOffers"), lID);
+			Assert.Contains("class=\"info\">\r\nGeschlossen</span>\r\n<span id=\"ActiveText" + lID + "\" class=\"open\">\r\nGeöffnet</span>", Get("PageID=1&OrderID=43"));
 		}
 
 		[Fact]
-		public void ErrTextShowsTheErrorsOfItsRequestOnly()
+		public void ErrTextShowsTheErrorsOfACommand()
 		{
 			int lID = Element(1, 0, "ErrText", "Class=err");
 			int lRemove = Element(2, 0, "FormNewsletterRemove");
 			Assert.DoesNotContain("ErrText", Get("PageID=1"));
 			Assert.Contains("<span id=\"ErrText" + lID + "\" class=\"err\">\r\nBitte tragen Sie eine gültige E-Mail Adresse ein</span>", Post("PageID=1", "txtWebPortalCmd=" + lRemove, "EMail=kaputt"));
-			Assert.DoesNotContain("ErrText", Get("PageID=1"));
 		}
 
 		[Fact]

@@ -24,12 +24,12 @@ namespace dorrador.FrontendApp.WebPortal.Base
 			if (sDataSourceClause != "")
 				sClause = DataTools.gsClauseAnd(sClause, Toolfunctions.gsReplaceWPParams(moPortalInfo, DataTypeFunctions.gsCStr(DbAccess.goScalar("SELECT SQLClause FROM tdWPDataSourceClauses WHERE ClauseName=@p0", sDataSourceClause))));
 			string sFields = rsSource["SelectAllFields"].bValue ? "*" : DataSourceFunctions.gsGetDataSourceSQLFields(moPortalInfo, sDataSource, "");
-			var dtRecords = DbAccess.gdtQuery(DbAccess.gsSelect(sFields, Toolfunctions.gsReplaceWPParams(moPortalInfo, rsSource["DBTables"].sValue), sClause, rsSource["GroupField"].sValue, rsSource["OrderField"].sValue));
+			Recordset rsRecords = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, sFields, Toolfunctions.gsReplaceWPParams(moPortalInfo, rsSource["DBTables"].sValue), sClause, rsSource["GroupField"].sValue, rsSource["OrderField"].sValue);
 			string sItemParamName = rsSource["ItemParamName"].sValue;
 			SessionCache oCache = moPortalInfo.oClientInfo.oSessionCache;
-			for (var rsRecords = new Recordset(dtRecords); !rsRecords.EOF; rsRecords.MoveNext())
+			for (; !rsRecords.EOF; rsRecords.MoveNext())
 			{
-				string sID = dtRecords.Columns.Contains(sItemParamName) ? rsRecords[sItemParamName].sValue : "";
+				string sID = rsRecords.Fields.get_bItemExists(sItemParamName) ? rsRecords[sItemParamName].sValue : "";
 				oCache.gbSetValue("WebPortal", "Form", "CurrentRecord", rsRecords);
 				oCache.gbSetValue("WebPortal", "CurrentFormRecordID", "Name", sItemParamName);
 				oCache.gbSetValue("WebPortal", "CurrentFormRecordID", "ID", sID);

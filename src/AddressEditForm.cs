@@ -287,7 +287,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                                         "Bitte geben Sie einen Wert für das Feld $1 an."
                                         , moPortalInfo.sLanguage);
                                     var sLabel = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "FieldDesc", "tdWPDataSourceFields",
-                                        "DataSourceName='Contacts' AND FieldName=" +
+                                        "DataSourceName='Addresses' AND FieldName=" +
                                         DataTools.gsStr2Sql(sFieldName));
                                     sLabel = Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, sLabel, moPortalInfo.sLanguage);
                                     sErrMessage = sErrMessage.Replace("$1", sLabel);
@@ -310,7 +310,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                                         moPortalInfo.oClientInfo,
                                         "Bitte geben Sie im Feld $1 mindestens $2 Zeichen an.", moPortalInfo.sLanguage);
                                     var sLabel = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "FieldDesc", "tdWPDataSourceFields",
-                                        "DataSourceName='Contacts' AND FieldName=" +
+                                        "DataSourceName='Addresses' AND FieldName=" +
                                         DataTools.gsStr2Sql(sFieldName));
                                     sLabel = Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, sLabel, moPortalInfo.sLanguage);
                                     sErrMessage = sErrMessage.Replace("$1", sLabel);
@@ -344,7 +344,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                         }
                     }
 
-                    if(!BasicFunctions.gbCheckEmailAdress(sEMail))
+                    if(!string.IsNullOrEmpty(sEMail) && !BasicFunctions.gbCheckEmailAdress(sEMail))
                     {
                         EmailValid = false;
                         moPortalInfo.oClientInfo.oErrors.bAdd(Dictionary.gsTranslateUserLanguage(
@@ -424,8 +424,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     }
 
                     // Upload documents
-                    Base.Toolfunctions.gsUploadFormularDocuments(moPortalInfo, 1,
-                                               moPortalInfo.oLogInInfo.lAddressID);
+                    if (EmailValid)
+                        Base.Toolfunctions.gsUploadFormularDocuments(moPortalInfo, 1,
+                                               lAddressID);
                 }
 
 

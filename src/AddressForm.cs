@@ -398,7 +398,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 {
                     if (DataMethods.gbDBExists(oClientInfo, "ForumNick", "tdForumMemberData", "ForumNick=" + Extensions.gs2Sql(oDyn.get_sProp("ForumNick", "")), PublicEnums.wfEnumDataSources.Core))
                     {
-                        sError = Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "CheckPwdErrText");
+                        sError = Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "CheckForumNickErrText");
                         if (Extensions.bIsNullOrEmpty(sError))
                             sError = Dictionary.gsTranslateUserLanguage(oClientInfo, "Der gewählte Mitgliedsname wurde bereits vergeben. Bitte wählen Sie einen anderen.", moPortalInfo.sLanguage);
                         oDyn.set_Prop("ErrorText", sError);
@@ -730,7 +730,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             sEMail = oDyn.get_sProp("EMail", "");
 
-            moPortalInfo.lTargetPage = 0;
+            if (!bDoubleCheckFound || bDoubleOptInRequest)
+                moPortalInfo.lTargetPage = 0;
 
             if (bDoubleCheckFound)
             {
@@ -1516,6 +1517,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     DataMethods2.glDBExecute(oClientInfo, sSQLDivisionData);
                     rsDivisonData.MoveNext();
                 }
+                rsDivisonData.Close();
 
                 return lCustomerID;
             }

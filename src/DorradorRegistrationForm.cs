@@ -281,16 +281,17 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             if (bIsNewUser)
             {
-              BGWRegistrationParameter.moService = oService;
-              BGWRegistrationParameter.msCompanyName = sCompanyname;
-              BGWRegistrationParameter.msEMail = sEMail;
-              BGWRegistrationParameter.msLastName = sLastName;
-              BGWRegistrationParameter.msFirstName = sFirstname;
-              BGWRegistrationParameter.msUserPassword = sPassword;
-              BGWRegistrationParameter.msSalutation = sSalutation;
-              BGWRegistrationParameter.msPhoneNumber = sPhoneNumber;
+              BGWRegistrationParameter oParameter = new BGWRegistrationParameter();
+              oParameter.moService = oService;
+              oParameter.msCompanyName = sCompanyname;
+              oParameter.msEMail = sEMail;
+              oParameter.msLastName = sLastName;
+              oParameter.msFirstName = sFirstname;
+              oParameter.msUserPassword = sPassword;
+              oParameter.msSalutation = sSalutation;
+              oParameter.msPhoneNumber = sPhoneNumber;
 
-              Thread oRegisterBGW = new Thread(new ThreadStart(mRegisterTeamOnBackgroundThread));
+              Thread oRegisterBGW = new Thread(() => mRegisterTeamOnBackgroundThread(oParameter));
               oRegisterBGW.IsBackground = true;
               oRegisterBGW.Start();
             }
@@ -308,26 +309,30 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
     private class BGWRegistrationParameter 
     {
-      public static RegistrationService.RegistrationService moService;
-      public static string msCompanyName;
-      public static string msUserPassword;
-      public static string msEMail;
-      public static string msFirstName;
-      public static string msLastName;
-      public static string msSalutation;
-      public static string msPhoneNumber;
+      public RegistrationService.RegistrationService moService;
+      public string msCompanyName;
+      public string msUserPassword;
+      public string msEMail;
+      public string msFirstName;
+      public string msLastName;
+      public string msSalutation;
+      public string msPhoneNumber;
     }
 
-    private void mRegisterTeamOnBackgroundThread()
+    private void mRegisterTeamOnBackgroundThread(BGWRegistrationParameter oParameter)
     {
-      string sXML = msCreateXML(BGWRegistrationParameter.msFirstName, BGWRegistrationParameter.msLastName, BGWRegistrationParameter.msEMail,
-          BGWRegistrationParameter.msUserPassword, BGWRegistrationParameter.msCompanyName, BGWRegistrationParameter.msSalutation, BGWRegistrationParameter.msPhoneNumber);
+      string sXML = msCreateXML(oParameter.msFirstName, oParameter.msLastName, oParameter.msEMail,
+          oParameter.msUserPassword, oParameter.msCompanyName, oParameter.msSalutation, oParameter.msPhoneNumber);
 
+      bool bRegistered = false;
       try
       {
-        BGWRegistrationParameter.moService.gbNewTeamONRegistrationFinal(msTOP_SECRET_KEY, sXML, "DorradorHomepage");
+        bRegistered = oParameter.moService.gbNewTeamONRegistrationFinal(msTOP_SECRET_KEY, sXML, "DorradorHomepage");
       }
       catch{}
+      // Die Anmeldung hat der Benutzer schon bestätigt bekommen: ein Fehlschlag wird protokolliert
+      if (!bRegistered)
+        Toolfunctions.gbSaveLogResult(moPortalInfo, Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Team-ON Registrierung fehlgeschlagen"), 0, 0, oParameter.msEMail);
     }
 
     public override bool bOnInsertNewElement(ClientInfo oClientInfo)

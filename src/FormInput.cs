@@ -131,8 +131,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             {
                 if (bPlaceholderCodeReplacement)
                 {
-                    string sPlaceholderCode = $" onfocus=\"if(this.value=='{sPlaceHolder}') {{ this.value=''; }} \"";
-                    sPlaceholderCode += $" onblur=\"if(this.value=='') {{ this.value='{sPlaceHolder}'; }} \"";
+                    string sPlaceholderCode = $" onfocus=\"if(this.value=='{System.Web.HttpUtility.JavaScriptStringEncode(sPlaceHolder)}') {{ this.value=''; }} \"";
+                    sPlaceholderCode += $" onblur=\"if(this.value=='') {{ this.value='{System.Web.HttpUtility.JavaScriptStringEncode(sPlaceHolder)}'; }} \"";
                     osHTML.bAppend(sPlaceholderCode);
                 }
                 else

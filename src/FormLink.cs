@@ -235,7 +235,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms {
                 if (bNewWindow == true)
                     osHTML.bAppend(" target=\"_blank\" ");
                 if (! string.IsNullOrEmpty(sTitle))
-                    osHTML.bAppend(" title=\"" + sTitle + "\" ");
+                    osHTML.bAppend(" title=\"" + System.Web.HttpUtility.HtmlAttributeEncode(sTitle) + "\" ");
                 osHTML.bAppend(">");
 
                 osHTML.bAppend(sReturn);

@@ -150,6 +150,22 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
 			return true;
 		}
+
+		private const string msTOKEN_PURPOSE = "FormNewsletterAdd";
+
+		// Der Bestätigungslink gilt nur mit dem Token, das die Anmeldung für diese E-Mail Adresse verschickt hat
+		private static bool mbCheckConfirmToken(string sEMail, string sToken)
+		{
+			try
+			{
+				return System.Text.Encoding.UTF8.GetString(System.Web.Security.MachineKey.Unprotect(HttpServerUtility.UrlTokenDecode(sToken), msTOKEN_PURPOSE)) == sEMail;
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+		}
+
 		private static string msGetCurrentUserEMail(PortalInfo oPortalInfo)
 		{
 			string sEMail = string.Empty;
@@ -223,7 +239,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 				bool SSL = moPortalInfo.bSSL;
 				if (bForceNoSSL)
 					SSL = false;
-				string confirmURL = Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, SSL, "EMail=" + System.Uri.EscapeDataString(sEMail) + "&OriginInfo=-1", lElementID);
+				string confirmURL = Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, SSL, "EMail=" + System.Uri.EscapeDataString(sEMail) + "&Token=" + HttpServerUtility.UrlTokenEncode(System.Web.Security.MachineKey.Protect(System.Text.Encoding.UTF8.GetBytes(sEMail), msTOKEN_PURPOSE)) + "&OriginInfo=-1", lElementID);
 
 				string[] keywords ={ "$ShopNewsletterConfirmLink$", "$ShopNewsletterConfirmEMail$" };
 				string[] keywordreplacements ={confirmURL,sEMail};
@@ -243,12 +259,14 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 							lContactID = 0;
 							lAddressID = frsAdrExits[0].lValue;
 						}
+						frsAdrExits.Close();
 					}
 					else
 					{
 						lContactID = frs[0].lValue;
 						lAddressID = frs[1].lValue;
 					}
+					frs.Close();
 				}
 
 
@@ -275,7 +293,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 				sEMail = Toolfunctions.gsGetWebPortalParam(moPortalInfo, "EMail");
 
 
-				if (string.IsNullOrEmpty(sEMail))
+				if (string.IsNullOrEmpty(sEMail) || !mbCheckConfirmToken(sEMail, Toolfunctions.gsGetWebPortalParam(moPortalInfo, "Token")))
 					return true;
 
 				string sWhereDB = "EMail=" + sEMail.gs2Sql() + " AND InActive=0";
@@ -343,6 +361,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 				while (!frsAddrExsists.EOF)
 				{
 					lAddressID = frsAddrExsists[0].lValue;
+					lContactID = lstConfirmedContacts.FirstOrDefault(o => o.Value == lAddressID).Key;
 
 					if (!lstConfirmedAddresses.Contains(lAddressID))
 						lstConfirmedAddresses.Add(lAddressID);
@@ -472,7 +491,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
 				//Übergabe der Formulareingaben an andere Module bzw. Skriptsprachen
 				DynamicObject oFormData = new DynamicObject();
-				int lFormDataCount = moPortalInfo.oRequest.Form.Count - 2;
+				int lFormDataCount = moPortalInfo.oRequest.Form.Count - 1;
 				for (int i = 0; i <= lFormDataCount; i++)
 					oFormData.set_Prop(moPortalInfo.oRequest.Form.Keys[i], moPortalInfo.oRequest.Form[i]);
 

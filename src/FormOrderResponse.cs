@@ -167,7 +167,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 				case "accept":
 					sWhat = "angenommen";
 					lWhat = (int)WPEnumOfferActions.Accept;
-					if (frs[1].dtValue < DateTime.Now)
+					if (new DateTime(frs[1].dtValue.Year, frs[1].dtValue.Month, frs[1].dtValue.Day, 23, 59, 59) < DateTime.Now)
 						sError = Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, "Das Angebot ist bereits abgelaufen.", moPortalInfo.sLanguage);
 					if (!frs[0].bValue)
 						sError = Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, "Das Angebot steht nicht mehr zur Verfügung.", moPortalInfo.sLanguage);

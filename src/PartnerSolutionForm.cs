@@ -186,7 +186,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                             Recordset rs = DataMethods.grsGetDBRecordset(this.moPortalInfo.oClientInfo, "*", "tdPartnerModules", "ModuleID=" + lModuleID.ToString(), "", "", wfEnumDataSources.wfDBDataSource);
 
                             //Erstellen des UPdateStatements
-                            if (!DynamicObjectTools.gbBuildUpdateExpression(this.moPortalInfo.oClientInfo, oDyn, rs, "ModuleID, InternalState", ref sUpdate))
+                            if (!DynamicObjectTools.gbBuildUpdateExpression(this.moPortalInfo.oClientInfo, oDyn, rs, "ModuleID, AddressID, InternalState", ref sUpdate))
                             {
                                 this.moPortalInfo.oClientInfo.oErrors.bAdd(Dictionary.gsTranslateUserLanguage(this.moPortalInfo.oClientInfo,
                                     "Beim Ändern der Daten ist ein unbekannter Fehler aufgetreten", this.moPortalInfo.sLanguage));
@@ -269,6 +269,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     if (!bErr)
                     {
                         lTarget = lLinkSuccess;
+                        this.moPortalInfo.oClientInfo.oSessionCache.gbClearValue("WebPortal", "Form", "CurrentDynValues_" + this.lElementID.ToString());
 
                         string sCreateTaskUser = this.oProps.get_sProp("CreateTaskUser", "");
                         int lCreateTaskTeam = this.oProps.get_lProp("CreateTaskTeam", 0);

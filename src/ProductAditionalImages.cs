@@ -79,7 +79,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 if (!String.IsNullOrEmpty(sImgPath))
                     oImages.Add(-1, Toolfunctions.gsGetImagePath(this.moPortalInfo, true, false) + "/" + sImgPath);
                 else if (bNotDrawElementIfEmpty)
+                {
+                    rs.Close();
                     return true;   // wir hören hier auf!
+                }
             }
             else
             {

@@ -88,6 +88,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 if (lImgDoc == 0)
                     lImgDoc = rs[0].lValue;
             }
+            rs.Close();
 
             if (lImgDoc == 0)
             {

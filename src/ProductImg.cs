@@ -91,6 +91,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                             lProductID = rst.get_Item("ProductID").lValue;
                         }
                     }
+                    rst.Close();
                 }
                 else if (lSourceType == 2)
                 {

@@ -109,7 +109,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             if (rst.EOF)
             {
                 if (!string.IsNullOrEmpty(sImagePath)) oImages.Add(-1, Toolfunctions.gsGetImagePath(moPortalInfo, true) + "/" + sImagePath);
-                else if (bDontDrawIfEmpty) return true;
+                else if (bDontDrawIfEmpty) { rst.Close(); return true; }
             }
             else
             {

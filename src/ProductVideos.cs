@@ -74,7 +74,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     // matches "A.B%", so all groups below it are included.
                     sGroupTree = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "DocumentGroupTree", "tdDocumentGroups", "DocumentGroupName=" + sDocumentGrp.gs2Sql(), "", PublicEnums.wfEnumDataSources.WFEN_DS_READ_ONLY);
 
-                    sWhere = sWhere.gsClauseAnd("( d.documentgroup=" + sDocumentGrp.gs2Sql() + " OR d.DocumentGroup IN (SELECT DG.DocumentGroupName FROM tdDocumentGroups DG WHERE DG.DocumentGroupTree LIKE "
+                    if (string.IsNullOrEmpty(sGroupTree)) sWhere = sWhere.gsClauseAnd("d.documentgroup=" + sDocumentGrp.gs2Sql());
+                    else sWhere = sWhere.gsClauseAnd("( d.documentgroup=" + sDocumentGrp.gs2Sql() + " OR d.DocumentGroup IN (SELECT DG.DocumentGroupName FROM tdDocumentGroups DG WHERE DG.DocumentGroupTree LIKE "
                                                 + (sGroupTree + "%").gs2Sql() + " ) )");
                 }
                 else sWhere = sWhere.gsClauseAnd("d.documentgroup=" + sDocumentGrp.gs2Sql());
@@ -84,7 +85,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                                                                  "", "SPD.PosID",
                                                                  PublicEnums.wfEnumDataSources.WFEN_DS_READ_ONLY);
 
-            if (rst.EOF) return true;
+            if (rst.EOF) { rst.Close(); return true; }
 
             Dictionary<int, string> oVideosInDB = new Dictionary<int, string>();
 
@@ -126,15 +127,17 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 }
                 rst.MoveNext();
             }
+            rst.Close();
             if (oVideosInDB.Keys.Count > 0)
             {
 
                 // Size in the form "WIDTHxHEIGHT" overrides Width and Height, e.g. "560x315"; a
-                // value without "x" throws on the height index.
+                // value without "x" sets the width only.
                 if (!string.IsNullOrEmpty(sSize))
                 {
                     sWidth = sSize.Split('x')[0];
-                    sHeight = sSize.Split('x')[1];
+                    if (sSize.Contains("x"))
+                        sHeight = sSize.Split('x')[1];
                 }
 
 

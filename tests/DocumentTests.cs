@@ -151,14 +151,16 @@ namespace Tests
 			Exec("INSERT INTO tdDocumentReferences VALUES (20, 1, 2, 0), (21, 1, 2, 0), (22, 1, 2, 0)");
 			int lID = Element(1, 0, "ProductVideos", "Size=560x315", "ExtendedPrivacy=-1", "DocumentGroup=Videos", "DocumentSubGroups=-1");
 			Element(2, 0, "ProductVideos", "CheckLanguage=-1", "PromotedVideos=-1", "Width=400");
-			Element(3, 0, "ProductVideos", "DocumentGroup=Videos");
+			Element(3, 0, "ProductVideos", "DocumentGroup=Videos", "Size=480");
 			string sHTML = Get("PageID=1&ProductID=1");
 			Assert.Contains("<div id=\"ProductVideos" + lID + "\"><iframe id=\"video" + lID + "_20\"  height=\"315\"  width=\"560\"  frameborder=\"0\"  allowfullscreen  src=\"//www.youtube-nocookie.com/embed/abc123?rel=0\"> </iframe><iframe id=\"video" + lID + "_21\" ", sHTML);
 			Assert.Contains("src=\"//www.youtube-nocookie.com/embed/xyz789?rel=0\"> </iframe></div>", sHTML);
 			Assert.DoesNotContain("_22", sHTML);
 			sHTML = Get("PageID=2&ProductID=1");
 			Assert.Contains("width=\"400\"  frameborder=\"0\"  allowfullscreen  src=\"//www.youtube.com/embed/abc123\"> </iframe></div>", sHTML);
-			Assert.DoesNotContain("xyz789", Get("PageID=3&ProductID=1"));
+			sHTML = Get("PageID=3&ProductID=1");
+			Assert.Contains("width=\"480\"", sHTML);
+			Assert.DoesNotContain("xyz789", sHTML);
 			Assert.DoesNotContain("<div", Get("PageID=1&ProductID=2"));
 		}
 

@@ -85,14 +85,14 @@ namespace Tests
 			Exec("INSERT INTO tdProductCatalogWPPages (PortalID, CatalogID, PageID) VALUES (1, 7, 3)");
 			Exec("INSERT INTO tdCRMEvents (CRMEventID, CRMEventName, MetaDescription) VALUES (11, 'Messe', 'Messe 2024')");
 			Exec("INSERT INTO tdWPTextContents (TextID, LanguageID, MetaDescription) VALUES (21, 'DE', 'Impressum')");
-			Exec("INSERT INTO tdWPPageTexts (PageID, TextName, LanguageID, TextContentLong) VALUES (2, 'Body', 'DE', 'Seiteninhalt')");
+			Exec("INSERT INTO tdWPPageTexts (PageID, TextName, LanguageID, TextContentLong) VALUES (2, 'Body', 'DE', 'Seiten<b>\"inhalt\"</b>')");
 			Exec("UPDATE tdWPPages SET LogValueID=6 WHERE PageID=3");
 			int lCatalog = Element(1, Element(1, 0, "DataForm", "DataSource=Catalogs", "NoDiv=-1"), "FormLink", "DataField=CatalogID", "DataSource=Catalogs", "PageID=2", "ShowTitle=2");
 			int lEvent = Element(1, Element(1, 0, "DataForm", "DataSource=Events", "NoDiv=-1"), "FormLink", "DataField=CRMEventID", "TextField=CRMEventName", "DataSource=Events", "PageID=3", "ShowTitle=3");
 			int lText = Element(1, Element(1, 0, "DataForm", "DataSource=WPTexts", "NoDiv=-1"), "FormLink", "DataField=TextID", "TextField=MetaDescription", "DataSource=WPTexts", "PageID=2");
 			Text(lCatalog, "Text", "Katalog");
 			string sHTML = Get("PageID=1&CurrentCatalogID=7&CRMEventID=11&TextID=21");
-			Assert.Contains("href=\"portal.aspx?PageID=3&CurrentCatalogID=7\" title=\"Seiteninhalt\" >Katalog</a>", sHTML);
+			Assert.Contains("href=\"portal.aspx?PageID=3&CurrentCatalogID=7\" title=\"Seiten&lt;b>&quot;inhalt&quot;&lt;/b>\" >Katalog</a>", sHTML);
 			Assert.Contains("href=\"portal.aspx?PageID=3&CRMEventID=11\" title=\"Messe 2024\" >Messe</a>", sHTML);
 			Assert.Contains("href=\"portal.aspx?PageID=2&TextID=21\">Impressum</a>", sHTML);
 			// a catalog without its own page links to the element's page; no record, no link

@@ -57,6 +57,8 @@ namespace Tests
 
 			Exec("UPDATE tdWPElementProps SET PropValue='2' WHERE ElementID=@p0", lID);
 			Assert.Contains("value=\"Beta AG\"", Get("PageID=1&ContactID=6"));
+			PostFile("PageID=1&ContactID=6", "Upload", "plan.txt", "Plan", "Name1=Beta AG", "action=save", "txtWebPortalCmd=" + lID);
+			Assert.Equal(2L, Scalar("SELECT ReferenceID FROM tdDocumentReferences WHERE TypeID=1"));
 		}
 
 		[Fact]
@@ -95,12 +97,15 @@ namespace Tests
 			Assert.DoesNotContain("Bitte", Post("PageID=1", asForm));
 			LogIn(1);
 			string sHTML = Post("PageID=1", asForm);
-			Assert.Contains("Bitte geben Sie einen Wert für das Feld Firma an.", sHTML);
+			Assert.Contains("Bitte geben Sie einen Wert für das Feld Name 1 an.", sHTML);
 			Assert.Contains("name=\"Name1\" value=\"\"", sHTML);
 			Assert.Equal("Alpha GmbH", Scalar("SELECT Name1 FROM tdAddresses WHERE AddressID=1"));
 			Post("PageID=1", "action=cancel", "txtWebPortalCmd=" + lID);
 			Assert.Equal("portal.aspx?PageID=3", msRedirect);
 			Assert.Contains("value=\"Alpha GmbH\"", Get("PageID=1"));
+			// a form without an e-mail field saves
+			Post("PageID=1", "Name1=Alpha AG", "action=save", "txtWebPortalCmd=" + lID);
+			Assert.Equal("Alpha AG|info@alpha.de", Scalar("SELECT Name1 || '|' || EMail FROM tdAddresses WHERE AddressID=1"));
 		}
 
 		[Fact]
@@ -155,8 +160,9 @@ namespace Tests
 		{
 			int lID = Form("AddressEditForm", new[] { "EMail" });
 			LogIn(1);
-			Post("PageID=1", "Name1=Alpha KG", "EMail=neu@alpha.de", "EMailCheck=alt@alpha.de", "action=save", "txtWebPortalCmd=" + lID);
+			PostFile("PageID=1", "Upload", "plan.txt", "Plan", "Name1=Alpha KG", "EMail=neu@alpha.de", "EMailCheck=alt@alpha.de", "action=save", "txtWebPortalCmd=" + lID);
 			Assert.Contains("Die angegebenen E-Mail Adressen stimmen nicht überein.", Get("PageID=1"));
+			Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM tdDocumentReferences"));
 			Assert.Equal("Alpha GmbH|info@alpha.de", Scalar("SELECT Name1 || '|' || EMail FROM tdAddresses WHERE AddressID=1"));
 		}
 
@@ -217,14 +223,15 @@ namespace Tests
 			LogIn(1, 5);
 			Post("PageID=1", "ModuleName=Lager", "Attr_Version=2.1", "action=save", "txtWebPortalCmd=" + lID);
 			Assert.Equal("portal.aspx?PageID=2", msRedirect);
+			Assert.Contains("name=\"ModuleName\" value=\"\"", Get("PageID=1"));
 			Assert.Equal("1|Lager|0", Scalar("SELECT AddressID || '|' || ModuleName || '|' || InternalState FROM tdPartnerModules WHERE ModuleID=1"));
 			Assert.Equal("2.1", Scalar("SELECT Version FROM tdAttributeValues WHERE EntityID=30000 AND RecordID=1"));
 			Assert.Equal("4|2|Partnerlösung via Webportal eingereicht: Lager|PartnerModules;1", Scalar("SELECT TaskTeam || '|' || TaskType || '|' || TaskDesc || '|' || TaskCommand FROM tdTasks"));
 
 			Exec("UPDATE tdPartnerModules SET InternalState=1");
 			Exec("INSERT INTO tdWPElementProps (ElementID, PropName, PropValue) VALUES (@p0, 'Mode', '1')", lID);
-			PostFile("PageID=1", "Upload", "lager.txt", "Handbuch", "ModuleName=Lager", "action=save", "ModuleID=1", "txtWebPortalCmd=" + lID);
-			Assert.Equal("Lager|0", Scalar("SELECT ModuleName || '|' || InternalState FROM tdPartnerModules WHERE ModuleID=1"));
+			PostFile("PageID=1", "Upload", "lager.txt", "Handbuch", "ModuleName=Lager", "AddressID=2", "action=save", "ModuleID=1", "txtWebPortalCmd=" + lID);
+			Assert.Equal("1|Lager|0", Scalar("SELECT AddressID || '|' || ModuleName || '|' || InternalState FROM tdPartnerModules WHERE ModuleID=1"));
 			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM tdDocumentReferences WHERE ReferenceID=1 AND TypeID=22"));
 		}
 	}

@@ -85,6 +85,12 @@ namespace Tests
 			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM tdMails WHERE Sent=-1 AND MailTo='office@example.com'"));
 		}
 
+		// The token of the confirm link that a registration mails for sEMail
+		private static string Token(string sEMail)
+		{
+			return System.Web.HttpServerUtility.UrlTokenEncode(System.Web.Security.MachineKey.Protect(Encoding.UTF8.GetBytes(sEMail), "FormNewsletterAdd"));
+		}
+
 		private static void Subscriber()
 		{
 			Exec("INSERT INTO tdAddresses (AddressID, EMail, NoNewsletters) VALUES (7, 'firma@example.com', -1)");
@@ -115,10 +121,12 @@ namespace Tests
 			Exec("INSERT INTO tdMailTemplateTexts (MailTemplateID, Subject, TemplateText) VALUES (1, 'Bitte bestätigen', 'Für $ShopNewsletterConfirmEMail$: $ShopNewsletterConfirmLink$')");
 			Exec("UPDATE tdContacts SET EMail='eva+news@example.com'");
 			Post("PageID=1&Confirm=0", "Page=Registration", "EMail=eva+news@example.com", "txtWebPortalCmd=" + lID);
-			string sLink = "portal.aspx?PageID=1&EMail=eva%2Bnews%40example.com&OriginInfo=-1&ElementID=" + lID;
 			string sMail = Assert.Single(Mails());
+			string sLink = Regex.Match(sMail, @"portal\.aspx\?PageID=1&EMail=eva%2Bnews%40example\.com&Token=[\w-]+&OriginInfo=-1&ElementID=" + lID).Value;
 			Assert.Contains("From: news@example.com\r\nTo: eva+news@example.com\r\nSubject: Bitte bestätigen", sMail);
 			Assert.Contains("Für eva+news@example.com: " + sLink, sMail);
+			// without the mailed token the link confirms nothing
+			Get("PageID=1&EMail=eva%2Bnews%40example.com&OriginInfo=-1&ElementID=" + lID);
 			Assert.Equal(-1L, Scalar("SELECT NoNewsletters FROM tdContacts"));
 			Get(sLink.Substring(12));
 			Assert.Equal("portal.aspx?PageID=2", msRedirect);
@@ -135,7 +143,7 @@ namespace Tests
 			Exec("INSERT INTO tdCoupons (CouponID) VALUES (5)");
 			Exec("INSERT INTO tdMailTemplates (MailTemplateID, MailTemplateFrom) VALUES (2, 'news@example.com')");
 			Exec("INSERT INTO tdMailTemplateTexts (MailTemplateID, Subject, TemplateText) VALUES (1, 'Bestätigen', 'Link'), (2, 'Willkommen', 'Ihr Gutschein: $Gutscheinnummer$')");
-			Get("PageID=1&EMail=neu@example.com&OriginInfo=-1&ElementID=" + lID);
+			Get("PageID=1&EMail=neu@example.com&Token=" + Token("neu@example.com") + "&OriginInfo=-1&ElementID=" + lID);
 			Assert.Equal("1|W-1|neu@example.com|NL|0|1|7400|1", Scalar("SELECT AddressID || '|' || AddressNumber || '|' || EMail || '|' || AddressGroup || '|' || NoNewsletters || '|' || NewsletterRegistrationState || '|' || NewsletterReferenceType || '|' || NewsletterReferenceID FROM tdAddresses"));
 			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM tdNewsletterReceivers WHERE NewsletterID=3 AND AddressID=1 AND ContactID=0"));
 			Assert.Equal("1|Addresses|1|4|Newsletteranmeldung durch Double-Opt-In Verfahren bestätigt|Link", Scalar("SELECT AddressID || '|' || ReferenceType || '|' || ReferenceID || '|' || ContactType || '|' || ContactDesc || '|' || ContactDescText FROM tdSalesContacts"));
@@ -159,7 +167,7 @@ namespace Tests
 			Filled(lID, 2);
 			Post("PageID=1&Confirm=0", "EMailwf=", "Page=Registration", "EMail=udo@example.com", "txtWebPortalCmd=" + lID);
 			Assert.Contains("Zeitvalidierung", moClient.oErrors.sErrText());
-			Get("PageID=1&EMail=udo@example.com&OriginInfo=-1&ElementID=" + lID);
+			Get("PageID=1&EMail=udo@example.com&Token=" + Token("udo@example.com") + "&OriginInfo=-1&ElementID=" + lID);
 			Assert.Equal("Es konnte keine neue Gutscheinnummer ermittelt werden", moClient.oErrors.sErrText());
 			Assert.Empty(Mails());
 		}

@@ -61,6 +61,8 @@ namespace Tests
 		{
 			mlForm = Element(1, 0, "FormOrderResponse", "TaskUser=anna", "TaskForOrderUser=-1", "CreateContact=-1", "ContactType=3", "ContactTopic=4",
 				"ContactResultAccept=5", "ContactResultRequest=6", "TargetPageSuccess=2", "InfoMailTo=verkauf@firma.example", "InfoMailToOrderUser=-1", "InfoMailFrom=portal@firma.example");
+			// the offer's last day is valid to its end
+			Exec("UPDATE tdSalesOrders SET ValidTo=@p0 WHERE OrderID=1", DateTime.Today.ToString("yyyy-MM-dd"));
 			Respond(1, "accept", "Passt so");
 			Assert.Equal("portal.aspx?PageID=2", msRedirect);
 			Respond(3, "request", "Geht es günstiger?");

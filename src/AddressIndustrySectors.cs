@@ -30,21 +30,20 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             // Übergebene Werte abfüllen
             ///=============================
-            Sys.Tools.DynamicObject dy = oProps;
-            sSectorGroup = dy.get_sProp("SectorGroup", "");
-            lMaxListItemCount = dy.get_lProp("MaxListItemCount", 0);
-            bTranslateDesc = dy.get_bProp("TranslateDesc", false);
-            sWPFormatCheckBox = dy.get_sProp("WPFormatCheckboxExt", "");
+            sSectorGroup = oProps.get_sProp("SectorGroup", "");
+            lMaxListItemCount = oProps.get_lProp("MaxListItemCount", 0);
+            bTranslateDesc = oProps.get_bProp("TranslateDesc", false);
+            sWPFormatCheckBox = oProps.get_sProp("WPFormatCheckboxExt", "");
             // The Ext property takes precedence, and the Class property is only the fallback when
             // the Ext property is empty. The same rule applies to the list, list item and label
             // formats.
-            if (string.IsNullOrEmpty(sWPFormatCheckBox)) { sWPFormatCheckBox = dy.get_sProp("ClassCheckbox", ""); }
-            sWPFormatList = dy.get_sProp("WPFormatListExt", "");
-            if (string.IsNullOrEmpty(sWPFormatList)) { sWPFormatList = dy.get_sProp("ClassList", ""); }
-            sWPFormatListItem = dy.get_sProp("WPFormatListItemExt", "");
-            if (string.IsNullOrEmpty(sWPFormatListItem)) { sWPFormatListItem = dy.get_sProp("ClassListItem", ""); }
-            sWPFormatLabel = dy.get_sProp("WPFormatLabelExt", "");
-            if (string.IsNullOrEmpty(sWPFormatLabel)) { sWPFormatLabel = dy.get_sProp("ClassLabel", ""); }
+            if (string.IsNullOrEmpty(sWPFormatCheckBox)) { sWPFormatCheckBox = oProps.get_sProp("ClassCheckbox", ""); }
+            sWPFormatList = oProps.get_sProp("WPFormatListExt", "");
+            if (string.IsNullOrEmpty(sWPFormatList)) { sWPFormatList = oProps.get_sProp("ClassList", ""); }
+            sWPFormatListItem = oProps.get_sProp("WPFormatListItemExt", "");
+            if (string.IsNullOrEmpty(sWPFormatListItem)) { sWPFormatListItem = oProps.get_sProp("ClassListItem", ""); }
+            sWPFormatLabel = oProps.get_sProp("WPFormatLabelExt", "");
+            if (string.IsNullOrEmpty(sWPFormatLabel)) { sWPFormatLabel = oProps.get_sProp("ClassLabel", ""); }
 
             // Daten einlesen
             //===================

@@ -41,33 +41,32 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             string sMOImgUrl;
             bool bNoID;
 
-            var creferenz1 = base.oProps;
             // The WPFormatExt property wins, and Class is read only when WPFormatExt is empty. The
             // image class is resolved the same way below.
-            sWPFormatExt = creferenz1.get_sProp("WPFormatExt", "");
+            sWPFormatExt = oProps.get_sProp("WPFormatExt", "");
             if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sWPFormatExt))
             {
-                sWPFormatExt = creferenz1.get_sProp("Class", "");
+                sWPFormatExt = oProps.get_sProp("Class", "");
             }
 
-            lPageID = creferenz1.get_lProp("PageID", 0);
-            bNewWindow = creferenz1.get_bProp("NewWindow", false);
+            lPageID = oProps.get_lProp("PageID", 0);
+            bNewWindow = oProps.get_bProp("NewWindow", false);
 
-            sWPFormatImgExt = creferenz1.get_sProp("WPFormatImgExt", "");
+            sWPFormatImgExt = oProps.get_sProp("WPFormatImgExt", "");
             if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sWPFormatImgExt))
             {
-                sWPFormatImgExt = creferenz1.get_sProp("ClassImg", "");
+                sWPFormatImgExt = oProps.get_sProp("ClassImg", "");
             }
 
-            sDirectPath = creferenz1.get_sProp("DirectPath", "");
-            sImagePath = creferenz1.get_sProp("ImagePath", "");
-            sWidth = creferenz1.get_sProp("Width", "");
-            sHeight = creferenz1.get_sProp("Height", "");
-            sDetailLinkRefType = creferenz1.get_sProp("DetailLinkRefType", "");
+            sDirectPath = oProps.get_sProp("DirectPath", "");
+            sImagePath = oProps.get_sProp("ImagePath", "");
+            sWidth = oProps.get_sProp("Width", "");
+            sHeight = oProps.get_sProp("Height", "");
+            sDetailLinkRefType = oProps.get_sProp("DetailLinkRefType", "");
 
-            sDirectPathMO = creferenz1.get_sProp("DirectPathMO", "");
-            sImagePathMO = creferenz1.get_sProp("ImagePathMO", "");
-            bNoID = creferenz1.get_bProp("NoID", false);
+            sDirectPathMO = oProps.get_sProp("DirectPathMO", "");
+            sImagePathMO = oProps.get_sProp("ImagePathMO", "");
+            bNoID = oProps.get_bProp("NoID", false);
 
             // DirectPath is used as given and takes precedence over ImagePath. ImagePath is taken
             // relative to the portal image folder. With neither set, the img gets no src
@@ -119,17 +118,17 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 // Name, so the values are read back from the object afterwards.
                 if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sDetailLinkRefType))
                 {
-                    var obj = new dorrador.Sys.Tools.DynamicObject();
-                    obj.set_Prop("ID", currentFormRecordId);
-                    obj.set_Prop("Name", currentFormRecordIdName);
-                    obj.set_Prop("DetailLinkRefType", sDetailLinkRefType);
+                    var oEventParams = new dorrador.Sys.Tools.DynamicObject();
+                    oEventParams.set_Prop("ID", currentFormRecordId);
+                    oEventParams.set_Prop("Name", currentFormRecordIdName);
+                    oEventParams.set_Prop("DetailLinkRefType", sDetailLinkRefType);
 
-                    obj.set_Prop("ElementID", base.lElementID);
+                    oEventParams.set_Prop("ElementID", base.lElementID);
 
-                    dorrador.Sys.Main.SysEvents.gbRaiseBeforeEventObject(moPortalInfo.oClientInfo, "WebPortal", "DetailLinkParams", "", obj);
+                    dorrador.Sys.Main.SysEvents.gbRaiseBeforeEventObject(moPortalInfo.oClientInfo, "WebPortal", "DetailLinkParams", "", oEventParams);
 
-                    currentFormRecordId = obj.get_sProp("ID", "");
-                    currentFormRecordIdName = obj.get_sProp("Name", "");
+                    currentFormRecordId = oEventParams.get_sProp("ID", "");
+                    currentFormRecordIdName = oEventParams.get_sProp("Name", "");
                 }
 
                 // A ProductID record is passed to the link builder as a numeric product argument

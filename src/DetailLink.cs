@@ -27,18 +27,17 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             string sDetailLinkRefType;
             bool bNoID;
 
-            var creferenz1 = base.oProps;
-            sWPFormatExt = creferenz1.get_sProp("WPFormatExt", "");
+            sWPFormatExt = oProps.get_sProp("WPFormatExt", "");
             if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sWPFormatExt))
             {
-                sWPFormatExt = creferenz1.get_sProp("Class", "");
+                sWPFormatExt = oProps.get_sProp("Class", "");
             }
 
-            lPageID = creferenz1.get_lProp("PageID", 0);
-            bNewWindow = creferenz1.get_bProp("NewWindow", false);
+            lPageID = oProps.get_lProp("PageID", 0);
+            bNewWindow = oProps.get_bProp("NewWindow", false);
 
-            sDetailLinkRefType = creferenz1.get_sProp("DetailLinkRefType", "");
-            bNoID = creferenz1.get_bProp("NoID", false);
+            sDetailLinkRefType = oProps.get_sProp("DetailLinkRefType", "");
+            bNoID = oProps.get_bProp("NoID", false);
 
             // Hier noch das Ziel holen.
             if (lPageID != 0)
@@ -52,17 +51,17 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 // from the event object after the event is raised.
                 if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sDetailLinkRefType))
                 {
-                    var obj = new dorrador.Sys.Tools.DynamicObject();
-                    obj.set_Prop("ID", currentFormRecordId);
-                    obj.set_Prop("Name", currentFormRecordIdName);
-                    obj.set_Prop("DetailLinkRefType", sDetailLinkRefType);
+                    var oEventParams = new dorrador.Sys.Tools.DynamicObject();
+                    oEventParams.set_Prop("ID", currentFormRecordId);
+                    oEventParams.set_Prop("Name", currentFormRecordIdName);
+                    oEventParams.set_Prop("DetailLinkRefType", sDetailLinkRefType);
 
-                    obj.set_Prop("ElementID", base.lElementID);
+                    oEventParams.set_Prop("ElementID", base.lElementID);
 
-                    dorrador.Sys.Main.SysEvents.gbRaiseBeforeEventObject(moPortalInfo.oClientInfo, "WebPortal", "DetailLinkParams", "", obj);
+                    dorrador.Sys.Main.SysEvents.gbRaiseBeforeEventObject(moPortalInfo.oClientInfo, "WebPortal", "DetailLinkParams", "", oEventParams);
 
-                    currentFormRecordId = obj.get_sProp("ID", "");
-                    currentFormRecordIdName = obj.get_sProp("Name", "");
+                    currentFormRecordId = oEventParams.get_sProp("ID", "");
+                    currentFormRecordIdName = oEventParams.get_sProp("Name", "");
                 }
 
                 // A ProductID record goes to the link builder as a product argument instead of a

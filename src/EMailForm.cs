@@ -30,19 +30,18 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             bool bNoBots;
             string captchaSiteKey;
 
-            var creferenz1 = base.oProps;
-            bNoBots = creferenz1.get_bProp("NoBots", false);
+            bNoBots = oProps.get_bProp("NoBots", false);
 
-            sWPFormatExt = creferenz1.get_sProp("WPFormatExt", "");
+            sWPFormatExt = oProps.get_sProp("WPFormatExt", "");
             if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sWPFormatExt))
             {
-                sWPFormatExt = creferenz1.get_sProp("Class", "");
+                sWPFormatExt = oProps.get_sProp("Class", "");
             }
 
-            sWPFormatButtonExt = creferenz1.get_sProp("WPFormatButtonExt", "");
+            sWPFormatButtonExt = oProps.get_sProp("WPFormatButtonExt", "");
             if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sWPFormatButtonExt))
             {
-                sWPFormatButtonExt = creferenz1.get_sProp("ClassButton", "");
+                sWPFormatButtonExt = oProps.get_sProp("ClassButton", "");
             }
 
             osHTML.bAppend("<div");

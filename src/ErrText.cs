@@ -28,11 +28,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 return false;
             }
 
-            var creferenz1 = base.oProps;
-            sWPFormatExt = creferenz1.get_sProp("WPFormatExt", "");
+            sWPFormatExt = oProps.get_sProp("WPFormatExt", "");
             if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sWPFormatExt))
             {
-                sWPFormatExt = creferenz1.get_sProp("Class", "");
+                sWPFormatExt = oProps.get_sProp("Class", "");
             }
 
             osHTML.bAppend(string.Concat("<", moPortalInfo.sLabelTag));
@@ -45,7 +44,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             osHTML.bAppend(string.Concat(">", dorrador.Sys.Tools.StringFunctions.vbCrLf()));
             // The error text is written to the output unchanged, inside the portal's label tag.
-            osHTML.bAppend((moPortalInfo.oClientInfo.oErrors.sErrText()));
+            osHTML.bAppend(moPortalInfo.oClientInfo.oErrors.sErrText());
             osHTML.bAppend(string.Concat("</", moPortalInfo.sLabelTag, ">", dorrador.Sys.Tools.StringFunctions.vbCrLf()));
             return true;
         }

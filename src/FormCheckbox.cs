@@ -31,41 +31,40 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             string radioValue;
             bool afterText;
 
-            var creferenz1 = base.oProps;
 
-            sWPFormatExt = creferenz1.get_sProp("WPFormatExt", "");
+            sWPFormatExt = oProps.get_sProp("WPFormatExt", "");
 			if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sWPFormatExt))
 			{
-				sWPFormatExt = creferenz1.get_sProp("Class", "");
+				sWPFormatExt = oProps.get_sProp("Class", "");
             }
 
-            sWPFormatLabelExt = creferenz1.get_sProp("WPFormatLabelExt", "");
+            sWPFormatLabelExt = oProps.get_sProp("WPFormatLabelExt", "");
             if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sWPFormatLabelExt))
             {
-                sWPFormatLabelExt = creferenz1.get_sProp("ClassLabel", "");
+                sWPFormatLabelExt = oProps.get_sProp("ClassLabel", "");
             }
 
-            sWPFormatAfterExt = creferenz1.get_sProp("WPFormatAfterExt", "");
+            sWPFormatAfterExt = oProps.get_sProp("WPFormatAfterExt", "");
             if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sWPFormatAfterExt))
             {
-                sWPFormatAfterExt = creferenz1.get_sProp("ClassAfter", "");
+                sWPFormatAfterExt = oProps.get_sProp("ClassAfter", "");
             }
 
             // The expression field DataFieldExp is preferred over DataField.
-            isDisabled = creferenz1.get_bProp("Disabled");
-            dataField = creferenz1.get_sProp("DataFieldExp", "");
+            isDisabled = oProps.get_bProp("Disabled");
+            dataField = oProps.get_sProp("DataFieldExp", "");
             if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(dataField))
             {
-                dataField = creferenz1.get_sProp("DataField", "");
+                dataField = oProps.get_sProp("DataField", "");
                 
             }
 
-            addBR = creferenz1.get_bProp("AddBR", false);
-            labelAsLabel = creferenz1.get_bProp("LabelAsLabel", false);
-            afterText = creferenz1.get_bProp("AfterTextAsLabel", false);
+            addBR = oProps.get_bProp("AddBR", false);
+            labelAsLabel = oProps.get_bProp("LabelAsLabel", false);
+            afterText = oProps.get_bProp("AfterTextAsLabel", false);
             
-            isRadio = creferenz1.get_bProp("IsRadio", false);
-            radioValue = creferenz1.get_sProp("RadioValue", "");
+            isRadio = oProps.get_bProp("IsRadio", false);
+            radioValue = oProps.get_sProp("RadioValue", "");
 
             string sValue = Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "LabelText", false);
             if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sValue))

@@ -39,35 +39,34 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms {
                 return false;
 
             // Read props
-            DynamicObject prop = oProps;
-            sClass = prop.get_sProp("WPFormatExt", "");
+            sClass = oProps.get_sProp("WPFormatExt", "");
             if (bIsNullOrEmpty(sClass))
-                sClass = prop.get_sProp("Class", "");
+                sClass = oProps.get_sProp("Class", "");
 
-            sClassLabel = prop.get_sProp("WPFormatLabelExt", "");
+            sClassLabel = oProps.get_sProp("WPFormatLabelExt", "");
             if (bIsNullOrEmpty(sClassLabel))
-                sClassLabel = prop.get_sProp("ClassLabel", "");
+                sClassLabel = oProps.get_sProp("ClassLabel", "");
 
-            sClassAfter = prop.get_sProp("WPFormatAfterExt", "");
+            sClassAfter = oProps.get_sProp("WPFormatAfterExt", "");
             if (bIsNullOrEmpty(sClassAfter))
-                sClassAfter = prop.get_sProp("ClassAfter", "");
+                sClassAfter = oProps.get_sProp("ClassAfter", "");
 
-            sDataFieldExp = prop.get_sProp("DataFieldExp", "");
+            sDataFieldExp = oProps.get_sProp("DataFieldExp", "");
             if (bIsNullOrEmpty(sDataFieldExp))
-                sDataFieldExp = prop.get_sProp("DataField", "");
-            bAddBR = prop.get_bProp("AddBR", false);
+                sDataFieldExp = oProps.get_sProp("DataField", "");
+            bAddBR = oProps.get_bProp("AddBR", false);
 
-            sNumberFormat = prop.get_sProp("NumberFormat", "");
-            bRoundCurrency = prop.get_bProp("RoundCurrency", false);
-            bConvertCRLFToBR = prop.get_bProp("ConvertCRLFToBR", false);
-            bConvertToPlainText = prop.get_bProp("ConvertToPlainText", false);
-            bDontShowIfEmpty = prop.get_bProp("DontShowIfEmpty", false);
-            bTranslateValue = prop.get_bProp("TranslateValue", false);
-            lMaxTextLength = prop.get_lProp("MaxTextLength", 0);
-            bMaxTextLengthAddDots = prop.get_bProp("MaxTextLengthAddDots", false);
+            sNumberFormat = oProps.get_sProp("NumberFormat", "");
+            bRoundCurrency = oProps.get_bProp("RoundCurrency", false);
+            bConvertCRLFToBR = oProps.get_bProp("ConvertCRLFToBR", false);
+            bConvertToPlainText = oProps.get_bProp("ConvertToPlainText", false);
+            bDontShowIfEmpty = oProps.get_bProp("DontShowIfEmpty", false);
+            bTranslateValue = oProps.get_bProp("TranslateValue", false);
+            lMaxTextLength = oProps.get_lProp("MaxTextLength", 0);
+            bMaxTextLengthAddDots = oProps.get_bProp("MaxTextLengthAddDots", false);
 
-            sHTMLTag = prop.get_sProp("HTMLTag", "");
-            bNoID = prop.get_bProp("NoID", false);
+            sHTMLTag = oProps.get_sProp("HTMLTag", "");
+            bNoID = oProps.get_bProp("NoID", false);
 
             sLabelText = gsGetShortText("LabelText");
             sAfterText = gsGetShortText("AfterText");

@@ -27,14 +27,13 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms {
                 return false;
 
             // Read props
-            dorrador.Sys.Tools.DynamicObject prop = oProps;
-            sDataFieldExp = prop.get_sProp("DataFieldExp", "");
+            sDataFieldExp = oProps.get_sProp("DataFieldExp", "");
             if (bIsNullOrEmpty(sDataFieldExp))
-                sDataFieldExp = prop.get_sProp("DataField", "");
-            sNumberFormat = prop.get_sProp("NumberFormat", "");
-            bRoundCurrency = prop.get_bProp("RoundCurrency", false);
-            sHTMLTag = prop.get_sProp("HTMLTag", "");
-            bTranslateValue = prop.get_bProp("TranslateValue", false);
+                sDataFieldExp = oProps.get_sProp("DataField", "");
+            sNumberFormat = oProps.get_sProp("NumberFormat", "");
+            bRoundCurrency = oProps.get_bProp("RoundCurrency", false);
+            sHTMLTag = oProps.get_sProp("HTMLTag", "");
+            bTranslateValue = oProps.get_bProp("TranslateValue", false);
             if (bIsNullOrEmpty(sDataFieldExp)) {
                 // Kein Datenfeld gesetzt
                 if (moPortalInfo.bInEditMode)

@@ -41,39 +41,38 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms {
 
 
             // Read props
-            DynamicObject prop = oProps;
-            sClass = prop.get_sProp("WPFormatExt", "");
+            sClass = oProps.get_sProp("WPFormatExt", "");
             if (bIsNullOrEmpty(sClass))
-                sClass = prop.get_sProp("Class", "");
+                sClass = oProps.get_sProp("Class", "");
 
-            sClassAfter = prop.get_sProp("WPFormatAfterExt", "");
+            sClassAfter = oProps.get_sProp("WPFormatAfterExt", "");
             if (bIsNullOrEmpty(sClassAfter))
-                sClassAfter = prop.get_sProp("ClassAfter", "");
+                sClassAfter = oProps.get_sProp("ClassAfter", "");
 
-            sClassHTMLTag = prop.get_sProp("WPFormatHTMLTagExt", "");
+            sClassHTMLTag = oProps.get_sProp("WPFormatHTMLTagExt", "");
             if (bIsNullOrEmpty(sClassHTMLTag))
-                sClassHTMLTag = prop.get_sProp("ClassHTMLTag", "");
+                sClassHTMLTag = oProps.get_sProp("ClassHTMLTag", "");
 
-            sClassLink = prop.get_sProp("WPFormatLinkExt", "");
+            sClassLink = oProps.get_sProp("WPFormatLinkExt", "");
             if (bIsNullOrEmpty(sClassLink))
-                sClassLink = prop.get_sProp("ClassLink", "");
+                sClassLink = oProps.get_sProp("ClassLink", "");
 
-            lPageID = prop.get_lProp("PageID", 0);
-            sDataFieldExp = prop.get_sProp("DataFieldExp", "");
+            lPageID = oProps.get_lProp("PageID", 0);
+            sDataFieldExp = oProps.get_sProp("DataFieldExp", "");
             if (bIsNullOrEmpty(sDataFieldExp))
-                sDataFieldExp = prop.get_sProp("DataField", "");
-            sTextFieldExp = prop.get_sProp("TextFieldExp", "");
+                sDataFieldExp = oProps.get_sProp("DataField", "");
+            sTextFieldExp = oProps.get_sProp("TextFieldExp", "");
             if (bIsNullOrEmpty(sTextFieldExp))
-                sTextFieldExp = prop.get_sProp("TextField", "");
-            sDataSource = prop.get_sProp("DataSource", "");
-            bNewWindow = prop.get_bProp("NewWindow", false);
-            bAddBR = prop.get_bProp("AddBR", false);
-            bTranslateValueDesc = prop.get_bProp("TranslateValueDesc", false);
-            lMaxTextLength = prop.get_lProp("MaxTextLength", 0);
-            bMaxTextLengthAddDots = prop.get_bProp("MaxTextLengthAddDots", false);
-            lShowTitle = prop.get_lProp("ShowTitle", 0);
-            sHTMLTag = prop.get_sProp("HTMLTag", "");
-            bNoID = prop.get_bProp("NoID", false);
+                sTextFieldExp = oProps.get_sProp("TextField", "");
+            sDataSource = oProps.get_sProp("DataSource", "");
+            bNewWindow = oProps.get_bProp("NewWindow", false);
+            bAddBR = oProps.get_bProp("AddBR", false);
+            bTranslateValueDesc = oProps.get_bProp("TranslateValueDesc", false);
+            lMaxTextLength = oProps.get_lProp("MaxTextLength", 0);
+            bMaxTextLengthAddDots = oProps.get_bProp("MaxTextLengthAddDots", false);
+            lShowTitle = oProps.get_lProp("ShowTitle", 0);
+            sHTMLTag = oProps.get_sProp("HTMLTag", "");
+            bNoID = oProps.get_bProp("NoID", false);
             if (!string.IsNullOrEmpty(sHTMLTag)) {
                 osHTML.bAppend("<" + sHTMLTag);
                 if (!string.IsNullOrEmpty(sClassHTMLTag))

@@ -29,23 +29,22 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms {
                 return false;
 
             // Read props
-            dorrador.Sys.Tools.DynamicObject prop = oProps;
-            sClass = prop.get_sProp("WPFormatExt", "");
+            sClass = oProps.get_sProp("WPFormatExt", "");
             if (bIsNullOrEmpty(sClass))
-                sClass = prop.get_sProp("Class", "");
+                sClass = oProps.get_sProp("Class", "");
 
-            sClassLabel = prop.get_sProp("WPFormatLabelExt", "");
+            sClassLabel = oProps.get_sProp("WPFormatLabelExt", "");
             if (bIsNullOrEmpty(sClassLabel))
-                sClassLabel = prop.get_sProp("ClassLabel", "");
+                sClassLabel = oProps.get_sProp("ClassLabel", "");
 
-            sClassAfter = prop.get_sProp("WPFormatAfterExt", "");
+            sClassAfter = oProps.get_sProp("WPFormatAfterExt", "");
             if (bIsNullOrEmpty(sClassAfter))
-                sClassAfter = prop.get_sProp("ClassAfter", "");
+                sClassAfter = oProps.get_sProp("ClassAfter", "");
 
-            sComboData = prop.get_sProp("ComboData", "");
-            sDataField = prop.get_sProp("DataField", "");
-            bAddBR = prop.get_bProp("AddBR", false);
-            lLabelAsLabel = prop.get_bProp("LabelAsLabel", false); // Convert Preset kennt das Attribut nicht, aber es soll bestehender Anwendung nicht geändert werden.
+            sComboData = oProps.get_sProp("ComboData", "");
+            sDataField = oProps.get_sProp("DataField", "");
+            bAddBR = oProps.get_bProp("AddBR", false);
+            lLabelAsLabel = oProps.get_bProp("LabelAsLabel", false); // Convert Preset kennt das Attribut nicht, aber es soll bestehender Anwendung nicht geändert werden.
 
             sPreText = Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "LabelText", false);
             if (bIsNotNullOrEmpty(sPreText)) {

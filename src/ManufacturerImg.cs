@@ -32,22 +32,21 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 			string sAltText = "";
 			if (!bReadProps()) return false;
 			{
-				var withBlock = base.oProps;
-				sClass = withBlock.get_sProp("WPFormatExt", "");
+				sClass = oProps.get_sProp("WPFormatExt", "");
 				// The WPFormat extension class takes precedence over the plain Class property; the
 				// same holds for the link class below.
-				if (sClass.bIsNullOrEmpty()) sClass = withBlock.get_sProp("Class", "");
+				if (sClass.bIsNullOrEmpty()) sClass = oProps.get_sProp("Class", "");
 
-				sWidth = withBlock.get_sProp("Width", "");
-				sHeight = withBlock.get_sProp("Height", "");
-				sImagePath = withBlock.get_sProp("ImagePath", "");
-				bLinkToManufacturer = withBlock.get_bProp("LinkToManufacturer", false);
-				bForceAltText = withBlock.get_bProp("ForceAltText", false);
-				bWithPageLink = withBlock.get_bProp("WithPageLink", false);
-				lPageID = withBlock.get_lProp("TargetPageID", 0);
-				bManufByProduct = withBlock.get_bProp("ManufacturerByProduct", false);
-				sLinkClass = withBlock.get_sProp("WPFormatLinkExt", "");
-				if (sLinkClass.bIsNullOrEmpty()) sLinkClass = withBlock.get_sProp("ClassLink", "");
+				sWidth = oProps.get_sProp("Width", "");
+				sHeight = oProps.get_sProp("Height", "");
+				sImagePath = oProps.get_sProp("ImagePath", "");
+				bLinkToManufacturer = oProps.get_bProp("LinkToManufacturer", false);
+				bForceAltText = oProps.get_bProp("ForceAltText", false);
+				bWithPageLink = oProps.get_bProp("WithPageLink", false);
+				lPageID = oProps.get_lProp("TargetPageID", 0);
+				bManufByProduct = oProps.get_bProp("ManufacturerByProduct", false);
+				sLinkClass = oProps.get_sProp("WPFormatLinkExt", "");
+				if (sLinkClass.bIsNullOrEmpty()) sLinkClass = oProps.get_sProp("ClassLink", "");
 
 			}
 			if (bManufByProduct)

@@ -42,21 +42,20 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             if (!bReadProps()) return false;
 
             {
-                var withBlock = oProps;
-                sClass = withBlock.get_sProp("WPFormatExt", "");
-                if (sClass.bIsNullOrEmpty()) sClass = withBlock.get_sProp("Class", "");
-                sWidth = withBlock.get_sProp("Width", "");
-                sHeight = withBlock.get_sProp("Height", "");
-                lDocType = withBlock.get_lProp("DocType", 0);
-                sImagePathOverwrite = withBlock.get_sProp("ImagePath", "");
-                sImageSizeName = withBlock.get_sProp("ImageSizeName", "");
-                bNoId = withBlock.get_bProp("NoID", false);
-                bForceAltText = withBlock.get_bProp("ForceAltText", false);
-                bWithPageLink = withBlock.get_bProp("WithPageLink", false);
-                lTargetPageID = withBlock.get_lProp("TargetPageID", 0);
-                sLinkClass = withBlock.get_sProp("WPFormatLinkExt", "");
-                if (sLinkClass.bIsNullOrEmpty()) sLinkClass = withBlock.get_sProp("ClassLink", "");
-                lSourceType = withBlock.get_lProp("SourceType", 0);
+                sClass = oProps.get_sProp("WPFormatExt", "");
+                if (sClass.bIsNullOrEmpty()) sClass = oProps.get_sProp("Class", "");
+                sWidth = oProps.get_sProp("Width", "");
+                sHeight = oProps.get_sProp("Height", "");
+                lDocType = oProps.get_lProp("DocType", 0);
+                sImagePathOverwrite = oProps.get_sProp("ImagePath", "");
+                sImageSizeName = oProps.get_sProp("ImageSizeName", "");
+                bNoId = oProps.get_bProp("NoID", false);
+                bForceAltText = oProps.get_bProp("ForceAltText", false);
+                bWithPageLink = oProps.get_bProp("WithPageLink", false);
+                lTargetPageID = oProps.get_lProp("TargetPageID", 0);
+                sLinkClass = oProps.get_sProp("WPFormatLinkExt", "");
+                if (sLinkClass.bIsNullOrEmpty()) sLinkClass = oProps.get_sProp("ClassLink", "");
+                lSourceType = oProps.get_lProp("SourceType", 0);
 
 
                 // SourceType picks where the product comes from: 0 the current product page

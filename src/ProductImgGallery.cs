@@ -36,24 +36,23 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             string sTables = "";
 
             {
-                var withBlock = oProps;
-                sImagePath = withBlock.get_sProp("ImagePath", "");
-                sHeight = withBlock.get_sProp("HeightMain", "");
-                sWidth = withBlock.get_sProp("WidthMain", "");
-                sHeightSub = withBlock.get_sProp("HeightSub", "");
-                sWidthSub = withBlock.get_sProp("WidthSub", "");
-                sImageSizeName = withBlock.get_sProp("ImageSizeName", "");
-                bForceAltText = withBlock.get_bProp("ForceAltText", false);
-                bDontDrawIfEmpty = withBlock.get_bProp("DontDrawIfEmpty", false);
+                sImagePath = oProps.get_sProp("ImagePath", "");
+                sHeight = oProps.get_sProp("HeightMain", "");
+                sWidth = oProps.get_sProp("WidthMain", "");
+                sHeightSub = oProps.get_sProp("HeightSub", "");
+                sWidthSub = oProps.get_sProp("WidthSub", "");
+                sImageSizeName = oProps.get_sProp("ImageSizeName", "");
+                bForceAltText = oProps.get_bProp("ForceAltText", false);
+                bDontDrawIfEmpty = oProps.get_bProp("DontDrawIfEmpty", false);
 
-                sDocumentGrp = withBlock.get_sProp("DocumentGroup", "");
+                sDocumentGrp = oProps.get_sProp("DocumentGroup", "");
 
-                sMainPictureClass = withBlock.get_sProp("WPFormatMainPictureExt", "");
-                if (sMainPictureClass.bIsNullOrEmpty()) sMainPictureClass = withBlock.get_sProp("ClassMainPicture", "");
-                sSubPictureClass = withBlock.get_sProp("WPFormatSubPictureExt", "");
-                if (sSubPictureClass.bIsNullOrEmpty()) sSubPictureClass = withBlock.get_sProp("ClassSubPicture", "");
-                sClass = withBlock.get_sProp("WPFormatImgGalleryExt", "");
-                if (sClass.bIsNullOrEmpty()) sClass = withBlock.get_sProp("ClassImgGallery", "");
+                sMainPictureClass = oProps.get_sProp("WPFormatMainPictureExt", "");
+                if (sMainPictureClass.bIsNullOrEmpty()) sMainPictureClass = oProps.get_sProp("ClassMainPicture", "");
+                sSubPictureClass = oProps.get_sProp("WPFormatSubPictureExt", "");
+                if (sSubPictureClass.bIsNullOrEmpty()) sSubPictureClass = oProps.get_sProp("ClassSubPicture", "");
+                sClass = oProps.get_sProp("WPFormatImgGalleryExt", "");
+                if (sClass.bIsNullOrEmpty()) sClass = oProps.get_sProp("ClassImgGallery", "");
             }
 
             lProductID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");

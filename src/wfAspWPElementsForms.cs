@@ -40,30 +40,29 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             {
                 return false;
             }
-                var withBlock = base.oProps;
-                sWPFormatExt = withBlock.get_sProp("WPFormatExt", "");
+                sWPFormatExt = oProps.get_sProp("WPFormatExt", "");
                 // The WPFormat* property takes precedence; the plain Class property is the
                 // fallback when it is empty.
                 if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sWPFormatExt))
                 {
-                    sWPFormatExt = withBlock.get_sProp("Class", "");
+                    sWPFormatExt = oProps.get_sProp("Class", "");
                 }
-                sWidth = withBlock.get_sProp("Width", "");
-                sHeight = withBlock.get_sProp("Height", "");
+                sWidth = oProps.get_sProp("Width", "");
+                sHeight = oProps.get_sProp("Height", "");
                 // DocType is stored as a long property and narrowed to short; values outside the
                 // short range make Convert throw.
-                iDocType = System.Convert.ToInt16(withBlock.get_lProp("DocType", 0));
-                sImagePath = withBlock.get_sProp("ImagePath", "");
-                sImageSizeName = withBlock.get_sProp("ImageSizeName", "");
-                bForceAltText = withBlock.get_bProp("ForceAltText", false);
-                bWithPageLink = withBlock.get_bProp("WithPageLink", false);
-                lTargetPageID = withBlock.get_lProp("TargetPageID", 0);
-                sWPFormatLinkExt = withBlock.get_sProp("WPFormatLinkExt", "");
+                iDocType = System.Convert.ToInt16(oProps.get_lProp("DocType", 0));
+                sImagePath = oProps.get_sProp("ImagePath", "");
+                sImageSizeName = oProps.get_sProp("ImageSizeName", "");
+                bForceAltText = oProps.get_bProp("ForceAltText", false);
+                bWithPageLink = oProps.get_bProp("WithPageLink", false);
+                lTargetPageID = oProps.get_lProp("TargetPageID", 0);
+                sWPFormatLinkExt = oProps.get_sProp("WPFormatLinkExt", "");
                 if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sWPFormatLinkExt))
                 {
-                    sWPFormatLinkExt = withBlock.get_sProp("ClassLink", "");
+                    sWPFormatLinkExt = oProps.get_sProp("ClassLink", "");
                 }
-                iSourceType = withBlock.get_lProp("SourceType", 0);
+                iSourceType = oProps.get_lProp("SourceType", 0);
                 if (iSourceType == 0)
                 {
                     lProductID = dorrador.FrontendApp.WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
@@ -263,20 +262,19 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 string sOptions = string.Empty;
                 string sInputName = base.sElementName;
 
-                var withBlock3 = base.oProps;
-                sDataField = withBlock3.get_sProp("DataField", "");
-                bWithBR = System.Convert.ToBoolean(withBlock3.get_bProp("WithBR", false));
-                bNoAutocomplete = withBlock3.get_bProp("NoAutocomplete", false);
-                iInputType = System.Convert.ToInt32(withBlock3.get_lProp("InputType", 0));
-                sInputClass = withBlock3.get_sProp("WPFormatInputExt", "");
+                sDataField = oProps.get_sProp("DataField", "");
+                bWithBR = System.Convert.ToBoolean(oProps.get_bProp("WithBR", false));
+                bNoAutocomplete = oProps.get_bProp("NoAutocomplete", false);
+                iInputType = System.Convert.ToInt32(oProps.get_lProp("InputType", 0));
+                sInputClass = oProps.get_sProp("WPFormatInputExt", "");
                 if (Extensions.bIsNullOrEmpty(sInputClass))
                 {
-                    sInputClass = withBlock3.get_sProp("ClassInput", "");
+                    sInputClass = oProps.get_sProp("ClassInput", "");
                 }
-                sLabelClass = withBlock3.get_sProp("WPFormatLabelExt", "");
+                sLabelClass = oProps.get_sProp("WPFormatLabelExt", "");
                 if (Extensions.bIsNullOrEmpty(sLabelClass))
                 {
-                    sLabelClass = withBlock3.get_sProp("ClassLabel", "");
+                    sLabelClass = oProps.get_sProp("ClassLabel", "");
                 }
                 string sInputType = "datepicker";
                 // Any positive InputType switches to the add-on's datetimepicker. Type 1 is then
@@ -542,33 +540,32 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 string sOnchangeFunction;
                 dorrador.Sys.Tools.FastString osScript;
 
-                var withBlock4 = base.oProps;
-                sWPFormatButtonExt = withBlock4.get_sProp("WPFormatButtonExt", "");
+                sWPFormatButtonExt = oProps.get_sProp("WPFormatButtonExt", "");
                 if (string.IsNullOrEmpty(sWPFormatButtonExt))
                 {
-                    sWPFormatButtonExt = withBlock4.get_sProp("ClassButton", "");
+                    sWPFormatButtonExt = oProps.get_sProp("ClassButton", "");
                 }
-                sWPFormatContainerExt = withBlock4.get_sProp("WPFormatContainerExt", "");
+                sWPFormatContainerExt = oProps.get_sProp("WPFormatContainerExt", "");
                 if (string.IsNullOrEmpty(sWPFormatContainerExt))
                 {
-                    sWPFormatContainerExt = withBlock4.get_sProp("ClassContainer", "");
+                    sWPFormatContainerExt = oProps.get_sProp("ClassContainer", "");
                 }
-                sWPFormatButtonActiveExt = withBlock4.get_sProp("WPFormatButtonActiveExt", "");
+                sWPFormatButtonActiveExt = oProps.get_sProp("WPFormatButtonActiveExt", "");
                 if (string.IsNullOrEmpty(sWPFormatButtonActiveExt))
                 {
-                    sWPFormatButtonActiveExt = withBlock4.get_sProp("ClassButtonActive", "");
+                    sWPFormatButtonActiveExt = oProps.get_sProp("ClassButtonActive", "");
                 }
-                sWPFormatButtonDeleteExt = withBlock4.get_sProp("WPFormatButtonDeleteExt", "");
+                sWPFormatButtonDeleteExt = oProps.get_sProp("WPFormatButtonDeleteExt", "");
                 if (string.IsNullOrEmpty(sWPFormatButtonDeleteExt))
                 {
-                    sWPFormatButtonDeleteExt = withBlock4.get_sProp("ClassButtonDelete", "");
+                    sWPFormatButtonDeleteExt = oProps.get_sProp("ClassButtonDelete", "");
                 }
-                sAccept = withBlock4.get_sProp("Accept", "");
-                sDocumentGroup = withBlock4.get_sProp("DocumentGroup", "");
-                iMaxFileSize = System.Convert.ToInt32(withBlock4.get_lProp("MaxFileSize", 0));
-                bSetFileName = withBlock4.get_bProp("SetFileName", false);
-                bWithBR = System.Convert.ToBoolean(withBlock4.get_bProp("WithBR", false));
-                sReferenceTo = withBlock4.get_sProp("ReferenceTo", "");
+                sAccept = oProps.get_sProp("Accept", "");
+                sDocumentGroup = oProps.get_sProp("DocumentGroup", "");
+                iMaxFileSize = System.Convert.ToInt32(oProps.get_lProp("MaxFileSize", 0));
+                bSetFileName = oProps.get_bProp("SetFileName", false);
+                bWithBR = System.Convert.ToBoolean(oProps.get_bProp("WithBR", false));
+                sReferenceTo = oProps.get_sProp("ReferenceTo", "");
                 sButtonText = dorrador.FrontendApp.WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "ButtonText", false);
                 sContainer = base.sElementName;
                 sOnchangeFunction = base.sElementName + "_" + ticks + "_Change";

@@ -214,8 +214,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 moPortalInfo.oClientInfo.oSessionCache.gbSetValue("WebPortal", "Form", "CurrentDynValues_" + base.lElementID.ToString(), oDyn);
 
                 // CaptchaAPIKey prüfen
-                bool bCheckCaptcha = Toolfunctions.gbValidateReCaptchaV2(moPortalInfo, sCaptchaAPIKey, sRest);
-                if (!bCheckCaptcha)
+                if (!Toolfunctions.gbValidateReCaptchaV2(moPortalInfo, sCaptchaAPIKey, sRest))
                     return true;
 
                 DynamicObject oSysParams = new DynamicObject();
@@ -853,7 +852,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     {
                         // Multi-Upload-Dokumente zuordnen
                         string[] DocIDArray = sDocumentID.Split(',');
-                        for (int i = 0, loopTo2 = DocIDArray.Length - 1; i <= loopTo2; i++)
+                        for (int i = 0; i < DocIDArray.Length; i++)
                         {
                             var lAttachmentID = DataTypeFunctions.glCInt(DocIDArray[i]);
                             if (lAttachmentID != 0)
@@ -1667,11 +1666,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             var strBody = osHTML.sString;
             string sShopUserQuestion = "";
 
-            int lLoops;
-
             // Übergabewert des Anmeldeformulars auf der Webseite des Benutzers
-            lLoops = moPortalInfo.oRequest.Form.AllKeys.Length - 1;
-            for (int i = 0; i <= lLoops; i++)
+            for (int i = 0; i < moPortalInfo.oRequest.Form.AllKeys.Length; i++)
             {
                 if (moPortalInfo.oRequest.Form.Keys[i] == "SalesContactText")
                     sShopUserQuestion = moPortalInfo.oRequest.Form[i];
@@ -1689,8 +1685,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     var sTmpKey = sTmpFieldList.Split(',');
                     string sTmpValue = string.Empty;
                     DateTime dtemp;
-                    int loopTo = sTmpKey.Length - 1;
-                    for (int i = 0; i <= loopTo; i++)
+                    for (int i = 0; i < sTmpKey.Length; i++)
                     {
                         sTmpValue = oFrs[i].sValue;
                         if (i > 4)
@@ -1714,9 +1709,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             int lAttachmentID = 0;
             int lDoc2DocReferenceForAttachment = 0;
-            bool res = MailTools.gbSaveMail(oClientInfo, ref lAttachmentID, ref lDoc2DocReferenceForAttachment, sFrom, sTo, sCC, sBCC, sEMail_Anfang, strBody, 0, true);
-
-            return res;
+            return MailTools.gbSaveMail(oClientInfo, ref lAttachmentID, ref lDoc2DocReferenceForAttachment, sFrom, sTo, sCC, sBCC, sEMail_Anfang, strBody, 0, true);
         }
 
         private bool mbSendMail(ClientInfo oClientInfo, DynamicObject oDyn, int lAddressID, int lContactID, string sPwd)
@@ -1743,7 +1736,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             string sFrom = EMailAddress.GetDefaultFromEMail(moPortalInfo.oClientInfo);
             Dictionary<string, string> oCustomValues = new Dictionary<string, string>();
             string sShopUserQuestion;
-            int lLoops;
 
             // Template mit Adresse und Sender (Webseite) versorgen
             int lDocID = 0;
@@ -1767,8 +1759,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     var sTmpKey = sTmpFieldList.Split(',');
                     string sTmpValue = string.Empty;
                     DateTime dtemp;
-                    int loopTo = sTmpKey.Length - 1;
-                    for (int i = 0; i <= loopTo; i++)
+                    for (int i = 0; i < sTmpKey.Length; i++)
                     {
                         sTmpValue = oFrs[i].sValue;
                         if (i > 4)
@@ -1796,8 +1787,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             sShopUserQuestion = "";
 
             // Übergabewert des Anmeldeformulars auf der Webseite des Benutzers
-            lLoops = moPortalInfo.oRequest.Form.AllKeys.Length - 1;
-            for (int i = 0; i <= lLoops; i++)
+            for (int i = 0; i < moPortalInfo.oRequest.Form.AllKeys.Length; i++)
             {
                 if (moPortalInfo.oRequest.Form.Keys[i] == "SalesContactText")
                     sShopUserQuestion = moPortalInfo.oRequest.Form[i];
@@ -1818,15 +1808,14 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             string sData;
             var sTable = "tdCRMEventParticipants";
 
-            var lEventID = lCRMEventID;
-            sData = "CRMEventID=" + lEventID.ToString() + " AND CRMAddressID=" + lAddressID.ToString() + " AND CRMContactID=" + lContactID.ToString() ;
+            sData = "CRMEventID=" + lCRMEventID.ToString() + " AND CRMAddressID=" + lAddressID.ToString() + " AND CRMContactID=" + lContactID.ToString() ;
 
             if (DataMethods.gbDBExists(oClientInfo, "CRMAddressID", sTable, sData, PublicEnums.wfEnumDataSources.Core))
                 return true;
-            sSQL = "INSERT INTO " + sTable +" (CRMEventID,CRMAddressID,CRMContactID,Participated) VALUES(" + lEventID.ToString() + ", " + lAddressID.ToString() + ", " + lContactID.ToString() + ",0)";
+            sSQL = "INSERT INTO " + sTable +" (CRMEventID,CRMAddressID,CRMContactID,Participated) VALUES(" + lCRMEventID.ToString() + ", " + lAddressID.ToString() + ", " + lContactID.ToString() + ",0)";
             DataMethods2.glDBExecute(oClientInfo, sSQL);
             // History
-            Toolfunctions.gbSaveLogResult(moPortalInfo, Dictionary.gsTranslate(oClientInfo, "An Veranstaltung angemeldet"), 7500, lEventID, "");
+            Toolfunctions.gbSaveLogResult(moPortalInfo, Dictionary.gsTranslate(oClientInfo, "An Veranstaltung angemeldet"), 7500, lCRMEventID, "");
 
             return true;
         }

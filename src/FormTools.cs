@@ -19,8 +19,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 		/// </summary>
 		public static string gsGetFormDataValue(PortalInfo oPortalInfo, string sDataField)
 		{
-			bool e = false;
-			return gsGetFormDataValue(oPortalInfo, sDataField, ref e);
+			bool bRecordEOF = false;
+			return gsGetFormDataValue(oPortalInfo, sDataField, ref bRecordEOF);
 		}
 
 
@@ -305,9 +305,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
 		public static Recordset grsGetCurrentFormRecord(PortalInfo oPortalInfo)
 		{
-			Recordset rsForm = (Recordset)oPortalInfo.oClientInfo.oSessionCache.gvntGetValue("WebPortal", "Form", "CurrentRecord", null);
-
-			return rsForm;
+			return (Recordset)oPortalInfo.oClientInfo.oSessionCache.gvntGetValue("WebPortal", "Form", "CurrentRecord", null);
 		}
 
 		/// <summary>

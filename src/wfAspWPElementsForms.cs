@@ -74,14 +74,14 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     // The LEFT JOIN keeps cart positions that have no coupon layout. Their
                     // PreviewDocumentID comes back as 0, and the product and variant are then used
                     // instead.
-                    var withBlock1 = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "P.VariantID, P.ProductID, L.PreviewDocumentID", "tdWPShoppingCartPos P LEFT JOIN tdCouponPrintLayouts L ON L.LayoutID=P.SaleCouponLayoutID", "P.PosID=" + lShoppingCartPosID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ReadAll);
-                    if (!(withBlock1.EOF))
+                    var rsCartPos = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "P.VariantID, P.ProductID, L.PreviewDocumentID", "tdWPShoppingCartPos P LEFT JOIN tdCouponPrintLayouts L ON L.LayoutID=P.SaleCouponLayoutID", "P.PosID=" + lShoppingCartPosID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ReadAll);
+                    if (!(rsCartPos.EOF))
                     {
-                        lDocumentID = withBlock1.get_Item("PreviewDocumentID").lValue;
+                        lDocumentID = rsCartPos.get_Item("PreviewDocumentID").lValue;
                         if (lDocumentID == 0)
                         {
-                            lProductID = withBlock1.get_Item("ProductID").lValue;
-                            lVariantID = withBlock1.get_Item("VariantID").lValue;
+                            lProductID = rsCartPos.get_Item("ProductID").lValue;
+                            lVariantID = rsCartPos.get_Item("VariantID").lValue;
                         }
                     }
                 }
@@ -92,7 +92,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     long productOfVariant = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ProductID", "tdProductVariants", "VariantID=" + lVariantID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ReadAll);
                     // Wenn die zuletzt angezeigte Variante zu einem anderen Artikel als den gerade angezeigten gehört, 
                     // vergessen wir die zuletzt angezeigte Variante wieder.
-                    if (System.Convert.ToInt64(lProductID) != System.Convert.ToInt64(productOfVariant))
+                    if (lProductID != productOfVariant)
                     {
                         // Clearing the portal parameter keeps a stale variant from a previously
                         // viewed product from overriding this product's picture on later requests.
@@ -159,7 +159,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                         sAltText = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "AltText", "tdWPDocumentAltTexts", "DocumentID=" + lDocumentID.ToString() + " AND LanguageID=" + Extensions.gs2Sql(moPortalInfo.sLanguage), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ReadAll);
                         // The product name serves as alt text only when ForceAltText is set and no
                         // language-specific alt text exists.
-                        if ((System.String.IsNullOrEmpty(sAltText)) & System.Convert.ToBoolean(bForceAltText))
+                        if (System.String.IsNullOrEmpty(sAltText) & bForceAltText)
                         {
                             sAltText = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "Name1", "tdProducts", "ProductID=" + lProductID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ReadAll);
                         }
@@ -229,7 +229,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     osHTML.bAppend(" /");
                 }
 
-                osHTML.bAppend("" + (">" + dorrador.Sys.Tools.StringFunctions.vbCrLf()));
+                osHTML.bAppend(">" + dorrador.Sys.Tools.StringFunctions.vbCrLf());
                 if (Extensions.bIsNotNullOrEmpty(sLink))
                 {
                     osHTML.bAppend("</a>" + dorrador.Sys.Tools.StringFunctions.vbCrLf());
@@ -263,9 +263,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 string sInputName = base.sElementName;
 
                 sDataField = oProps.get_sProp("DataField", "");
-                bWithBR = System.Convert.ToBoolean(oProps.get_bProp("WithBR", false));
+                bWithBR = oProps.get_bProp("WithBR", false);
                 bNoAutocomplete = oProps.get_bProp("NoAutocomplete", false);
-                iInputType = System.Convert.ToInt32(oProps.get_lProp("InputType", 0));
+                iInputType = oProps.get_lProp("InputType", 0);
                 sInputClass = oProps.get_sProp("WPFormatInputExt", "");
                 if (Extensions.bIsNullOrEmpty(sInputClass))
                 {
@@ -330,24 +330,24 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 // dateFormat "dd.mm.yy". Other InputType values leave the raw value unchanged.
                 if (!System.String.IsNullOrEmpty(sInputValue) && DataTypeFunctions.gbDate(sInputValue))
                 {
-                    System.DateTime curntValue = DataTypeFunctions.gdtCDate(sInputValue);
+                    System.DateTime dtInputValue = DataTypeFunctions.gdtCDate(sInputValue);
                     switch (iInputType)
                     {
                         case 0:
                             {
-                                sInputValue = curntValue.ToString("dd.MM.yyyy");
+                                sInputValue = dtInputValue.ToString("dd.MM.yyyy");
                                 break;
                             }
 
                         case 1:
                             {
-                                sInputValue = curntValue.ToString("HH:mm");
+                                sInputValue = dtInputValue.ToString("HH:mm");
                                 break;
                             }
 
                         case 2:
                             {
-                                sInputValue = curntValue.ToString("dd.MM.yyyy HH:mm");
+                                sInputValue = dtInputValue.ToString("dd.MM.yyyy HH:mm");
                                 break;
                             }
 
@@ -562,9 +562,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 }
                 sAccept = oProps.get_sProp("Accept", "");
                 sDocumentGroup = oProps.get_sProp("DocumentGroup", "");
-                iMaxFileSize = System.Convert.ToInt32(oProps.get_lProp("MaxFileSize", 0));
+                iMaxFileSize = oProps.get_lProp("MaxFileSize", 0);
                 bSetFileName = oProps.get_bProp("SetFileName", false);
-                bWithBR = System.Convert.ToBoolean(oProps.get_bProp("WithBR", false));
+                bWithBR = oProps.get_bProp("WithBR", false);
                 sReferenceTo = oProps.get_sProp("ReferenceTo", "");
                 sButtonText = dorrador.FrontendApp.WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "ButtonText", false);
                 sContainer = base.sElementName;
@@ -623,7 +623,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
                 // For a cart position, the current ShoppingCartPosID is appended to the name so
                 // the upload can be tied to that position.
-                if (Convert.ToString(sReferenceTo) == "CartPos")
+                if (sReferenceTo == "CartPos")
                 {
                     osHTML.bAppend(" name=\"wfDocumentUpload_" + base.lElementID.ToString() + "_" + sDocumentGroup + "_CartPos_" + Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShoppingCartPosID").ToString() + "\" ");
                 }

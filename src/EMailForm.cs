@@ -28,7 +28,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             string sLink;
             bool bNoBots;
-            string captchaSiteKey;
+            string sReCaptchaAPIKey;
 
             bNoBots = oProps.get_bProp("NoBots", false);
 
@@ -72,16 +72,16 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             formSubmitId = "frm_submit_" + base.lElementID.ToString();
 
-            captchaSiteKey = base.oProps.get_sProp("reCaptchaAPIKey", "");
+            sReCaptchaAPIKey = base.oProps.get_sProp("reCaptchaAPIKey", "");
 
             // zum aktivieren des Buttons nach eingabe des Captchas 
-            if (!String.IsNullOrWhiteSpace(captchaSiteKey))
+            if (!String.IsNullOrWhiteSpace(sReCaptchaAPIKey))
                 Toolfunctions.gbSetWebPortalParam(this.moPortalInfo, "CurrentFormSumbmitElementID", formSubmitId);
 
             bDrawChildElements(osHTML);
 
             // nach wiederherstellung
-            if (!String.IsNullOrWhiteSpace(captchaSiteKey))
+            if (!String.IsNullOrWhiteSpace(sReCaptchaAPIKey))
                 Toolfunctions.gbSetWebPortalParam(this.moPortalInfo, "CurrentFormSumbmitElementID", String.Empty);
 
             sLink = Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "CmdSend", false);
@@ -98,7 +98,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             
             osHTML.bAppend(string.Concat(" id=\"", formSubmitId, "\" "));
             // With a captcha key set, the button starts disabled until the captcha is solved.
-            if (!String.IsNullOrWhiteSpace(captchaSiteKey))
+            if (!String.IsNullOrWhiteSpace(sReCaptchaAPIKey))
                 osHTML.bAppend(" disabled=\"true\" ");
 
             osHTML.bAppend(">");
@@ -177,29 +177,28 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             int lPlaceHolderCount;
             lPlaceHolderCount = this.moPortalInfo.oRequest.Form.Count;
 
-            string[] sPlaceHolder;
-            string[] sPlaceHolderContent;
+            string[] asPlaceHolders;
+            string[] asPlaceHolderContents;
             string sMailText;
 
             // The arrays have room for Count+1 entries, but the loop fills indexes 0 to Count-2.
             // For example, with 5 posted fields, indexes 0 to 3 are filled and the last posted
             // field is left out.
-            sPlaceHolder = new string[lPlaceHolderCount + 1];
-            sPlaceHolderContent = new string[lPlaceHolderCount + 1];
+            asPlaceHolders = new string[lPlaceHolderCount + 1];
+            asPlaceHolderContents = new string[lPlaceHolderCount + 1];
 
             sMailText = "";
-            string sPlaceHolderContnet = string.Empty;
+            string sPlaceHolderContent = string.Empty;
             int lTotalElement = lPlaceHolderCount - 2;
-            int i = 0;
-            for (; i <= lTotalElement; i++)
+            for (int i = 0; i <= lTotalElement; i++)
             {
-                sPlaceHolder[i] = string.Concat("$", this.moPortalInfo.oRequest.Form.Keys[i], "$");
+                asPlaceHolders[i] = string.Concat("$", this.moPortalInfo.oRequest.Form.Keys[i], "$");
                 // Values are HTML-encoded, and CRLF becomes <BR>, because they go into HTML mail
                 // text and template placeholders.
-                sPlaceHolderContnet = HttpUtility.HtmlEncode(this.moPortalInfo.oRequest.Form[i]);
+                sPlaceHolderContent = HttpUtility.HtmlEncode(this.moPortalInfo.oRequest.Form[i]);
 
-                sPlaceHolderContnet = sPlaceHolderContnet.Replace(dorrador.Sys.Tools.StringFunctions.vbCrLf(), "<BR>");
-                sPlaceHolderContent[i] = sPlaceHolderContnet;
+                sPlaceHolderContent = sPlaceHolderContent.Replace(dorrador.Sys.Tools.StringFunctions.vbCrLf(), "<BR>");
+                asPlaceHolderContents[i] = sPlaceHolderContent;
 
                 if (noBots)
                 {
@@ -217,7 +216,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     }
                 }
 
-                sMailText = sMailText + HttpUtility.HtmlEncode(this.moPortalInfo.oRequest.Form.Keys[i]) + ": " + sPlaceHolderContnet + "<br />";
+                sMailText = sMailText + HttpUtility.HtmlEncode(this.moPortalInfo.oRequest.Form.Keys[i]) + ": " + sPlaceHolderContent + "<br />";
             }
 
 
@@ -229,10 +228,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 var timestamp =
                     Convert.ToInt64(dorrador.Sys.Data.ClientValues.gsGetClientValue(moPortalInfo.oClientInfo,
                         "wfTS_" + base.lElementID.ToString(), "0"));
-                var TimeSpanObj = System.TimeSpan.FromTicks(System.DateTime.Now.Ticks - timestamp);
+                var oDiff = System.TimeSpan.FromTicks(System.DateTime.Now.Ticks - timestamp);
 
                 // minimum fill time of 3 seconds and max 10 hours
-                if (TimeSpanObj.TotalSeconds < 3 || TimeSpanObj.TotalHours > 10)
+                if (oDiff.TotalSeconds < 3 || oDiff.TotalHours > 10)
                 {
                     this.moPortalInfo.oClientInfo.oErrors.bAdd(Sys.Main.Dictionary.gsTranslateUserLanguage(
                         this.moPortalInfo.oClientInfo,
@@ -246,10 +245,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             sDocIDs = Toolfunctions.gsUploadFormularDocuments(moPortalInfo, 0, 0);
 
-            bool sUseFormEMail = base.oProps.get_bProp("UseFormEMail", false);
+            bool bUseFormEMail = base.oProps.get_bProp("UseFormEMail", false);
             // UseFormEMail replaces the configured sender with the visitor's address, but only
             // when that address is valid.
-            if (sUseFormEMail)
+            if (bUseFormEMail)
             {
                 var checkMail = this.moPortalInfo.oRequest.Form["EMailForm"];
                 if (Sys.Data.Extensions.bIsNotNullOrEmpty(checkMail))
@@ -263,8 +262,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             var mailTemplateParams = new SendMailTemplateParams();
             mailTemplateParams.lTemplateID = base.oProps.get_lProp("MailTemplate", 0);
-            mailTemplateParams.asPlaceHolders = sPlaceHolder;
-            mailTemplateParams.asPlaceHolderContents = sPlaceHolderContent;
+            mailTemplateParams.asPlaceHolders = asPlaceHolders;
+            mailTemplateParams.asPlaceHolderContents = asPlaceHolderContents;
             mailTemplateParams.lAddressID = this.moPortalInfo.oLogInInfo.lAddressID;
             mailTemplateParams.lContactID = this.moPortalInfo.oLogInInfo.lContactID;
             mailTemplateParams.lReturnFolderID = lFolderID;

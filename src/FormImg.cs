@@ -20,7 +20,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             string sPic = "";
             string sFieldValue, sClass;
             int lID;
-            string sSrc, sHeight, sWidth;
+            string sHeight, sWidth;
             string sAltText = string.Empty;
             int iDocType;
             string sFilename;
@@ -41,21 +41,18 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 sDataField = oProps.get_sProp("DataField");
             bNoID = oProps.get_bProp("NoID");
 
-            sSrc = this.oProps.get_sProp("Width");
-            sWidth = sSrc;
+            sWidth = this.oProps.get_sProp("Width");
 
-            sSrc = this.oProps.get_sProp("Height");
-            sHeight = sSrc;
+            sHeight = this.oProps.get_sProp("Height");
 
             iDocType = this.oProps.get_lProp("DocType");
 
-            sSrc = this.oProps.get_sProp("ImagePath");
-            sFilename = sSrc;
+            sFilename = this.oProps.get_sProp("ImagePath");
 
             bForceAltText = oProps.get_bProp("ForceAltText");
 
-            bool bTranslate = false;
-            sFieldValue = FormTools.gsGetFormDataValue(this.moPortalInfo, sDataField, ref bTranslate);
+            bool bEmpty = false;
+            sFieldValue = FormTools.gsGetFormDataValue(this.moPortalInfo, sDataField, ref bEmpty);
             lID = DataTypeFunctions.glCInt(sFieldValue);
 
 

@@ -22,7 +22,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms {
             string sReturn = "";
             string sPreText, sPostText;
             string sPraefix, sName, sValue = "";
-            bool lLabelAsLabel;
+            bool bLabelAsLabel;
             // Consts
             string sComboEntrySeparator = ";";
             if (!bReadProps())
@@ -44,11 +44,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms {
             sComboData = oProps.get_sProp("ComboData", "");
             sDataField = oProps.get_sProp("DataField", "");
             bAddBR = oProps.get_bProp("AddBR", false);
-            lLabelAsLabel = oProps.get_bProp("LabelAsLabel", false); // Convert Preset kennt das Attribut nicht, aber es soll bestehender Anwendung nicht geändert werden.
+            bLabelAsLabel = oProps.get_bProp("LabelAsLabel", false); // Convert Preset kennt das Attribut nicht, aber es soll bestehender Anwendung nicht geändert werden.
 
             sPreText = Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "LabelText", false);
             if (bIsNotNullOrEmpty(sPreText)) {
-                if (lLabelAsLabel)
+                if (bLabelAsLabel)
                     osHTML.bAppend("<label for=\"" + sElementName + "\" ");
                 else
                     osHTML.bAppend("<" + moPortalInfo.sLabelTag);
@@ -57,7 +57,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms {
                     osHTML.bAppend(" class=\"" + sClassLabel + "\"");
                 osHTML.bAppend(">");
                 osHTML.bAppend(sPreText);
-                if (lLabelAsLabel)
+                if (bLabelAsLabel)
                     osHTML.bAppend("</label>");
                 else
                     osHTML.bAppend("</" + moPortalInfo.sLabelTag + ">");
@@ -85,12 +85,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms {
                     sDefault = Toolfunctions.gsReplaceWPParams(moPortalInfo, sDefault);
             }
             string[] sCombos = Split(sCombo, sComboEntrySeparator);
-            string[] sComboData2 = Split(sComboData, sComboEntrySeparator);
-            int lMax = UBound(sComboData2);
+            string[] asComboEntries = Split(sComboData, sComboEntrySeparator);
+            int lMax = UBound(asComboEntries);
             if (UBound(sCombos) < lMax)
                 lMax = UBound(sCombos);
-            for (int lIndex = 0, loopTo = lMax; lIndex <= loopTo; lIndex++) {
-                sValue = sComboData2[lIndex];
+            for (int lIndex = 0; lIndex <= lMax; lIndex++) {
+                sValue = asComboEntries[lIndex];
                 string sDesc = sCombos[lIndex];
                 osHTML.bAppend("   <option value=\"" + sValue + "\"");
                 if (bIsNotNullOrEmpty(sReturn)) {

@@ -268,12 +268,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     string sErrMessage = "";
                     for (var i = 0; i <= oUpdates.lPropertyCount - 1; i++)
                     {
-                        var oPoroperty = oUpdates.get_oProperty(i);
-                        var sFieldName = oPoroperty.sName;
+                        var oProp = oUpdates.get_oProperty(i);
+                        var sFieldName = oProp.sName;
 
                         if (sFieldName == oProps.get_sProp("Check_" + sFieldName, ""))
                         {
-                            var sCheckValue = DataTypeFunctions.gsCStr(oPoroperty.vntValue);
+                            var sCheckValue = DataTypeFunctions.gsCStr(oProp.vntValue);
 
                             // Empty
                             if (sCheckValue.bIsNullOrEmpty())
@@ -453,12 +453,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             for (var i = 0; i <= oDyn.lPropertyCount - 1; i++)
             {
-                var oPoroperty = oDyn.get_oProperty(i);
-                var sFieldName = oPoroperty.sName;
+                var oProp = oDyn.get_oProperty(i);
+                var sFieldName = oProp.sName;
                 if (sFieldName.StartsWith("wfAddressIndustrySector_"))
                 {
                     // Checkbox chacked?
-                    bool bChecked = oPoroperty.vntValue.ToString().ToLower().Contains("on") ? true : false;
+                    bool bChecked = oProp.vntValue.ToString().ToLower().Contains("on");
 
                     // Sector ID
                     int lIndustrySectorID = DataTypeFunctions.glCInt(sFieldName.Replace("wfAddressIndustrySector_", string.Empty));
@@ -487,8 +487,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             for (var i = 0; i <= oDyn.lPropertyCount - 1; i++)
             {
-                var oPoroperty = oDyn.get_oProperty(i);
-                var sFieldName = oPoroperty.sName;
+                var oProp = oDyn.get_oProperty(i);
+                var sFieldName = oProp.sName;
                 if (sFieldName.StartsWith("Attr_"))
                 {
                     //Remove the prefix Attr_
@@ -501,11 +501,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     if(lAttributeType == (int)wfEnumAttributeType.wfCheckBox)
                         AttributeFields.gbSetAttributeValue(oClientInfo, 
                             (int)wfEnumAttributeParentType.AttributeParentTypeAddresses, lAddressID, sFieldName,
-                            DataTypeFunctions.gbCBool(oPoroperty.vntValue));
+                            DataTypeFunctions.gbCBool(oProp.vntValue));
                     else
                         AttributeFields.gbSetAttributeValue(oClientInfo,
                             (int)wfEnumAttributeParentType.AttributeParentTypeAddresses, lAddressID, sFieldName,
-                            oPoroperty.vntValue);
+                            oProp.vntValue);
                 }
             }
         }

@@ -195,7 +195,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             {
                 // Normale Neuanlage des Kunden
                 string sTemp = string.Empty;
-                string sRest = string.Empty;
+                string sReCaptchaResponse = string.Empty;
                 int lUBound = moPortalInfo.oRequest.Form.Count - 2;
                 for (int i = 0; i <= lUBound; i++)
                 {
@@ -203,7 +203,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     sTemp = moPortalInfo.oRequest.Form[i];
                     if (moPortalInfo.oRequest.Form.Keys[i] == "g-recaptcha-response")
                     {
-                        sRest = sTemp;
+                        sReCaptchaResponse = sTemp;
                     }
                     else
                     {
@@ -214,7 +214,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 moPortalInfo.oClientInfo.oSessionCache.gbSetValue("WebPortal", "Form", "CurrentDynValues_" + base.lElementID.ToString(), oDyn);
 
                 // CaptchaAPIKey prüfen
-                if (!Toolfunctions.gbValidateReCaptchaV2(moPortalInfo, sCaptchaAPIKey, sRest))
+                if (!Toolfunctions.gbValidateReCaptchaV2(moPortalInfo, sCaptchaAPIKey, sReCaptchaResponse))
                     return true;
 
                 DynamicObject oSysParams = new DynamicObject();
@@ -632,12 +632,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
                 if (bDoubleCheckFound)
                 {
-                    var targetPageDoubleCheckCh = moProps.get_lProp("TargetPageDoubleCheck", 0);
+                    var lTargetPageDoubleCheck = moProps.get_lProp("TargetPageDoubleCheck", 0);
                     if (lAddressID > 0 && moProps.get_bProp("DoubleCheckContinue", false) && !bSendDoubleOptIn)
                         mSaveAddressAttributeValues(ref oDyn, oClientInfo, lAddressID);
-                    if (targetPageDoubleCheckCh != 0)
+                    if (lTargetPageDoubleCheck != 0)
                     {
-                        moPortalInfo.lTargetPage = targetPageDoubleCheckCh;
+                        moPortalInfo.lTargetPage = lTargetPageDoubleCheck;
                         if (!moProps.get_bProp("DoubleCheckContinue", false))
                             return true;
                     }
@@ -664,7 +664,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     string sValueString = DynamicObjectTools.gsXml(oDyn);
 
                     // Seite, auf die weitergeleitet wird
-                    int lTargetPageConfirm = base.oProps.get_lProp("DoubleOptInMailTemplate", 0);
+                    int lDoubleOptInMailTemplate = base.oProps.get_lProp("DoubleOptInMailTemplate", 0);
                     int lTargetPageSendMail = base.oProps.get_lProp("DoubleOptInConfirmPageID", 0);
                     lDoubleOptInReturnPage = base.oProps.get_lProp("DoubleOptInReturnPageID", 0);
                     if (lDoubleOptInReturnPage == 0)
@@ -704,7 +704,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     string sLanguage = oDyn.get_sProp("Language", "");
                     if (string.IsNullOrEmpty(sLanguage))
                         sLanguage = moPortalInfo.sLanguage;
-                    MailTools.gbSendMailTemplate(oClientInfo, lTargetPageConfirm, 0, 0, "", sEMail, arFields.ToArray(), arValues.ToArray(), string.Empty, 
+                    MailTools.gbSendMailTemplate(oClientInfo, lDoubleOptInMailTemplate, 0, 0, "", sEMail, arFields.ToArray(), arValues.ToArray(), string.Empty, 
                                                  wfEnumImportance.wfEmailImportanceNormal, string.Empty, string.Empty,sLanguage);
 
                     // auf bestätigen-Seite verweisen
@@ -740,8 +740,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             #region Addresse schreiben
 
-            string sSQLOld = "";
-            string sSQLNew = "";
+            string sInsertFields = "";
+            string sInsertValues = "";
             string sAddrNumber = "";
             bool bRecordCreated = false;
             int lChooseEMail = moProps.get_lProp("SetEMailType", 0);
@@ -761,8 +761,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             if (!bDoubleCheckFound)
             {
                 Recordset orsAddress = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "1=2", "", "", PublicEnums.wfEnumDataSources.Core);
-                bRecordCreated = DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oDyn, orsAddress, "AddressID", ref sSQLOld, ref sSQLNew);
-                if (bRecordCreated && Extensions.bIsNotNullOrEmpty(sSQLOld))
+                bRecordCreated = DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oDyn, orsAddress, "AddressID", ref sInsertFields, ref sInsertValues);
+                if (bRecordCreated && Extensions.bIsNotNullOrEmpty(sInsertFields))
                 {
                     lAddressID = RecordID.glGetNextRecordID(oClientInfo, "tdAddresses");
                     bAddressCreated = true;
@@ -770,24 +770,24 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     if (Extensions.bIsNullOrEmpty(sAddrNumberFormat))
                         sAddrNumberFormat = "*";
                     sAddrNumber = BaseNumberFormat.gsFormatBaseNumberNew(oClientInfo, sAddrNumberFormat, "Addresses");
-                    sSQLOld = sSQLOld + ",AddressID,AddressNumber";
-                    sSQLNew = sSQLNew + "," + lAddressID.ToString() + ", " + DataTools.gsStr2Sql(sAddrNumber);
-                    if (Extensions.bIsNotNullOrEmpty(sSQLOld))
+                    sInsertFields = sInsertFields + ",AddressID,AddressNumber";
+                    sInsertValues = sInsertValues + "," + lAddressID.ToString() + ", " + DataTools.gsStr2Sql(sAddrNumber);
+                    if (Extensions.bIsNotNullOrEmpty(sInsertFields))
                     {
-                        if (StringFunctions.InStr(1, sSQLOld, "CreationDate", true) == 0)
+                        if (StringFunctions.InStr(1, sInsertFields, "CreationDate", true) == 0)
                         {
-                            sSQLOld = sSQLOld + ",CreationDate";
-                            sSQLNew = sSQLNew + "," + DataTools.gsDateTime2Sql(DateTime.Now);
+                            sInsertFields = sInsertFields + ",CreationDate";
+                            sInsertValues = sInsertValues + "," + DataTools.gsDateTime2Sql(DateTime.Now);
                         }
 
-                        if (StringFunctions.InStr(1, sSQLOld, "CreationUser", true) == 0)
+                        if (StringFunctions.InStr(1, sInsertFields, "CreationUser", true) == 0)
                         {
-                            sSQLOld = sSQLOld + ",CreationUser";
-                            sSQLNew = sSQLNew + "," + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
+                            sInsertFields = sInsertFields + ",CreationUser";
+                            sInsertValues = sInsertValues + "," + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
                         }
                     }
 
-                    DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdAddresses(" + sSQLOld + ") VALUES(" + sSQLNew + ")");
+                    DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdAddresses(" + sInsertFields + ") VALUES(" + sInsertValues + ")");
                     oDyn.set_Prop("AddressID", lAddressID);
 
 
@@ -896,8 +896,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 if (lAddressID != 0 && Extensions.bIsNotNullOrEmpty(oDyn.get_sProp("LastName", ""))
                     && (!bPrivateAddress || !base.oProps.get_bProp("NoContactOnPrivateAddress", false)))
                 {
-                    sSQLOld = "";
-                    sSQLNew = "";
+                    sInsertFields = "";
+                    sInsertValues = "";
                     if (Extensions.bIsNullOrEmpty(oDyn.get_sProp("MemoText", "")))
                         oDyn.set_Prop("MemoText", oDyn.get_sProp("ContactMemo", ""));
                     oDyn.set_Prop("Matchcode", StringFunctions.Left(oDyn.get_sProp("LastName", "") + ", " + oDyn.get_sProp("FirstName", ""), 50));
@@ -913,29 +913,29 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     if (Extensions.bIsNullOrEmpty(oDyn.get_sProp("Language", "")))
                         oDyn.set_Prop("Language", moPortalInfo.sLanguage);
                     Recordset orsContact = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "1=2", "", "", PublicEnums.wfEnumDataSources.Core);
-                    bRecordCreated = DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oDyn, orsContact, "AddressID,ContactID,Street,Country,PostalCode,City", ref sSQLOld, ref sSQLNew);
-                    if (bRecordCreated && Extensions.bIsNotNullOrEmpty(sSQLOld))
+                    bRecordCreated = DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oDyn, orsContact, "AddressID,ContactID,Street,Country,PostalCode,City", ref sInsertFields, ref sInsertValues);
+                    if (bRecordCreated && Extensions.bIsNotNullOrEmpty(sInsertFields))
                     {
                         lContactID = RecordID.glGetNextRecordID(oClientInfo, "tdContacts");
                         bContactCreated = true;
-                        sSQLOld = sSQLOld + ",ContactID,AddressID,MainContact";
-                        sSQLNew = sSQLNew + "," + lContactID.ToString() + "," + lAddressID.ToString() + ",-1";
-                        if (Extensions.bIsNotNullOrEmpty(sSQLOld))
+                        sInsertFields = sInsertFields + ",ContactID,AddressID,MainContact";
+                        sInsertValues = sInsertValues + "," + lContactID.ToString() + "," + lAddressID.ToString() + ",-1";
+                        if (Extensions.bIsNotNullOrEmpty(sInsertFields))
                         {
-                            if (StringFunctions.InStr(1, sSQLOld, "CreationDate", true) == 0)
+                            if (StringFunctions.InStr(1, sInsertFields, "CreationDate", true) == 0)
                             {
-                                sSQLOld = sSQLOld + ",CreationDate";
-                                sSQLNew = sSQLNew + "," + DataTools.gsDateTime2Sql(DateTime.Now);
+                                sInsertFields = sInsertFields + ",CreationDate";
+                                sInsertValues = sInsertValues + "," + DataTools.gsDateTime2Sql(DateTime.Now);
                             }
 
-                            if (StringFunctions.InStr(1, sSQLOld, "CreationUser", true) == 0)
+                            if (StringFunctions.InStr(1, sInsertFields, "CreationUser", true) == 0)
                             {
-                                sSQLOld = sSQLOld + ",CreationUser";
-                                sSQLNew = sSQLNew + "," + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
+                                sInsertFields = sInsertFields + ",CreationUser";
+                                sInsertValues = sInsertValues + "," + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
                             }
                         }
 
-                        DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdContacts(" + sSQLOld + ") VALUES(" + sSQLNew + ")");
+                        DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdContacts(" + sInsertFields + ") VALUES(" + sInsertValues + ")");
                     }
                 }
             }
@@ -994,9 +994,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     sProspectNumber = "*Neu*";
                 if (string.IsNullOrEmpty(sProspectGroup))
                     sProspectGroup = "*";
-                sSQLOld = "AddressID,ProspectID,ProspectNumber,ProspectSource,ProspectGroup,Representative,CreationDate,CreationUser";
-                sSQLNew = lAddressID.ToString() + ", " + lProspectID.ToString() + ", " + DataTools.gsStr2Sql(sProspectNumber) + ", " + DataTools.gsStr2Sql(sProspectSource) + ", " + DataTools.gsStr2Sql(sProspectGroup) + ", " + base.oProps.get_lProp("ProspectRepresentative", 0).ToString() + ", " + DataTools.gsDateTime2Sql(DateTime.Now) + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
-                DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdProspects(" + sSQLOld + ") VALUES(" + sSQLNew + ")");
+                sInsertFields = "AddressID,ProspectID,ProspectNumber,ProspectSource,ProspectGroup,Representative,CreationDate,CreationUser";
+                sInsertValues = lAddressID.ToString() + ", " + lProspectID.ToString() + ", " + DataTools.gsStr2Sql(sProspectNumber) + ", " + DataTools.gsStr2Sql(sProspectSource) + ", " + DataTools.gsStr2Sql(sProspectGroup) + ", " + base.oProps.get_lProp("ProspectRepresentative", 0).ToString() + ", " + DataTools.gsDateTime2Sql(DateTime.Now) + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
+                DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdProspects(" + sInsertFields + ") VALUES(" + sInsertValues + ")");
             }
 
             #endregion
@@ -1284,8 +1284,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 if (sAttrName.StartsWith("Attr_"))
                 {
                     sAttrName = sAttrName.Replace("Attr_", "");
-                    int lAYType = DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + Extensions.gs2Sql(sAttrName), 0, PublicEnums.wfEnumDataSources.Core);
-                    if (lAYType == 4)
+                    int lAttributeType = DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + Extensions.gs2Sql(sAttrName), 0, PublicEnums.wfEnumDataSources.Core);
+                    if (lAttributeType == 4)
                         AttributeFields.gbSetAttributeValue(oClientInfo, 1000, lAddressID, sAttrName, DataTypeFunctions.gbCBool(oDynProp.vntValue));
                     else
                         AttributeFields.gbSetAttributeValue(oClientInfo, 1000, lAddressID, sAttrName, oDynProp.vntValue);
@@ -1467,18 +1467,18 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     {
                         // falls doch inzwischen vorhanden, dann die Werte der Vorlage ohne die ausgewählten Kennzeichen übernehmen
                         string sAttrList = "RecordID,EntityID";
-                        foreach (DynamicObjectProperty oDyn in oValues)
+                        foreach (DynamicObjectProperty oDP in oValues)
                         {
-                            if (oDyn.sName.StartsWith("Attr_"))
-                                sAttrList += "," + oDyn.sName.Replace("Attr_", "");
+                            if (oDP.sName.StartsWith("Attr_"))
+                                sAttrList += "," + oDP.sName.Replace("Attr_", "");
                         }
 
-                        var rs1000 = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAttributeValues", "RecordID=" + lTemplateAddressID.ToString() + " AND EntityID=1000", "", "", PublicEnums.wfEnumDataSources.Core);
-                        var oDynTemp1 = new DynamicObject();
-                        if (DynamicObjectTools.gbInit(oDynTemp1, rsAttributeValue))
+                        var rsNewAttributeValue = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAttributeValues", "RecordID=" + lTemplateAddressID.ToString() + " AND EntityID=1000", "", "", PublicEnums.wfEnumDataSources.Core);
+                        var oDynTemplateValues = new DynamicObject();
+                        if (DynamicObjectTools.gbInit(oDynTemplateValues, rsAttributeValue))
                         {
                             string sSQLUpd = string.Empty;
-                            DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oDynTemp1, rs1000, sAttrList, ref sSQLUpd);
+                            DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oDynTemplateValues, rsNewAttributeValue, sAttrList, ref sSQLUpd);
                             if (!string.IsNullOrEmpty(sSQLUpd))
                                 DataMethods2.glDBUpdate(oClientInfo, "tdAttributeValues", sSQLUpd, "RecordID=" + lTemplateAddressID.ToString() + " AND EntityID=1000");
                         }
@@ -1520,9 +1520,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
                 return lCustomerID;
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                oClientInfo.LogSysEvent(Dictionary.gsTranslate(oClientInfo, e1.Message));
+                oClientInfo.LogSysEvent(Dictionary.gsTranslate(oClientInfo, ex.Message));
                 return 0;
             }
             finally
@@ -1543,11 +1543,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             if (Extensions.bIsNullOrEmpty(sContDesc))
                 sContDesc = Dictionary.gsTranslateUserLanguage(oClientInfo, "Webportal-Kontakt", moPortalInfo.sLanguage);
 
-            int lContactID1 = RecordID.glGetNextRecordID(oClientInfo, "tdSalesContacts");
-            sSQL = "INSERT INTO tdSalesContacts(ContactID, AddressID, ContactDate, ContactType, ContactTopic, ContactDesc, UserName, ContactPartner, ContactResult, CreationDate, CreationUser) " + "VALUES (" + lContactID1.ToString() + ", " + lAddressID.ToString() + ", " + DataTools.gsDateTime2Sql(DateTime.Now) + ", " + base.oProps.get_lProp("SalesContactType", 0).ToString() + ", " + base.oProps.get_lProp("SalesContactTopic", 0).ToString() + ", " + DataTools.gsStr2Sql(sContDesc) + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + ", " + lContactID.ToString() + ", " + base.oProps.get_lProp("SalesContactResult", 0).ToString() + ", " + DataTools.gsDateTime2Sql(DateTime.Now) + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + ")";
+            int lSalesContactID = RecordID.glGetNextRecordID(oClientInfo, "tdSalesContacts");
+            sSQL = "INSERT INTO tdSalesContacts(ContactID, AddressID, ContactDate, ContactType, ContactTopic, ContactDesc, UserName, ContactPartner, ContactResult, CreationDate, CreationUser) " + "VALUES (" + lSalesContactID.ToString() + ", " + lAddressID.ToString() + ", " + DataTools.gsDateTime2Sql(DateTime.Now) + ", " + base.oProps.get_lProp("SalesContactType", 0).ToString() + ", " + base.oProps.get_lProp("SalesContactTopic", 0).ToString() + ", " + DataTools.gsStr2Sql(sContDesc) + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + ", " + lContactID.ToString() + ", " + base.oProps.get_lProp("SalesContactResult", 0).ToString() + ", " + DataTools.gsDateTime2Sql(DateTime.Now) + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + ")";
             DataMethods2.glDBExecute(oClientInfo, sSQL);
-            DataMethods2.gbUpdateMemo(oClientInfo, "tdSalesContacts", "ContactDescText", oDyn.get_sProp("SalesContactText", ""), "ContactID=" + lContactID1.ToString());
-            Toolfunctions.gbSaveLogResult(moPortalInfo, Dictionary.gsTranslate(oClientInfo, "Kontakt erstellt"), 7400, lContactID1, "");
+            DataMethods2.gbUpdateMemo(oClientInfo, "tdSalesContacts", "ContactDescText", oDyn.get_sProp("SalesContactText", ""), "ContactID=" + lSalesContactID.ToString());
+            Toolfunctions.gbSaveLogResult(moPortalInfo, Dictionary.gsTranslate(oClientInfo, "Kontakt erstellt"), 7400, lSalesContactID, "");
 
             return true;
         }
@@ -1579,7 +1579,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
         private bool mbSendInfoMail(ClientInfo oClientInfo, DynamicObject oDyn, int lCRMEventID)
         {
             FastString osHTML = new FastString();
-            string sEMail_Anfang = "";
+            string sSubject = "";
             string sKundenAnzeigename = "";
             int lMT = base.oProps.get_lProp("MailTemplateInfo", 0);
 
@@ -1591,11 +1591,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             SysEvents.gbRaiseBeforeEventObject(oClientInfo, "WebPortal", "AddressForm_SendInfoMail", "", oSysEvent);
             lMT = oSysEvent.get_lProp("MailTemplateInfo", 0);
 
-            var sMailText = oSysEvent.get_sProp("Subject", "");
+            var sEventSubject = oSysEvent.get_sProp("Subject", "");
             var sHeaderText = "";
-            osHTML.bAppend(MailTools.gsGetTemplateText(oClientInfo, lMT, null, ref sEMail_Anfang, ref sHeaderText));
-            if (!string.IsNullOrEmpty(sMailText))
-                sEMail_Anfang = sMailText;
+            osHTML.bAppend(MailTools.gsGetTemplateText(oClientInfo, lMT, null, ref sSubject, ref sHeaderText));
+            if (!string.IsNullOrEmpty(sEventSubject))
+                sSubject = sEventSubject;
             if ((base.oProps.get_lProp("InfoMailFields", 0) == 0) || (base.oProps.get_lProp("InfoMailFields", 0) == 3))
             {
                 osHTML.bAppend("<br><br>");
@@ -1709,7 +1709,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             int lAttachmentID = 0;
             int lDoc2DocReferenceForAttachment = 0;
-            return MailTools.gbSaveMail(oClientInfo, ref lAttachmentID, ref lDoc2DocReferenceForAttachment, sFrom, sTo, sCC, sBCC, sEMail_Anfang, strBody, 0, true);
+            return MailTools.gbSaveMail(oClientInfo, ref lAttachmentID, ref lDoc2DocReferenceForAttachment, sFrom, sTo, sCC, sBCC, sSubject, strBody, 0, true);
         }
 
         private bool mbSendMail(ClientInfo oClientInfo, DynamicObject oDyn, int lAddressID, int lContactID, string sPwd)

@@ -17,7 +17,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             String sWPFormatLabel;
             int lMaxListItemCount; // Anzahl der Sektoren pro Spalte
             Boolean bTranslateDesc;
-            int intSectorsPerCol = 1;
+            int lListCount = 1;
             string sFilter;
             Sys.Data.FastRecordset orIndustrySectors;
             int intCols;
@@ -60,21 +60,21 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             // Anzahl der Spalten bestimmen.
             if (lMaxListItemCount > 0)
             {
-                // This value is the number of lists, despite its name. The quotient is the count
+                // This value is the number of lists. The quotient is the count
                 // of full lists, and any remainder adds one more list for the leftovers. For
                 // example, 12 sectors with a limit of 4 give 3 + 0 = 3 lists.
-                intSectorsPerCol = Sys.Tools.DataTypeFunctions.glCInt(Math.Floor((double)orIndustrySectors.RecordCount / (double)lMaxListItemCount))
+                lListCount = Sys.Tools.DataTypeFunctions.glCInt(Math.Floor((double)orIndustrySectors.RecordCount / (double)lMaxListItemCount))
                     + ((orIndustrySectors.RecordCount % lMaxListItemCount) > 0 ? 1 : 0);
             }
             else
             {
                 // With no limit set, everything goes into a single list holding all the sectors,
-                // and intSectorsPerCol stays at 1.
+                // and lListCount stays at 1.
                 lMaxListItemCount = orIndustrySectors.RecordCount;
             }
 
             // Anzahl der Loops der Spalten
-            intCols = intSectorsPerCol;    // loops ausführen
+            intCols = lListCount;    // loops ausführen
 
             bCheckExisting = base.oProps.get_bProp("UseForAddressEditForm", false);
 

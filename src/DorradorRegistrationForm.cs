@@ -128,10 +128,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
         int iAnzForms = moPortalInfo.oRequest.Form.Count - 2;
         bool bFormFieldPlaceholderSupportOldIE = DataMethods.gbGetDBValue(moPortalInfo.oClientInfo, "UseJSPlacholderForOldIE", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID,false, Sys.Data.PublicEnums.wfEnumDataSources.NormalData);
 
-        for (int iCount1 = 0; iCount1 <= iAnzForms; iCount1++)
+        for (int i = 0; i <= iAnzForms; i++)
         {
-          string sValue = moPortalInfo.oRequest.Form[iCount1];
-          string sTemp = moPortalInfo.oRequest.Form.Keys[iCount1];
+          string sValue = moPortalInfo.oRequest.Form[i];
+          string sTemp = moPortalInfo.oRequest.Form.Keys[i];
 
           if (bFormFieldPlaceholderSupportOldIE)
           {
@@ -143,7 +143,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
           StringFunctions.gbRemoveXSS(ref sValue);
 
-          oFormValues.set_Prop(moPortalInfo.oRequest.Form.Keys[iCount1], sValue);
+          oFormValues.set_Prop(moPortalInfo.oRequest.Form.Keys[i], sValue);
         }
 
         moPortalInfo.oClientInfo.oSessionCache.gbSetValue("WebPortal", "Form", "CurrentDynValues_" + this.lElementID, oFormValues);
@@ -291,9 +291,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
               oParameter.msSalutation = sSalutation;
               oParameter.msPhoneNumber = sPhoneNumber;
 
-              Thread oRegisterBGW = new Thread(() => mRegisterTeamOnBackgroundThread(oParameter));
-              oRegisterBGW.IsBackground = true;
-              oRegisterBGW.Start();
+              Thread oRegisterThread = new Thread(() => mRegisterTeamOnBackgroundThread(oParameter));
+              oRegisterThread.IsBackground = true;
+              oRegisterThread.Start();
             }
           }
 

@@ -29,7 +29,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             bool labelAsLabel;
             bool isRadio;
             string radioValue;
-            bool afterText;
+            bool bAfterTextAsLabel;
 
 
             sWPFormatExt = oProps.get_sProp("WPFormatExt", "");
@@ -61,7 +61,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             addBR = oProps.get_bProp("AddBR", false);
             labelAsLabel = oProps.get_bProp("LabelAsLabel", false);
-            afterText = oProps.get_bProp("AfterTextAsLabel", false);
+            bAfterTextAsLabel = oProps.get_bProp("AfterTextAsLabel", false);
             
             isRadio = oProps.get_bProp("IsRadio", false);
             radioValue = oProps.get_sProp("RadioValue", "");
@@ -151,7 +151,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
                 // AfterTextAsLabel works like LabelAsLabel for the trailing text. Its id is
                 // prefixed "lbl2" so it differs from the leading label.
-                if (afterText)
+                if (bAfterTextAsLabel)
                 {
                     osHTML.bAppend($"<label for=\"{base.sElementName}\" ");
                 }
@@ -170,7 +170,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 osHTML.bAppend(string.Concat(">"));
                 osHTML.bAppend((sValue));
 
-                if (afterText)
+                if (bAfterTextAsLabel)
                     osHTML.bAppend($"</label>");
                 else
                     osHTML.bAppend(string.Concat("</", this.moPortalInfo.sLabelTag, ">"));

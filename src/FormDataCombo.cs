@@ -25,7 +25,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
         public override bool bDraw(FastString osHTML)
         {
             string sValues = "", sDataDesc = "", sDataValue = "";
-            string sFormatExt = "", sDataCombo = "", sValueLastname = "", sDataField = "", sID = "", sFieldName = "",
+            string sFormatExt = "", sDataCombo = "", sDesc = "", sDataField = "", sID = "", sFieldName = "",
                 sLabelText = "", sDataLabelClass = "", sDataAfterClass = "", sUserEvents = string.Empty;
             int lUbound, lCount;
             bool bFieldExists, bAddBR, bNoEmptyEntry, bOrder, bLabelAsLabel = false, bAfterTextAsLabel = false;
@@ -160,7 +160,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             lUbound = BasicFunctions.UBound(sValuesSplitted);
             for (lCount = 0; lCount <= lUbound; lCount++)
             {
-                sValueLastname = sDataDescSplitted[lCount];
+                sDesc = sDataDescSplitted[lCount];
                 osHTML.bAppend("   <option value=\"" + sValuesSplitted[lCount] + "\"");
 
                 if (sDataValue.bIsNotNullOrEmpty())
@@ -170,13 +170,13 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 }
                 else if (sDataDefaultText.bIsNotNullOrEmpty())
                 {
-                    if (StringFunctions.UCase(sDataDefaultText) == StringFunctions.UCase(sValuesSplitted[lCount]) || StringFunctions.UCase(sDataDefaultText) == StringFunctions.UCase(sValueLastname))
+                    if (StringFunctions.UCase(sDataDefaultText) == StringFunctions.UCase(sValuesSplitted[lCount]) || StringFunctions.UCase(sDataDefaultText) == StringFunctions.UCase(sDesc))
                         osHTML.bAppend(" selected ");
                 }
 
-                sValueLastname = StringFunctions.Replace(sValueLastname, "<", "&lt;", true);
-                sValueLastname = StringFunctions.Replace(sValueLastname, ">", "&gt;", true);
-                osHTML.bAppend(" >" + sValueLastname + "</option>" + StringFunctions.vbCrLf());
+                sDesc = StringFunctions.Replace(sDesc, "<", "&lt;", true);
+                sDesc = StringFunctions.Replace(sDesc, ">", "&gt;", true);
+                osHTML.bAppend(" >" + sDesc + "</option>" + StringFunctions.vbCrLf());
             }
             osHTML.bAppend("</select>");
 

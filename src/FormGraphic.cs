@@ -21,7 +21,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             string sDatafield = oProps.get_sProp("DataFieldExp", "");
             if (string.IsNullOrWhiteSpace(sDatafield)) sDatafield = this.oProps.get_sProp("Datafield", "");
 
-            bool blNoId = oProps.get_bProp("NoId", false);
+            bool bNoId = oProps.get_bProp("NoId", false);
             string sCSSClass = Toolfunctions.gsGetClassName(oProps, "Graphic");
 
             string sImgName = string.Empty;
@@ -36,53 +36,53 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             // and a later one overwrites an earlier one.
             while (!rsEntries.EOF && string.IsNullOrEmpty(sImgName))
             {
-                var jsonString = DataTypeFunctions.goParseJSONString<FormGraphicRecord>(rsEntries[0].sValue);
+                var oRule = DataTypeFunctions.goParseJSONString<FormGraphicRecord>(rsEntries[0].sValue);
 
-                if (jsonString != null && !string.IsNullOrWhiteSpace(jsonString.sImgName))
+                if (oRule != null && !string.IsNullOrWhiteSpace(oRule.sImgName))
                 {
                     // Vergleich der Welches  Img soll angezeigt werden
-                    switch (jsonString.sOpertator)
+                    switch (oRule.sOpertator)
                     {
                         case "==":
                         case "=":
                             // Equality ignores case, so "Yes" matches a stored "yes".
-                            if (sValue.ToLower() == jsonString.sValue.ToLower())
-                                sImgName = jsonString.sImgName;
+                            if (sValue.ToLower() == oRule.sValue.ToLower())
+                                sImgName = oRule.sImgName;
                             break;
                         case "!=":
                         case "<>":
-                            if (sValue.ToLower() != jsonString.sValue.ToLower())
-                                sImgName = jsonString.sImgName;
+                            if (sValue.ToLower() != oRule.sValue.ToLower())
+                                sImgName = oRule.sImgName;
                             break;
                         case "<":
                             // Numeric operators convert both sides with glCInt, so non-numeric
                             // values compare as whatever glCInt returns for them rather than
                             // failing.
-                            if (DataTypeFunctions.glCInt(sValue) < DataTypeFunctions.glCInt(jsonString.sValue))
-                                sImgName = jsonString.sImgName;
+                            if (DataTypeFunctions.glCInt(sValue) < DataTypeFunctions.glCInt(oRule.sValue))
+                                sImgName = oRule.sImgName;
                             break;
                         case ">":
-                            if (DataTypeFunctions.glCInt(sValue) > DataTypeFunctions.glCInt(jsonString.sValue))
-                                sImgName = jsonString.sImgName;
+                            if (DataTypeFunctions.glCInt(sValue) > DataTypeFunctions.glCInt(oRule.sValue))
+                                sImgName = oRule.sImgName;
                             break;
                         case ">=":
                             // Written as "not less than", so this matches exactly when the value
                             // is greater or equal; for example 5 against 5 matches.
-                            if (!(DataTypeFunctions.glCInt(sValue) < DataTypeFunctions.glCInt(jsonString.sValue)))
-                                sImgName = jsonString.sImgName;
+                            if (!(DataTypeFunctions.glCInt(sValue) < DataTypeFunctions.glCInt(oRule.sValue)))
+                                sImgName = oRule.sImgName;
                             break;
                         case "<=":
-                            if (!(DataTypeFunctions.glCInt(sValue) > DataTypeFunctions.glCInt(jsonString.sValue)))
-                                sImgName = jsonString.sImgName;
+                            if (!(DataTypeFunctions.glCInt(sValue) > DataTypeFunctions.glCInt(oRule.sValue)))
+                                sImgName = oRule.sImgName;
                             break;
                         case "%":
                             // The zero check comes first so a rule value of 0 never reaches the
                             // modulo; 12 against 4 matches because 12 % 4 is 0.
-                            if (DataTypeFunctions.glCInt(jsonString.sValue) != 0 && DataTypeFunctions.glCInt(sValue) % DataTypeFunctions.glCInt(jsonString.sValue) == 0)
-                                sImgName = jsonString.sImgName;
+                            if (DataTypeFunctions.glCInt(oRule.sValue) != 0 && DataTypeFunctions.glCInt(sValue) % DataTypeFunctions.glCInt(oRule.sValue) == 0)
+                                sImgName = oRule.sImgName;
                             break;
                         case "AllOtherValues":
-                            sImgNameElse = jsonString.sImgName;
+                            sImgNameElse = oRule.sImgName;
                             break;
                     }
                 }
@@ -106,7 +106,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             // The id is the element name unless NoId is set, which lets the same element appear
             // more than once without duplicate ids.
-            if (!blNoId)
+            if (!bNoId)
                 osHTML.bAppend(" id=\"" + this.sElementName + "\" ");
 
             if (!string.IsNullOrWhiteSpace(sCSSClass))

@@ -223,7 +223,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 			mSendInfoMail(oProps, sTaskDesc, sTaskText, frs[8].sValue);
 
 			// Kontakt
-			mbCreateSalesContact(oProps, lWhat, moPortalInfo.oLogInInfo.lAddressID, moPortalInfo.oLogInInfo.lContactID, lOrderID, sTaskText, sTaskDesc);
+			mCreateSalesContact(oProps, lWhat, moPortalInfo.oLogInInfo.lAddressID, moPortalInfo.oLogInInfo.lContactID, lOrderID, sTaskText, sTaskDesc);
 
 			// Weiterverarbeitung
 			int lTargetPage = oProps.get_lProp("TargetPageSuccess", 0);
@@ -233,7 +233,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 			return true;
 		}
 
-		private void mbCreateSalesContact(DynamicObject oProps, int lActionType, int lAddressID, int lContactID, int lOrderID, string sContactText, string sContactDesc)
+		private void mCreateSalesContact(DynamicObject oProps, int lActionType, int lAddressID, int lContactID, int lOrderID, string sContactText, string sContactDesc)
 		{
 			if (!oProps.get_bProp("CreateContact", false))
 				return;
@@ -262,11 +262,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 			if (lContactType == 0)
 				return;
 
-			int lContactID2 = RecordID.glGetNextRecordID(oClientInfo, "tdSalesContacts");
+			int lSalesContactID = RecordID.glGetNextRecordID(oClientInfo, "tdSalesContacts");
 
 			string sSql = "INSERT INTO tdSalesContacts(ContactID, AddressID, ContactDate, ContactType, ContactTopic, ContactDesc, UserName, ContactPartner, ContactResult, CreationDate, ReferenceSalesOrderID, CreationUser) " +
 				" VALUES (" +
-				lContactID2.ToString() +
+				lSalesContactID.ToString() +
 				", " + lAddressID.ToString() +
 				", " + DataTools.gsDateTime2Sql(DateTime.Now) +
 				", " + lContactType.ToString() +
@@ -280,9 +280,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 				oClientInfo.oClientProperties.sCurrentUser.gs2Sql() +
 				")";
 			DataMethods2.glDBExecute(oClientInfo, sSql);
-			DataMethods2.gbUpdateMemo(oClientInfo, "tdSalesContacts", "ContactDescText", sContactText, $@"ContactID={lContactID2.ToString()}");
+			DataMethods2.gbUpdateMemo(oClientInfo, "tdSalesContacts", "ContactDescText", sContactText, $@"ContactID={lSalesContactID.ToString()}");
 
-			Toolfunctions.gbSaveLogResult(moPortalInfo, Dictionary.gsTranslate(oClientInfo, "Kontakt erstellt"), (int)WPEnumLogResultType.SalesContact, lContactID2, "");
+			Toolfunctions.gbSaveLogResult(moPortalInfo, Dictionary.gsTranslate(oClientInfo, "Kontakt erstellt"), (int)WPEnumLogResultType.SalesContact, lSalesContactID, "");
 		}
 
 		private void mSendInfoMail(DynamicObject oProps, string sMailSubject, string sMailBody, string sOrderUserName)

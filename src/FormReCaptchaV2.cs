@@ -31,7 +31,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             }
             // provide a unique callback method name
             string sSubmitButtonName = Toolfunctions.gsGetWebPortalParam(moPortalInfo, "CurrentFormSumbmitElementID");
-            bool bCaptchaWithClosingElement = oProps.get_bProp("AddBR", false);
+            bool bAddBR = oProps.get_bProp("AddBR", false);
 
             string sColorTheme = oProps.get_sProp("ColorTheme", "");
             if (string.IsNullOrWhiteSpace(sColorTheme)) sColorTheme = "light";
@@ -71,7 +71,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             // skipped because no submit button name is set.
             osHTML.bAppend("<div class=\"g-recaptcha\" data-sitekey=\"" + sHTMLKey + "\" data-callback=\"" + sCallback + "\" data-expired-callback=\"" + sExpiredCallback + "\"" + " data-theme=\"" + sColorTheme + "\"></div>");
 
-            if (bCaptchaWithClosingElement) osHTML.bAppend("<br/>");
+            if (bAddBR) osHTML.bAppend("<br/>");
 
             return true;
         }        

@@ -213,10 +213,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                         //Daten einfügen
                         lModuleID = RecordID.glGetNextRecordID(this.moPortalInfo.oClientInfo, "tdPartnerModules");
 
-                        var rs1 = DataMethods.grsGetDBRecordset(this.moPortalInfo.oClientInfo, "*", "tdPartnerModules", "1=2", "", "", wfEnumDataSources.wfDBDataSource);
-                        string sField1 = String.Empty;
-                        string sField2 = String.Empty;
+                        var rs = DataMethods.grsGetDBRecordset(this.moPortalInfo.oClientInfo, "*", "tdPartnerModules", "1=2", "", "", wfEnumDataSources.wfDBDataSource);
+                        string sFields = String.Empty;
                         string sValues = String.Empty;
+                        string sSQL = String.Empty;
 
                         if (String.IsNullOrEmpty(oDyn.get_sProp("ModuleName", "")))
                         {
@@ -228,13 +228,13 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
                         if (!bErr)
                         { 
-                            if (!DynamicObjectTools.gbBuildInsertExpression(this.moPortalInfo.oClientInfo, oDyn, rs1, "ModuleID, AddressID", ref sField1, ref sField2))
+                            if (!DynamicObjectTools.gbBuildInsertExpression(this.moPortalInfo.oClientInfo, oDyn, rs, "ModuleID, AddressID", ref sFields, ref sValues))
                             {
                                 bErr = true;
                                 this.moPortalInfo.oClientInfo.oErrors.bAdd(Dictionary.gsTranslateUserLanguage(this.moPortalInfo.oClientInfo,
                                     "Fehler beim Anlegen einer neuen Partnerlösung(1)", this.moPortalInfo.sLanguage));
                             }
-                            else if (String.IsNullOrEmpty(sField1) || String.IsNullOrEmpty(sField2))
+                            else if (String.IsNullOrEmpty(sFields) || String.IsNullOrEmpty(sValues))
                             {
                                 bErr = true;
                                 //Keine Felder angegeben, also Brechen wir hier das ganze ab
@@ -246,10 +246,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
                         if (!bErr)
                         {
-                            sValues = "INSERT INTO tdPartnerModules (ModuleID, AddressID, " + sField1 + ")";
-                            sValues = sValues + " VALUES ( " + lModuleID.ToString() + "," + this.moPortalInfo.oLogInInfo.lAddressID.ToString() + ", " + sField2 + ")";
+                            sSQL = "INSERT INTO tdPartnerModules (ModuleID, AddressID, " + sFields + ")";
+                            sSQL = sSQL + " VALUES ( " + lModuleID.ToString() + "," + this.moPortalInfo.oLogInInfo.lAddressID.ToString() + ", " + sValues + ")";
 
-                            if (DataMethods2.glDBExecute(this.moPortalInfo.oClientInfo, sValues) != 1)
+                            if (DataMethods2.glDBExecute(this.moPortalInfo.oClientInfo, sSQL) != 1)
                             {
                                 bErr = true;
                                 this.moPortalInfo.oClientInfo.oErrors.bAdd(Dictionary.gsTranslateUserLanguage(this.moPortalInfo.oClientInfo,

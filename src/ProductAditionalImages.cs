@@ -41,7 +41,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             bool bRelativLinks = true;
             string sClause = "";
 
-            string sOutputField = "SPD.PosID";
+            string sOrder = "SPD.PosID";
             string sAltText = "";
 
             string sDBAltText = "";
@@ -68,7 +68,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 bRelativLinks = false;
             }
 
-            FastRecordset rs = DataMethods.gfrsGetFastRecordset(this.moPortalInfo.oClientInfo, "D.DocumentID", sOutputTables, sClause, "", sOutputField, wfEnumDataSources.wfDBDataSource);
+            FastRecordset rs = DataMethods.gfrsGetFastRecordset(this.moPortalInfo.oClientInfo, "D.DocumentID", sOutputTables, sClause, "", sOrder, wfEnumDataSources.wfDBDataSource);
 
             //Bilder holen
             Dictionary<int, string> oImages = new Dictionary<int, string>();

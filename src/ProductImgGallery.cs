@@ -60,8 +60,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             if (lProductID == 0) return true;
 
 
-            bool bSSLNull = false;
-            bool bLocalImagesNull = true;
+            bool bSSL = false;
+            bool bLocalImages = true;
 
             // The product matchcode is the fallback alt text, fetched once for all images.
             if (bForceAltText) sForceAltText = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "Matchcode", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.WFEN_DS_READ_ONLY);
@@ -89,8 +89,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             if (moPortalInfo.bUseAbsoluteLinks)
             {
-                bSSLNull = moPortalInfo.bSSL;
-                bLocalImagesNull = false;
+                bSSL = moPortalInfo.bSSL;
+                bLocalImages = false;
             }
 
             rst = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo,
@@ -133,13 +133,13 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
 
                         oImages.Add(rst[0].lValue, Toolfunctions.gsGetDocumentPortalPath(moPortalInfo,
-                                                                                     bSSLNull,
+                                                                                     bSSL,
                                                                                      id,
                                                                                      false,
                                                                                      "",
                                                                                      ref sFileType,
                                                                                      "",
-                                                                                     bLocalImagesNull));
+                                                                                     bLocalImages));
                     }
 
                     rst.MoveNext();
@@ -192,15 +192,15 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             osHTML.bAppend(" >");
             osHTML.bAppend("<br>");
 
-            foreach (var i in oImages)
+            foreach (var oImg in oImages)
             {
 
                 // Each thumbnail replaces the main image's src with its own path when clicked; the
                 // main image is also listed as the first thumbnail.
-                string sImageAndScripts = " onclick=\"document.getElementById('img_" + lElementID + "').src='" + i.Value + "' \"";
+                string sImageAndScripts = " onclick=\"document.getElementById('img_" + lElementID + "').src='" + oImg.Value + "' \"";
 
                 // Add the thumbnails of the gallery.
-                osHTML.bAppend("<img " + sImageAndScripts + " src=\"" + i.Value + "\" ");
+                osHTML.bAppend("<img " + sImageAndScripts + " src=\"" + oImg.Value + "\" ");
 
                 if (!string.IsNullOrEmpty(sSubPictureClass)) osHTML.bAppend(" class=\"" + sSubPictureClass + "\" ");
 
@@ -213,7 +213,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 // the forced text can apply.
                 sAltText = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "AltText",
                                                                    "tdWPDocumentAltTexts",
-                                                                   "DocumentID=" + i.Key + " AND LanguageID=" + moPortalInfo.sLanguage.gs2Sql(),
+                                                                   "DocumentID=" + oImg.Key + " AND LanguageID=" + moPortalInfo.sLanguage.gs2Sql(),
                                                                    "",
                                                                    PublicEnums.wfEnumDataSources.WFEN_DS_READ_ONLY);
 

@@ -156,17 +156,17 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
                 osHTML.bAppend("<div id=\"" + sElementName + "\">");
 
-                foreach (int i in oVideosInDB.Keys)
+                foreach (int lDocumentID in oVideosInDB.Keys)
                 {
                     // The iframe ID joins element ID and document ID, so it is unique per video
                     // within the page.
-                    osHTML.bAppend("<iframe id=\"video" + lElementID + "_" + i + "\" ");
+                    osHTML.bAppend("<iframe id=\"video" + lElementID + "_" + lDocumentID + "\" ");
                     osHTML.bAppend(" height=\"" + sHeight + "\" ");
                     osHTML.bAppend(" width=\"" + sWidth + "\" ");
                     osHTML.bAppend(" frameborder=\"0\" ");
                     osHTML.bAppend(" allowfullscreen ");
                     if (!string.IsNullOrEmpty(sClass)) osHTML.bAppend(" class=\"" + sClass + "\" ");
-                    osHTML.bAppend(" src=\"" + sFrameURL.Replace("$2", oVideosInDB[i]) + "\"> ");
+                    osHTML.bAppend(" src=\"" + sFrameURL.Replace("$2", oVideosInDB[lDocumentID]) + "\"> ");
                     osHTML.bAppend("</iframe>");
                 }
 

@@ -1285,10 +1285,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 {
                     sAttrName = sAttrName.Replace("Attr_", "");
                     int lAttributeType = DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + Extensions.gs2Sql(sAttrName), 0, PublicEnums.wfEnumDataSources.Core);
-                    if (lAttributeType == 4)
-                        AttributeFields.gbSetAttributeValue(oClientInfo, 1000, lAddressID, sAttrName, DataTypeFunctions.gbCBool(oDynProp.vntValue));
+                    if (lAttributeType == (int)PublicEnums.wfEnumAttributeType.wfCheckBox)
+                        AttributeFields.gbSetAttributeValue(oClientInfo, (int)PublicEnums.wfEnumAttributeParentType.AttributeParentTypeAddresses, lAddressID, sAttrName, DataTypeFunctions.gbCBool(oDynProp.vntValue));
                     else
-                        AttributeFields.gbSetAttributeValue(oClientInfo, 1000, lAddressID, sAttrName, oDynProp.vntValue);
+                        AttributeFields.gbSetAttributeValue(oClientInfo, (int)PublicEnums.wfEnumAttributeParentType.AttributeParentTypeAddresses, lAddressID, sAttrName, oDynProp.vntValue);
                 }
             }
         }
@@ -1351,7 +1351,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             oDynTask.set_Prop("TaskDate", DateTime.Today);
             oDynTask.set_Prop("TaskDueDate", DateTime.Today);
             oDynTask.set_Prop("CreationDate", DataTools.gsDateTime2Sql(DateTime.Now));
-            oDynTask.set_Prop("TaskType", 2);
+            oDynTask.set_Prop("TaskType", (int)PublicEnums.wfEnumTaskType.Task);
             oDynTask.set_Prop("TaskCommand", "Addresses;" + lAddressID.ToString());
             oDynTask.set_Prop("TaskText", oSysParams.get_sProp("FormTaskText", ""));
 
@@ -1547,7 +1547,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             sSQL = "INSERT INTO tdSalesContacts(ContactID, AddressID, ContactDate, ContactType, ContactTopic, ContactDesc, UserName, ContactPartner, ContactResult, CreationDate, CreationUser) " + "VALUES (" + lSalesContactID.ToString() + ", " + lAddressID.ToString() + ", " + DataTools.gsDateTime2Sql(DateTime.Now) + ", " + base.oProps.get_lProp("SalesContactType", 0).ToString() + ", " + base.oProps.get_lProp("SalesContactTopic", 0).ToString() + ", " + DataTools.gsStr2Sql(sContDesc) + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + ", " + lContactID.ToString() + ", " + base.oProps.get_lProp("SalesContactResult", 0).ToString() + ", " + DataTools.gsDateTime2Sql(DateTime.Now) + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + ")";
             DataMethods2.glDBExecute(oClientInfo, sSQL);
             DataMethods2.gbUpdateMemo(oClientInfo, "tdSalesContacts", "ContactDescText", oDyn.get_sProp("SalesContactText", ""), "ContactID=" + lSalesContactID.ToString());
-            Toolfunctions.gbSaveLogResult(moPortalInfo, Dictionary.gsTranslate(oClientInfo, "Kontakt erstellt"), 7400, lSalesContactID, "");
+            Toolfunctions.gbSaveLogResult(moPortalInfo, Dictionary.gsTranslate(oClientInfo, "Kontakt erstellt"), (int)WPEnumLogResultType.SalesContact, lSalesContactID, "");
 
             return true;
         }

@@ -556,7 +556,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     sAttribName = sAttribName.Replace("Attr_", "");
                     lAttribType = DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + sAttribName.gs2Sql());
 
-                    if (lAttribType == 4)
+                    if (lAttribType == (int)Sys.Data.PublicEnums.wfEnumAttributeType.wfCheckBox)
                         BusinessTasks.Base.Attributes.AttributeFields.gbSetAttributeValue(oClientInfo, (int)BusinessTasks.Enums.AccountTypes.Contacts, lContactID, sAttribName, wfSysTools.DataTypeFunctions.gbCBool(oProp.vntValue));
                     else
                         BusinessTasks.Base.Attributes.AttributeFields.gbSetAttributeValue(oClientInfo, (int)BusinessTasks.Enums.AccountTypes.Contacts, lContactID, sAttribName, oProp.vntValue);
@@ -587,7 +587,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             oDynTask.set_Prop("TaskDate", System.DateTime.Today);
             oDynTask.set_Prop("TaskDueDate", System.DateTime.Today);
             oDynTask.set_Prop("CreationDate", DataTools.gsDateTime2Sql(System.DateTime.Now));
-            oDynTask.set_Prop("TaskType", 2);
+            oDynTask.set_Prop("TaskType", (int)Sys.Data.PublicEnums.wfEnumTaskType.Task);
             oDynTask.set_Prop("TaskCommand", "Contacts;" + lContactID.ToString());
             string sText = wfSysMain.Entities.gsGetEntityDesc(oClientInfo, "Contacts", lContactID, 3);
             oDynTask.set_Prop("TaskDesc", dorrador.Sys.Tools.StringFunctions.Left(dorrador.Sys.Tools.StringFunctions.Replace(oProps.get_sProp("CreateTaskDesc", ""), "$1", sText, true), 200));

@@ -426,7 +426,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
       oProp.set_Prop("TaskDate", DateTime.Today);
       oProp.set_Prop("TaskDueDate", DateTime.Today);
       oProp.set_Prop("CreationDate", DataTools.gsDateTime2Sql(DateTime.Now));
-      oProp.set_Prop("TaskType", 2);
+      oProp.set_Prop("TaskType", (int)Sys.Data.PublicEnums.wfEnumTaskType.Task);
 
       oProp.set_Prop("TaskDesc", sTaskDesc);
 

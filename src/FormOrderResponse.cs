@@ -38,7 +38,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
 			if (bDontDeclineAccepted)
 			{
-				bAlreadyAccepted = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "TOP 1 ActionType", "tdWPOfferActions", $@"OrderID={lOrderID.ToString()} ORDER BY ActionDate DESC") == 1;
+				bAlreadyAccepted = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "TOP 1 ActionType", "tdWPOfferActions", $@"OrderID={lOrderID.ToString()} ORDER BY ActionDate DESC") == (int)WPEnumOfferActions.Accept;
 			}
 
             // Formate
@@ -160,7 +160,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
 			if (bDontDeclineAccepted)
 			{
-				bAlreadyAccepted = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "TOP 1 ActionType", "tdWPOfferActions", $@"OrderID={lOrderID.ToString()} ORDER BY ActionDate DESC") == 1;
+				bAlreadyAccepted = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "TOP 1 ActionType", "tdWPOfferActions", $@"OrderID={lOrderID.ToString()} ORDER BY ActionDate DESC") == (int)WPEnumOfferActions.Accept;
 			}
 			switch (sUserIntent)
 			{

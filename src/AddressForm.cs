@@ -92,7 +92,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             // und verstecktes Feld hinzufügen, welches nur von Bots ausgefüllt wird
             if (bNoBots)
             {
-                if (((oDyn == null)) || (oDyn.lPropertyCount == 0))
+                if (oDyn == null || oDyn.lPropertyCount == 0)
                     ClientValues.gbSetClientValue(moPortalInfo.oClientInfo, "wfTS_" + base.lElementID.ToString(), DateTime.Now.Ticks);
                 osHTML.bAppend("<label style=\"display: none;\">Bitte tragen Sie hier NICHTS ein!</label><input ID=\"_T_EMail_T_" + mlElementID.ToString()
                                 + "\" type=\"EMail\" for=\"EMail\" name=\"EMailwf\" style=\"display: none;\"  /> ");
@@ -149,7 +149,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             {
                 // Durch Double-Opt-In registrierten Kunden anlegen
                 Toolfunctions.gbSetWebPortalParam(moPortalInfo, "RegistrationConfirmationInfo", "");
-                string sWhereParam = "AccessKey=" + Extensions.gs2Sql(sRegistrationConfirmationKey) + " AND ElementID=" + base.lElementID.ToString() + "";
+                string sWhereParam = "AccessKey=" + Extensions.gs2Sql(sRegistrationConfirmationKey) + " AND ElementID=" + base.lElementID.ToString();
                 FastRecordset oFrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "DataString,ExpireDateTime,DouplicateAddressID,DouplicateContactID,IsPrivateAddress,CRMEventID",
                                                                       "tsTempUnconfirmedAddresses", sWhereParam, "", "", PublicEnums.wfEnumDataSources.Core);
                 if (!oFrs.EOF && !string.IsNullOrEmpty(oFrs[0].sValue))
@@ -1425,7 +1425,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 oValues.set_Prop("CustomerNumber", sCustomerNumber);
 
                 // Felder eintragen
-                if ((oValues != null))
+                if (oValues != null)
                 {
                     foreach (DynamicObjectProperty oDP in oValues)
                     {
@@ -1443,7 +1443,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 string sSQL = DataTools.gsGetInsertStmt(rs, "tdCustomers");
 
                 // Db schreiben
-                if (!(DataMethods2.glDBExecute(oClientInfo, sSQL) == 1))
+                if (DataMethods2.glDBExecute(oClientInfo, sSQL) != 1)
                     throw new Exception("Fehler bei der Anlage des Kunden!");
 
                 DataMethods2.glDBUpdate(oClientInfo, "tdCustomers", "ChangeDate = NULL, ChangeUser = NULL", "CustomerID=" + lCustomerID.ToString());

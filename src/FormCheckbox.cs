@@ -88,11 +88,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 					osHTML.bAppend(string.Concat(" class=\"", sWPFormatLabelExt, "\""));
 				}
 
-				osHTML.bAppend(string.Concat(">"));
-				osHTML.bAppend((sValue));
+				osHTML.bAppend(">");
+				osHTML.bAppend(sValue);
 
                 if (labelAsLabel)
-                    osHTML.bAppend($"</label>");
+                    osHTML.bAppend("</label>");
                 else
                     osHTML.bAppend(string.Concat("</", this.moPortalInfo.sLabelTag, ">"));
 			}
@@ -109,10 +109,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 checkboxName = dataField;
 
             if (!isRadio)
-                osHTML.bAppend(string.Concat("<input type=\"checkbox\" "));
+                osHTML.bAppend("<input type=\"checkbox\" ");
             else
             {
-                osHTML.bAppend(string.Concat("<input type=\"radio\" "));
+                osHTML.bAppend("<input type=\"radio\" ");
                 osHTML.bAppend(string.Concat(" value=\"", radioValue, "\" "));
             }
 
@@ -120,7 +120,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 osHTML.bAppend(" disabled ");
 
             osHTML.bAppend(string.Concat(" id=\"", base.sElementName, "\""));
-            osHTML.bAppend(string.Concat(" name=\"", $"{checkboxName}\"" ));
+            osHTML.bAppend(string.Concat(" name=\"", checkboxName, "\""));
 
             if (Sys.Data.Extensions.bIsNotNullOrEmpty(sWPFormatExt))
             {
@@ -167,11 +167,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                     osHTML.bAppend(string.Concat(" class=\"", sWPFormatAfterExt, "\""));
                 }
 
-                osHTML.bAppend(string.Concat(">"));
-                osHTML.bAppend((sValue));
+                osHTML.bAppend(">");
+                osHTML.bAppend(sValue);
 
                 if (bAfterTextAsLabel)
-                    osHTML.bAppend($"</label>");
+                    osHTML.bAppend("</label>");
                 else
                     osHTML.bAppend(string.Concat("</", this.moPortalInfo.sLabelTag, ">"));
             }

@@ -44,7 +44,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 			Recordset rsForm;
 			string sValue = "";
 			rsForm = (Recordset)oPortalInfo.oClientInfo.oSessionCache.gvntGetValue("WebPortal", "Form", "CurrentRecord", null);
-			if ((rsForm != null))
+			if (rsForm != null)
 			{
 				// The EOF flag is only ever set to true here, never reset, so callers must pass it
 				// in as false.
@@ -111,7 +111,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 				// Fallback source when no recordset is cached; missing properties read as
 				// DateTime(0), 0 or "".
 				DynamicObject dynValues = (DynamicObject)oPortalInfo.oClientInfo.oSessionCache.gvntGetValue("WebPortal", "Form", "CurrentDynValues", null);
-				if ((dynValues != null))
+				if (dynValues != null)
 				{
 					//Режим даты и времени по умолчанию
 					if (StringFunctions.LCase(sNumberFormat) == "datetime")
@@ -214,7 +214,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 				catch
 				{
 				}
-				if ((rsForm != null))
+				if (rsForm != null)
 				{
 					oPortalInfo.oClientInfo.oSessionCache.gbSetValue("WebPortal", "Form", "CurrentRecord", rsForm);
 					return true;

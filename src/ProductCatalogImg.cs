@@ -126,7 +126,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 osHTML.bAppend("<a ");
 
                 if (!bNoID)
-                    osHTML.bAppend(" id=\"" + this.sElementName + "" + "\"");
+                    osHTML.bAppend(" id=\"" + this.sElementName + "\"");
                 if (sCSSClassLink.bIsNotNullOrEmpty())
                     osHTML.bAppend(" class=\"" + sCSSClassLink + "\"");
                 if (sHRef.bIsNotNullOrEmpty())
@@ -140,12 +140,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             if (sHRef.bIsNotNullOrEmpty())
             {
                 if (!bNoID)
-                    osHTML.bAppend(" id=\"" + this.sElementName + "_img" + "\"");
+                    osHTML.bAppend(" id=\"" + this.sElementName + "_img\"");
             }
             else
             {
                 if (!bNoID)
-                    osHTML.bAppend(" id=\"" + this.sElementName + "" + "\"");
+                    osHTML.bAppend(" id=\"" + this.sElementName + "\"");
             }
 
             if (sCSSClass.bIsNotNullOrEmpty())

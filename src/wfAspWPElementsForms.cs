@@ -224,7 +224,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
                 {
                     osHTML.bAppend(" alt=\"" + sAltText + "\"");
                 }
-                if ((moPortalInfo.bXHTML))
+                if (moPortalInfo.bXHTML)
                 {
                     osHTML.bAppend(" /");
                 }

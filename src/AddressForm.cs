@@ -45,7 +45,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             int lDoubleOptInConfirmPageID;
             int lDoubleOptInReturnPageID;
 
-            DynamicObject oProps = base.oProps;
             sClass = oProps.get_sProp("WPFormatExt", "");
             if (Extensions.bIsNullOrEmpty(sClass))
                 sClass = oProps.get_sProp("Class", "");
@@ -140,7 +139,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             bool bPrivateAddress = false;
             string sEMail = "";
 
-            DynamicObject oProps = base.oProps;
             string sCaptchaAPIKey = oProps.get_sProp("reCaptchaAPIKey", "");
 
             // Prüfen auf Double-Opt-In

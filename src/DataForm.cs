@@ -21,7 +21,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 			bool bNoDiv = true;
 			bool bNoID = false;
 
-			DynamicObject oProps = this.oProps;
             sFormat = oProps.get_sProp("WPFormatExt", "");
             if (sFormat.bIsNullOrEmpty())
                 sFormat = oProps.get_sProp("Class", "");

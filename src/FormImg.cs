@@ -30,7 +30,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             if (!bReadProps())
                 return false;
 
-            DynamicObject oProps = this.oProps;
 
             sClass = oProps.get_sProp("WPFormatExt");
             if (sClass.bIsNullOrEmpty())

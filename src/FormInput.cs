@@ -40,7 +40,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             if (!bReadProps())
                 return false;
 
-            DynamicObject oProps = base.oProps;
 
             sFormatExt = oProps.get_sProp("WPFormatExt");
             if (sFormatExt.bIsNullOrEmpty())

@@ -30,7 +30,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             if (!bReadProps())
                 return false;
 
-            DynamicObject oProps = base.oProps;
 
             // Welche Klasse ist im ASP-File definiert?
             sFormatExt = oProps.get_sProp("WPFormatExt");

@@ -26,7 +26,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 			bool bClear = false;
             string sFormat;
 
-            DynamicObject oProps = this.oProps;
 			bClear = oProps.get_bProp("Clear", false);
             sFormat = oProps.get_sProp("WPFormatExt", "");
             if (sFormat.bIsNullOrEmpty())

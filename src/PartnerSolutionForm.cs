@@ -38,7 +38,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             string sCancel = String.Empty;
             DynamicObject oDyn;
 
-            DynamicObject oProps = this.oProps;
 
             bEditMode = (oProps.get_lProp("Mode", 0) == (int)wfEnumPortal_Mode.AfterLogIn);
 

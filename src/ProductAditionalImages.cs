@@ -19,7 +19,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             if (lProductID == 0)
                 return true;
 
-            DynamicObject oProps = this.oProps;
 
             string sImgPath = oProps.get_sProp("ImagePath", "");
             string sSubHeight = oProps.get_sProp("HeightSub", "");

@@ -43,7 +43,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
             if (!this.bReadProps())
                 return false;
 
-            DynamicObject oProps = this.oProps;
             sCSSClass = oProps.get_sProp("WPFormatExt", "");
             if (sCSSClass.bIsNullOrEmpty())
                 sCSSClass = oProps.get_sProp("Class", "");

@@ -28,7 +28,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Forms
 
             if (!bReadProps()) return false;
 
-            DynamicObject oProps = this.oProps;
             bValidateLang = oProps.get_bProp("CheckLanguage", false);
             String sSize = oProps.get_sProp("Size", "");
             sWidth = oProps.get_sProp("Width", "");
